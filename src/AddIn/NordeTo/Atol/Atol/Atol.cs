@@ -1,0 +1,75 @@
+using System;
+using System.Timers;
+using System.IO;
+
+ 
+namespace NordeTo
+{
+    public partial class Atol : KkmDevice
+    {        
+        public bool SetValueInTable(Int32 Table, Int32 Row, Int32 Col, dynamic Value, Int32 Lenght = 0)
+        {
+            if (Value.GetType() == typeof(string) && Lenght == 0 && RetryCount != 0)
+            {
+                bool Done = NullableEqual(Table, Row, Col, Value, RetryCount);
+                if (Done)
+                {
+                    return Done;
+                }
+            }
+
+            Byte RowHigh = (byte)((Row >> 8) & 0xFF);
+            Byte RowLow = (byte)((Row >> 0) & 0xFF);
+
+            MemoryStream OutStr = new MemoryStream();
+            System.IO.BinaryWriter OutBin = new System.IO.BinaryWriter(OutStr);
+            OutBin.Write((Byte)Table);
+            OutBin.Write((Byte)RowHigh);
+            OutBin.Write((Byte)RowLow);
+            OutBin.Write((Byte)Col);
+
+            if (Value.GetType() == typeof(string))
+            {
+                if (Lenght != 0)
+                {
+                    Value = Value.PadRight(Lenght);
+                }
+                else
+                {                                                
+                    string CurrentValue = GetValueInTable(Table, Row, Col, typeof(string), 0, true, false);
+                    Lenght = CurrentValue.Length;
+                    Value = Value.PadRight(Lenght);                                                
+                }                    
+                BufferWriteString(OutBin, Value, Lenght);
+            }
+            else if (Value.GetType() == typeof(byte))
+            {
+                OutBin.Write((byte)Value);
+            }
+            else if (Value.GetType() == typeof(int))
+            {
+                BufferWriteValue(OutBin, Value, (byte)Lenght);
+            }
+            else if (Value.GetType() == typeof(byte[]))
+            {
+                OutBin.Write(Value);
+            }
+
+            byte[] Res = RunCommand(80, OutStr, true, 0, 5000);
+            bool An = IsCommandBad(null, Res, false, false, ValueField, false);
+            if (!An)
+            {
+                if (Value.GetType() == typeof(string))
+                {
+                    RetryCount = Lenght; 
+                }                
+            }
+            else
+            {
+                Error = string.Empty;
+                return false;
+            }
+            return true;
+        }
+    }
+}

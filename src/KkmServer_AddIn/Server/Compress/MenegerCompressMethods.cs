@@ -1,0 +1,18 @@
+internal sealed class ProcessCounter
+{
+
+    #region Fields
+
+    int count;
+
+    #endregion
+
+    #region Constructors
+
+    public ProcessCounter()
+    {
+
+    }
+
+    #endregion
+}

@@ -1,0 +1,4 @@
+internal interface IFlushable
+{
+    void Flush();
+}
