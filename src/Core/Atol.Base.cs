@@ -6,7 +6,7 @@ using System.Text;
 
 namespace NordeTo
 {
-	public partial class Atol : KkmDevice
+	public partial class Atol : SerialSocketPort
 	{
 		public override void ReadStatusOFD(bool Full = false, bool ReadInfoGer = false, bool NoInit = false)
 		{
@@ -21,7 +21,7 @@ namespace NordeTo
 			if (Error != string.Empty)
 			{
 				i = RunCommand((byte)0xA4, new MemoryStream(new byte[] { 0x31 }));
-				if (IsCommandBad(null, i, false, false, StringTable.rh(-955239647)) == false)
+				if (IsCommandBad(null, i, false, false, StringTable.Get(-955239647)) == false)
 				{
 					Kkm.Fn_Number = StringFromStream(i, 2, 16);
 				}
@@ -31,8 +31,8 @@ namespace NordeTo
 			{
 				return;
 			}
-			Kkm.UrlOfd = InvokeByName(GetValueInTable(19, 1, 6, typeof(string)), StringTable.rh(-955239700));
-			Kkm.UrlServerOfd = InvokeByName(GetValueInTable(19, 1, 1, typeof(string)), StringTable.rh(-955239700));
+			Kkm.UrlOfd = InvokeByName(GetValueInTable(19, 1, 6, typeof(string)), StringTable.Get(-955239700));
+			Kkm.UrlServerOfd = InvokeByName(GetValueInTable(19, 1, 1, typeof(string)), StringTable.Get(-955239700));
 			byte[] @if = GetValueInTable(19, 1, 2, typeof(byte[]), 2); Kkm.PortServerOfd = (((@if[2] << 8) + @if[3])).ToString();
 			EnterMode(0);
 			if (Full == true & IsCommandPending == false)
@@ -55,7 +55,7 @@ namespace NordeTo
 						{
 							if (Kkm.TaxVariant != string.Empty)
 							{
-								Kkm.TaxVariant += StringTable.rh(-955245024); // ;
+								Kkm.TaxVariant += StringTable.Get(-955245024); // ;
 							}
 							Kkm.TaxVariant += ic.ToString();
 						}
@@ -68,8 +68,8 @@ namespace NordeTo
 					Kkm.BSOMode = (i[40] & 16) > 0;
 					Kkm.InternetMode = (i[40] & 32) > 0;
 				}
-				Kkm.InnOfd = InvokeByName(ReadProp(1017, typeof(string)), StringTable.rh(-955239700));
-				Kkm.AddressSettle = InvokeByName(ReadProp(1009, typeof(string)), StringTable.rh(-955239700));
+				Kkm.InnOfd = InvokeByName(ReadProp(1017, typeof(string)), StringTable.Get(-955239700));
+				Kkm.AddressSettle = InvokeByName(ReadProp(1009, typeof(string)), StringTable.Get(-955239700));
 				byte[] @in = RunCommand((byte)0xA4, new MemoryStream(new byte[] { 0x32 }));
 				if (IsCommandBad(null, @in) == false)
 				{
@@ -135,122 +135,122 @@ namespace NordeTo
 			{
 				Error = string.Empty;
 			}
-			int caf = GetValueInRegistr(43, 0, 0, typeof(Int32), 3, 0); string st = caf.ToString(StringTable.rh(-955239781)); StringBuilder cag = new StringBuilder(); string sss = st.Substring(0, 2);
-			if (sss == StringTable.rh(-955239792)) // 00
+			int caf = GetValueInRegistr(43, 0, 0, typeof(Int32), 3, 0); string st = caf.ToString(StringTable.Get(-955239781)); StringBuilder cag = new StringBuilder(); string sss = st.Substring(0, 2);
+			if (sss == StringTable.Get(-955239792)) // 00
 			{
-				cag.Append(StringTable.rh(-955239763)); // Ошибка формирования ФПД 
-				cag.Append(StringTable.rh(-955239926));
+				cag.Append(StringTable.Get(-955239763)); // Ошибка формирования ФПД 
+				cag.Append(StringTable.Get(-955239926));
 			}
-			else if (sss == StringTable.rh(-955239799)) // 01
+			else if (sss == StringTable.Get(-955239799)) // 01
 			{
-				cag.Append(StringTable.rh(-955239933)); // Ошибка в параметрах ФПД 
-				cag.Append(StringTable.rh(-955239926));
+				cag.Append(StringTable.Get(-955239933)); // Ошибка в параметрах ФПД 
+				cag.Append(StringTable.Get(-955239926));
 			}
-			else if (sss == StringTable.rh(-955239802)) // 02
+			else if (sss == StringTable.Get(-955239802)) // 02
 			{
-				cag.Append(StringTable.rh(-955239038)); // Не хватает памяти для хранения ФПД 
-				cag.Append(StringTable.rh(-955239926));
+				cag.Append(StringTable.Get(-955239038)); // Не хватает памяти для хранения ФПД 
+				cag.Append(StringTable.Get(-955239926));
 			}
-			else if (sss == StringTable.rh(-955239745)) // 03
+			else if (sss == StringTable.Get(-955239745)) // 03
 			{
-				cag.Append(StringTable.rh(-955239071)); // Ошибка преобразования 
-				cag.Append(StringTable.rh(-955239926));
+				cag.Append(StringTable.Get(-955239071)); // Ошибка преобразования 
+				cag.Append(StringTable.Get(-955239926));
 			}
-			else if (sss == StringTable.rh(-955239756)) // 04
+			else if (sss == StringTable.Get(-955239756)) // 04
 			{
-				cag.Append(StringTable.rh(-955239176)); // Не введены регистрационные данные ККТ 
-				cag.Append(StringTable.rh(-955239926));
+				cag.Append(StringTable.Get(-955239176)); // Не введены регистрационные данные ККТ 
+				cag.Append(StringTable.Get(-955239926));
 			}
-			cag.Append(StringTable.rh(-955239926));
+			cag.Append(StringTable.Get(-955239926));
 			sss = st.Substring(2, 2);
-			if (sss == StringTable.rh(-955239792)) // 00
+			if (sss == StringTable.Get(-955239792)) // 00
 			{
-				cag.Append(StringTable.rh(-955239342)); // Ошибок нет 
-				cag.Append(StringTable.rh(-955239926));
+				cag.Append(StringTable.Get(-955239342)); // Ошибок нет 
+				cag.Append(StringTable.Get(-955239926));
 			}
-			else if (sss == StringTable.rh(-955239799)) // 01
+			else if (sss == StringTable.Get(-955239799)) // 01
 			{
-				cag.Append(StringTable.rh(-955239415)); // Не совпадает ИНН в регистрационных данных и в параметрах ККТ 
-				cag.Append(StringTable.rh(-955239926));
+				cag.Append(StringTable.Get(-955239415)); // Не совпадает ИНН в регистрационных данных и в параметрах ККТ 
+				cag.Append(StringTable.Get(-955239926));
 			}
-			else if (sss == StringTable.rh(-955239802)) // 02
+			else if (sss == StringTable.Get(-955239802)) // 02
 			{
-				cag.Append(StringTable.rh(-955238412)); // ИНН в Таблице_15/1017 имеет неверный формат 
-				cag.Append(StringTable.rh(-955239926));
+				cag.Append(StringTable.Get(-955238412)); // ИНН в Таблице_15/1017 имеет неверный формат 
+				cag.Append(StringTable.Get(-955239926));
 			}
-			else if (sss == StringTable.rh(-955239745)) // 03
+			else if (sss == StringTable.Get(-955239745)) // 03
 			{
-				cag.Append(StringTable.rh(-955238465)); // Не заполнен ИНН в Таблице_15/1017 
-				cag.Append(StringTable.rh(-955239926));
+				cag.Append(StringTable.Get(-955238465)); // Не заполнен ИНН в Таблице_15/1017 
+				cag.Append(StringTable.Get(-955239926));
 			}
-			else if (sss == StringTable.rh(-955239756)) // 04
+			else if (sss == StringTable.Get(-955239756)) // 04
 			{
-				cag.Append(StringTable.rh(-955238586)); // Нет подключения к ОФД 
-				cag.Append(StringTable.rh(-955239926));
+				cag.Append(StringTable.Get(-955238586)); // Нет подключения к ОФД 
+				cag.Append(StringTable.Get(-955239926));
 			}
-			else if (sss == StringTable.rh(-955239259)) // 05
+			else if (sss == StringTable.Get(-955239259)) // 05
 			{
-				cag.Append(StringTable.rh(-955238643)); // В таблице_15/1009 нет адреса для проверки чеков в интернете 
-				cag.Append(StringTable.rh(-955239926));
+				cag.Append(StringTable.Get(-955238643)); // В таблице_15/1009 нет адреса для проверки чеков в интернете 
+				cag.Append(StringTable.Get(-955239926));
 			}
 			sss = st.Substring(4, 2);
-			if (sss == StringTable.rh(-955239792)) // 00
+			if (sss == StringTable.Get(-955239792)) // 00
 			{
-				cag.Append(StringTable.rh(-955238761)); // Ошибок нет 
-				cag.Append(StringTable.rh(-955239926));
+				cag.Append(StringTable.Get(-955238761)); // Ошибок нет 
+				cag.Append(StringTable.Get(-955239926));
 			}
-			else if (sss == StringTable.rh(-955239799)) // 01
+			else if (sss == StringTable.Get(-955239799)) // 01
 			{
-				cag.Append(StringTable.rh(-955238820));
-				cag.Append(StringTable.rh(-955239926));
+				cag.Append(StringTable.Get(-955238820));
+				cag.Append(StringTable.Get(-955239926));
 			}
-			else if (sss == StringTable.rh(-955239802)) // 02
+			else if (sss == StringTable.Get(-955239802)) // 02
 			{
-				cag.Append(StringTable.rh(-955238887)); // ИНН в Таблице_15/1017 имеет неверный формат 
-				cag.Append(StringTable.rh(-955239926));
+				cag.Append(StringTable.Get(-955238887)); // ИНН в Таблице_15/1017 имеет неверный формат 
+				cag.Append(StringTable.Get(-955239926));
 			}
-			else if (sss == StringTable.rh(-955239745)) // 03
+			else if (sss == StringTable.Get(-955239745)) // 03
 			{
-				cag.Append(StringTable.rh(-955238856)); // Не заполнен ИНН в Таблице_15/1017 
-				cag.Append(StringTable.rh(-955239926));
+				cag.Append(StringTable.Get(-955238856)); // Не заполнен ИНН в Таблице_15/1017 
+				cag.Append(StringTable.Get(-955239926));
 			}
-			else if (sss == StringTable.rh(-955239756)) // 04
+			else if (sss == StringTable.Get(-955239756)) // 04
 			{
-				cag.Append(StringTable.rh(-955237923));
-				cag.Append(StringTable.rh(-955239926));
+				cag.Append(StringTable.Get(-955237923));
+				cag.Append(StringTable.Get(-955239926));
 			}
-			else if (sss == StringTable.rh(-955239259)) // 05
+			else if (sss == StringTable.Get(-955239259)) // 05
 			{
-				cag.Append(StringTable.rh(-955238002));
-				cag.Append(StringTable.rh(-955239926));
+				cag.Append(StringTable.Get(-955238002));
+				cag.Append(StringTable.Get(-955239926));
 			}
-			else if (sss == StringTable.rh(-955238662))
+			else if (sss == StringTable.Get(-955238662))
 			{
-				cag.Append(StringTable.rh(-955238057));
-				cag.Append(StringTable.rh(-955239926));
+				cag.Append(StringTable.Get(-955238057));
+				cag.Append(StringTable.Get(-955239926));
 			}
-			else if (sss == StringTable.rh(-955238669)) // 07
+			else if (sss == StringTable.Get(-955238669)) // 07
 			{
-				cag.Append(StringTable.rh(-955238122)); // Ошибка связи с ФН 
-				cag.Append(StringTable.rh(-955239926));
+				cag.Append(StringTable.Get(-955238122)); // Ошибка связи с ФН 
+				cag.Append(StringTable.Get(-955239926));
 			}
-			else if (sss == StringTable.rh(-955238680)) // 08
+			else if (sss == StringTable.Get(-955238680)) // 08
 			{
-				cag.Append(StringTable.rh(-955238179)); // Таймаут в ответ на запрос в ФН 
-				cag.Append(StringTable.rh(-955239926));
+				cag.Append(StringTable.Get(-955238179)); // Таймаут в ответ на запрос в ФН 
+				cag.Append(StringTable.Get(-955239926));
 			}
-			else if (sss == StringTable.rh(-955238687)) // 06
+			else if (sss == StringTable.Get(-955238687)) // 06
 			{
-				cag.Append(StringTable.rh(-955238258)); // Ошибка связи с ОФД 
-				cag.Append(StringTable.rh(-955239926));
+				cag.Append(StringTable.Get(-955238258)); // Ошибка связи с ОФД 
+				cag.Append(StringTable.Get(-955239926));
 			}
-			else if (sss == StringTable.rh(-955238754))
+			else if (sss == StringTable.Get(-955238754))
 			{
-				cag.Append(StringTable.rh(-955238313)); // Нет связи с БСО 
-				cag.Append(StringTable.rh(-955239926));
+				cag.Append(StringTable.Get(-955238313)); // Нет связи с БСО 
+				cag.Append(StringTable.Get(-955239926));
 			}
 			Kkm.OFD_Error = cag.ToString();
-			if (Kkm.OFD_Error == StringTable.rh(-955239926)) { Kkm.OFD_Error = string.Empty; }
+			if (Kkm.OFD_Error == StringTable.Get(-955239926)) { Kkm.OFD_Error = string.Empty; }
 			if (ReadInfoGer == true)
 			{
 				try
@@ -262,11 +262,11 @@ namespace NordeTo
 					folowfr = i[42] + (((uint)i[43]) << 8) + (((uint)i[44]) << 16) + (((uint)i[45]) << 24);
 					folowfd = i[46] + (((uint)i[47]) << 8) + (((uint)i[48]) << 16) + (((uint)i[49]) << 24);
 					Error = string.Empty;
-					Kkm.InfoRegKkt = StringTable.rh(-955241224) + cai.ToString(StringTable.rh(-955241233)) + StringTable.rh(-955241322) + folowfr.ToString(StringTable.rh(-955242532)) + StringTable.rh(-955241339) + folowfd.ToString(StringTable.rh(-955242532));
+					Kkm.InfoRegKkt = StringTable.Get(-955241224) + cai.ToString(StringTable.Get(-955241233)) + StringTable.Get(-955241322) + folowfr.ToString(StringTable.Get(-955242532)) + StringTable.Get(-955241339) + folowfd.ToString(StringTable.Get(-955242532));
 				}
 				catch (Exception)
 				{
-					Kkm.InfoRegKkt = StringTable.rh(-955238348);
+					Kkm.InfoRegKkt = StringTable.Get(-955238348);
 				}
 			}
 			LastCommandTime = DateTime.Now;
@@ -303,12 +303,12 @@ namespace NordeTo
 			{
 				cont = GetValueInRegistr(19, 0, 0, typeof(Int32), 2, 2);
 			}
-			if (IsCommandBad(RezultCommand, null, false, false, StringTable.rh(-955237401)) == true) // Пересмена не требуется 
+			if (IsCommandBad(RezultCommand, null, false, false, StringTable.Get(-955237401)) == true) // Пересмена не требуется 
 			{
 				return;
 			}
 			int sess = GetValueInRegistr(21, 0, 0, typeof(Int32), 2, 0) + 1;
-			if (IsCommandBad(RezultCommand, null, false, false, StringTable.rh(-955237542)) == true) // Пересмена не требуется 
+			if (IsCommandBad(RezultCommand, null, false, false, StringTable.Get(-955237542)) == true) // Пересмена не требуется 
 			{
 				return;
 			}

@@ -9,7 +9,7 @@ namespace NordeTo
     /// <summary>
     /// Класс для работы с ККМ Атол
     /// </summary>
-    public partial class Atol : KkmDevice
+    public partial class Atol : SerialSocketPort
     {
         /// <summary>
         /// считать значение из физической таблицы
@@ -21,7 +21,7 @@ namespace NordeTo
         /// <param name="Lenght"></param>
         /// <param name="IsEnterMode"></param>
         /// <returns></returns>
-        public object GetValueInTable(int Table, int Row, int Col, Type Type, int Lenght = 0, bool IsEnterMode = true, bool NulTerminate = true)
+        public dynamic GetValueInTable(int Table, int Row, int Col, Type Type, int Lenght = 0, bool IsEnterMode = true, bool NulTerminate = true)
         {
             byte RowHigh = (byte)((int)Row >> 8);
             byte RowLow = (byte)((int)Row & 0xFF);
@@ -86,7 +86,7 @@ namespace NordeTo
         /// <param name="Lenght"></param>
         /// <param name="Pos"></param>
         /// <returns></returns>
-        public object GetValueInRegistr(int Table, int Row, int Col, Type Type, int Lenght = 0, int Pos = 0)
+        public dynamic GetValueInRegistr(int Table, int Row, int Col, Type Type, int Lenght = 0, int Pos = 0)
         {
             // запросить для указанной ячейки номер таблицы значение поля
             MemoryStream Msg = new MemoryStream();
@@ -183,7 +183,7 @@ namespace NordeTo
         {
             NeedResult = true;
             // если не определен ресурс передачи
-            if (state.SerialResource == 0)
+            if (state.kind == 0)
             {
                 // ставим ошибку
                 Error = "не определен ресурс передачи";
@@ -1142,18 +1142,18 @@ namespace NordeTo
         public override bool PortOpen()
         {
             // проверяем что есть ресурс
-            if (state.SerialResource == 0)
+            if (state.kind == 0)
             {
                 // выход
                 Error = "не определен ресурс передачи";
                 log.WriteError(Error);
                 return false;
             }
-            var IsResoutcePortNotEmpty = state.IsPortOpen;
+            var IsResoutcePortNotEmpty = state.Connected;
             // вызываем родителя и кладем его результат
             var res = base.PortOpen();
             // если порт не был открыт а теперь открыли и протокол 3 то
-            if (!IsResoutcePortNotEmpty && state.IsPortOpen && Protocol == enProtocol.Version3)
+            if (!IsResoutcePortNotEmpty && state.Connected && Protocol == enProtocol.Version3)
             {
                 // очищаем очередь
                 RunCommand(0, null, true, 0xC4, 5000);
@@ -1169,7 +1169,7 @@ namespace NordeTo
         public override bool PortClose()
         {
             // проверяем что есть ресурс
-            if (state.SerialResource == 0)
+            if (state.kind == 0)
             {
                 // выход
                 Error = "не определен ресурс передачи";
@@ -1177,7 +1177,7 @@ namespace NordeTo
                 return false;
             }
             // проверяем что порт открыт и протокол 3 то
-            if (state.IsPortOpen && Protocol == enProtocol.Version3)
+            if (state.Connected && Protocol == enProtocol.Version3)
             {
                 if (IsPrinting)
                 {
@@ -1189,7 +1189,7 @@ namespace NordeTo
                 RunCommand(0, null, true, 0xC4, 1000);
             }
             // проверяем что порт открыт
-            if (state.IsPortOpen)
+            if (state.Connected)
             {
                 IsPrinting = false;
             }
@@ -1207,7 +1207,7 @@ namespace NordeTo
         /// <param name="ErrorText"></param>
         /// <param name="ErrorInFistByte"></param>
         /// <returns></returns>
-        public bool IsCommandBad(Unit.RezultCommand RezultCommand, byte[] Buffer, bool OpenSerial, bool fClearCheck, string ErrorText, bool ErrorInFistByte = false)
+        public bool IsCommandBad(Unit.CommandResult RezultCommand, byte[] Buffer, bool OpenSerial = false, bool fClearCheck = false, string ErrorText = "", bool ErrorInFistByte = false)
         {
             // если есть ошибка
             if (Error != String.Empty)

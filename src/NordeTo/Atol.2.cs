@@ -3,7 +3,7 @@ using System.IO;
 
 namespace NordeTo
 {
-    public partial class Atol : KkmDevice
+    public partial class Atol : SerialSocketPort
     {
         public void WriteAdditionaProp(bool Print, string NameProp, string Prop)
         {
@@ -41,7 +41,7 @@ namespace NordeTo
                 StringToStream(writer, Prop, propLength, -1);
                 stream.ToArray();
                 byte[] answer = RunCommand(232, stream, true, 0, 1000);
-                IsCommandBad(null, answer, false, false, StringTable.rh(-955237665), false);
+                IsCommandBad(null, answer, false, false, StringTable.Get(-955237665), false);
                 return;
             }
         }
@@ -57,7 +57,7 @@ namespace NordeTo
                 writer.Write((byte)0);
                 stream.ToArray();
                 byte[] answer = RunCommand(233, stream, true, 0, 5000);
-                if (IsCommandBad(null, answer, false, false, StringTable.rh(-955237730), false))
+                if (IsCommandBad(null, answer, false, false, StringTable.Get(-955237730), false))
                 {
                     return null;
                 }
@@ -77,7 +77,7 @@ namespace NordeTo
                         blockWriter.Write((byte)(Teg >> 8));
                         blockWriter.Write((byte)block);
                         answer = RunCommand(233, stream, true, 0, 5000);
-                        if (IsCommandBad(null, answer, false, false, StringTable.rh(-955237730), false))
+                        if (IsCommandBad(null, answer, false, false, StringTable.Get(-955237730), false))
                         {
                             return null;
                         }

@@ -4,7 +4,7 @@ using System.IO;
 
 namespace NordeTo
 {
-    public partial class Atol : KkmDevice
+    public partial class Atol : SerialSocketPort
     {
               
         /// Записываем свойство
@@ -92,7 +92,7 @@ namespace NordeTo
                     if (Prop.Length > MaxLenght) Prop = Prop.Substring(0, MaxLenght);
                     BW.Write((byte)(MaxLenght & 0xFF));
                     BW.Write((byte)(MaxLenght >> 8));
-                    WteStrCentring(BW, Prop as string, MaxLenght, (byte)Fill);
+                    StringToStream(BW, Prop as string, MaxLenght, (byte)Fill);
                 }
                 else if (Prop is int)
                 {

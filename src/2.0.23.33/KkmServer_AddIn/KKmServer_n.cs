@@ -42,7 +42,7 @@ public sealed class RawPrinterHelper : IDisposable
 	public RawPrinterHelper(string name)
 	{
 		printerName = name;
-		docInfo.DataType = StringTable.rh(-955108730);
+		docInfo.DataType = StringTable.Get(-955108730);
 	}
 
 	static RawPrinterHelper()

@@ -32,7 +32,7 @@ internal sealed class ArrayValue : DataValue
 	{
 		ArrayValue copy = new ArrayValue();
 		copy.SetArray(this.array);
-		copy.asy(this.asy());
+		copy.SetDeclaredType(this.GetDeclaredType());
 		return copy;
 	}
 
@@ -43,7 +43,7 @@ internal sealed class ArrayValue : DataValue
 
 	public override DataValue AssignFrom(DataValue source)
 	{
-		this.asy(source.asy());
+		this.SetDeclaredType(source.GetDeclaredType());
 		switch (source.Kind())
 		{
 			case 14:

@@ -89,7 +89,7 @@ internal sealed class Int16Value : DataValue
 	{
 		Int16Value copy = new Int16Value();
 		copy.SetInt16(this.number);
-		copy.asy(this.asy());
+		copy.SetDeclaredType(this.GetDeclaredType());
 		return copy;
 	}
 
@@ -100,7 +100,7 @@ internal sealed class Int16Value : DataValue
 
 	public override DataValue AssignFrom(DataValue source)
 	{
-		this.asy(source.asy());
+		this.SetDeclaredType(source.GetDeclaredType());
 		switch (source.Kind())
 		{
 			case 1:
@@ -124,7 +124,7 @@ internal sealed class Int16Value : DataValue
 				return this;
 
 			case 12:
-				this.SetInt16((short)((Int64Value)(source)).rv());
+				this.SetInt16((short)((Int64Value)(source)).GetInt64());
 				return this;
 
 			case 13:

@@ -41,7 +41,7 @@ internal sealed class MethodValue : DataValue
 
 	public override DataValue AssignFrom(DataValue source)
 	{
-		this.asy(source.asy());
+		this.SetDeclaredType(source.GetDeclaredType());
 		int kind = source.Kind();
 		if (kind == 2)
 		{
@@ -58,7 +58,7 @@ internal sealed class MethodValue : DataValue
 	{
 		MethodValue copy = new MethodValue();
 		copy.SetMethod(this.method);
-		copy.asy(this.asy());
+		copy.SetDeclaredType(this.GetDeclaredType());
 		return copy;
 	}
 }

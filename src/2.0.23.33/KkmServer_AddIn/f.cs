@@ -37,7 +37,7 @@ internal sealed class FieldValue : FixedValue
 
 	public override DataValue AssignFrom(DataValue source)
 	{
-		this.asy(source.asy());
+		this.SetDeclaredType(source.GetDeclaredType());
 		int kind = source.Kind();
 		if (kind == 9)
 		{
@@ -56,7 +56,7 @@ internal sealed class FieldValue : FixedValue
 		FieldValue copy = new FieldValue();
 		copy.SetObject(this.target);
 		copy.SetFieldInfo(this.field);
-		copy.asy(this.asy());
+		copy.SetDeclaredType(this.GetDeclaredType());
 		return copy;
 	}
 }

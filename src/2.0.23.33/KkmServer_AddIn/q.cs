@@ -35,7 +35,7 @@ internal sealed class BooleanValue : DataValue
 
 	public override DataValue AssignFrom(DataValue source)
 	{
-		this.asy(source.asy());
+		this.SetDeclaredType(source.GetDeclaredType());
 		switch (source.Kind())
 		{
 			case 1:
@@ -47,7 +47,7 @@ internal sealed class BooleanValue : DataValue
 				return this;
 
 			case 12:
-				this.SetBool(Convert.ToBoolean(((Int64Value)(source)).rv()));
+				this.SetBool(Convert.ToBoolean(((Int64Value)(source)).GetInt64()));
 				return this;
 
 			case 5:
@@ -71,7 +71,7 @@ internal sealed class BooleanValue : DataValue
 				return this;
 
 			case 21:
-				this.SetBool(Convert.ToBoolean(((UIntPtrValue)(source)).rx()));
+				this.SetBool(Convert.ToBoolean(((UIntPtrValue)(source)).GetUIntPtr()));
 				return this;
 
 			case 23:
@@ -100,7 +100,7 @@ internal sealed class BooleanValue : DataValue
 	{
 		BooleanValue copy = new BooleanValue();
 		copy.SetBool(this.flag);
-		copy.asy(this.asy());
+		copy.SetDeclaredType(this.GetDeclaredType());
 		return copy;
 	}
 }

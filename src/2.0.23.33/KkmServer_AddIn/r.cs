@@ -81,7 +81,7 @@ internal sealed class Int32Value : DataValue
 	{
 		Int32Value copy = new Int32Value();
 		copy.SetInt32(this.number);
-		copy.asy(this.asy());
+		copy.SetDeclaredType(this.GetDeclaredType());
 		return copy;
 	}
 
@@ -92,7 +92,7 @@ internal sealed class Int32Value : DataValue
 
 	public override DataValue AssignFrom(DataValue source)
 	{
-		this.asy(source.asy());
+		this.SetDeclaredType(source.GetDeclaredType());
 		switch (source.Kind())
 		{
 			case 1:
@@ -120,7 +120,7 @@ internal sealed class Int32Value : DataValue
 				return this;
 
 			case 12:
-				this.SetInt32(Convert.ToInt32(((Int64Value)(source)).rv()));
+				this.SetInt32(Convert.ToInt32(((Int64Value)(source)).GetInt64()));
 				return this;
 
 			case 13:
@@ -136,7 +136,7 @@ internal sealed class Int32Value : DataValue
 				return this;
 
 			case 21:
-				this.SetInt32((int)(uint)((UIntPtrValue)(source)).rx());
+				this.SetInt32((int)(uint)((UIntPtrValue)(source)).GetUIntPtr());
 				return this;
 
 			case 19:

@@ -22,7 +22,7 @@ internal sealed class IntPtrValue : DataValue
 	{
 		IntPtrValue copy = new IntPtrValue();
 		copy.SetIntPtr(this.pointer);
-		copy.asy(this.asy());
+		copy.SetDeclaredType(this.GetDeclaredType());
 		return copy;
 	}
 
@@ -43,7 +43,7 @@ internal sealed class IntPtrValue : DataValue
 
 	public override DataValue AssignFrom(DataValue source)
 	{
-		this.asy(source.asy());
+		this.SetDeclaredType(source.GetDeclaredType());
 		int kind = source.Kind();
 		switch (kind)
 		{
@@ -72,7 +72,7 @@ internal sealed class IntPtrValue : DataValue
 				return this;
 
 			case 12:
-				this.SetIntPtr((IntPtr)((Int64Value)(source)).rv());
+				this.SetIntPtr((IntPtr)((Int64Value)(source)).GetInt64());
 				return this;
 
 			case 3:

@@ -25,7 +25,7 @@ internal sealed class VariantProperty : FixedValue
 
 	public override DataValue AssignFrom(DataValue source)
 	{
-		this.asy(source.asy());
+		this.SetDeclaredType(source.GetDeclaredType());
 		int kind = source.Kind();
 		if (kind == 11)
 		{
@@ -42,7 +42,7 @@ internal sealed class VariantProperty : FixedValue
 	{
 		VariantProperty copy = new VariantProperty();
 		copy.SetVariant(this.GetVariant());
-		copy.asy(this.asy());
+		copy.SetDeclaredType(this.GetDeclaredType());
 		return copy;
 	}
 }

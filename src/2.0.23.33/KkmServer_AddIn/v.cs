@@ -44,7 +44,7 @@ internal sealed class ObjectValue2 : DataValue
 
 	public override DataValue AssignFrom(DataValue source)
 	{
-		this.asy(source.asy());
+		this.SetDeclaredType(source.GetDeclaredType());
 		switch (source.Kind())
 		{
 			case 4:
@@ -82,7 +82,7 @@ internal sealed class ObjectValue2 : DataValue
 	public override DataValue Duplicate()
 	{
 		ObjectValue2 copy = new ObjectValue2(this.boxed);
-		copy.asy(this.asy());
+		copy.SetDeclaredType(this.GetDeclaredType());
 		return copy;
 	}
 }

@@ -54,15 +54,15 @@ internal sealed class KktDriver : SerialSocketPort
             string key = keyValuePair.Key;
             if (key == "PasswordAdmin")
             {
-                if (keyValuePair.Value == StringTable.rh(-955244851))
+                if (keyValuePair.Value == StringTable.Get(-955244851))
                 {
-                    state.kind = SerialSocketPort.PortState.PortKind.Tcp;
+                    state.kind = SerialSocketPort.PortState.PortKind.Socket;
                     continue;
                 }
 
-                if (keyValuePair.Value == StringTable.rh(-955244859))
+                if (keyValuePair.Value == StringTable.Get(-955244859))
                 {
-                    state.kind = SerialSocketPort.PortState.PortKind.Com;
+                    state.kind = SerialSocketPort.PortState.PortKind.Serial;
                     continue;
                 }
                 state.kind = SerialSocketPort.PortState.PortKind.None;
@@ -75,7 +75,7 @@ internal sealed class KktDriver : SerialSocketPort
             {
                 state.port = ((string)keyValuePair.Value).Trim();
             }
-            else if (key == StringTable.rh(-955244789))
+            else if (key == StringTable.Get(-955244789))
             {
                 state.portName = ((string)keyValuePair.Value).Trim();
             }
@@ -96,27 +96,221 @@ internal sealed class KktDriver : SerialSocketPort
 
     public override bool InitDevice(bool onlyInit = false, bool newSession = false)
     {
-        object[] args = new object[3];
-        args[0] = this;
-        args[1] = onlyInit;
-        args[2] = newSession;
-        return (bool)ResourceProvider.CreateSession().wo(ResourceProvider.OpenResource(),
-                    "KKM_ATOL_20_4_7C58CA90681E45EA9DE33D0BA4E9D250_15_InitDevice_SystemObject", args);
+        Error = string.Empty;
+        bool portOpen = false;
+        IsInit = false;
+        // Тип устройства (FCh, без пароля): тип, подтип, версия и подверсия протокола, модель, язык, название модели
+        byte[] array = ExchangeFrame(252u, null, new MemoryStream(), 40000);
+        if (CheckResponseError(null, array, portOpen, false, "Ошибка получения типа устройства:\r\n\r\n"))
+        {
+            return false;
+        }
+
+        NameDevice = ReadString(array, 8, 0, true);
+        array = ExchangeFrame(17u, PrimaryAddress, new MemoryStream(), 40000);
+        if (CheckResponseError(null, array, portOpen, false, "Getting Kkm status error:\r\n\r\n"))
+        {
+            return false;
+        }
+
+        // Порядковый номер оператора - его строка в таблице 2 (кассиры)
+        cashierIndex = array[2];
+        int num = array[14] & 15;
+        SessionOpen = 1;
+        if (num == 2 || num == 8)
+        {
+            SessionOpen = 2;
+        }
+        else if (num == 3)
+        {
+            SessionOpen = 3;
+        }
+
+        // Таблица 1 - структура таблиц: в поле 1 строки номер таблицы, в полях 5... типы ее полей
+        ArgumentLengths.Clear();
+        for (int i = 1; i < 256; i++)
+        {
+            byte block = ReadTypedValue(1, i, 1, typeof(byte), 0);
+            if (block == 0)
+            {
+                break;
+            }
+
+            ArgumentLengths[block] = i;
+        }
+
+        Error = string.Empty;
+        // Заводской номер ККТ: таблица 18, поле 1
+        Kkm.NumberKkm = ReadTypedValue(18, 1, 1, typeof(string), 0);
+        // Параметры шрифта 1 (26h): ширина печати в точках (2 байта), ширина символа в точках
+        array = ExchangeFrame(38u, SecondaryAddress, new MemoryStream(new byte[] { 1 }), 40000);
+        if (!CheckResponseError(null, array, false, false, string.Empty) && array[4] != 0)
+        {
+            Kkm.PrintingWidth = (int)ReadDecimal(array, 2, 2) / array[4];
+        }
+
+        Error = string.Empty;
+        IsInit = true;
+        if (onlyInit)
+        {
+            ReadStatusOFD(true, false, false);
+        }
+
+        if (portOpen)
+        {
+            PortClose();
+        }
+
+        return true;
     }
 
     public override void RegisterCheck(NordeTo.Unit.DataCommand dataCommand,
-                                       NordeTo.Unit.ExecuteQuery resultExecute)
+                                       NordeTo.Unit.CommandResult resultExecute)
     {
-        object[] args = new object[3];
-        args[0] = this;
-        args[1] = dataCommand;
-        args[2] = resultExecute;
-        ResourceProvider.CreateSession().bye(ResourceProvider.OpenResource(),
-               "KKM_ATOL_20_4_7C58CA90681E45EA9DE33D0BA4E9D250_17_RegisterCheck_SystemObject", args);
+        Error = string.Empty;
+        bool portOpen = false;
+        if (!IsInit)
+        {
+            InitDevice(false, false);
+        }
+
+        if (CheckResponseError(resultExecute, null, portOpen, false, string.Empty))
+        {
+            return;
+        }
+
+        byte[] array;
+        for (;;)
+        {
+            array = ExchangeFrame(17u, PrimaryAddress, new MemoryStream(), 40000);
+            if (CheckResponseError(null, array, portOpen, false, "Getting Kkm status error:\r\n\r\n"))
+            {
+                return;
+            }
+
+            int num = array[14] & 15;
+            if (num < 8 || num == 255)
+            {
+                break;
+            }
+
+            ExchangeFrame(136u, PrimaryAddress, new MemoryStream(), 40000);
+        }
+
+        if (dataCommand.CashierName != null && dataCommand.CashierName != string.Empty)
+        {
+            WriteCommandValue(2, cashierIndex, 2, dataCommand.CashierName, 0);
+            if (CheckResponseError(resultExecute, null, portOpen, true, "Record cashier name error:\r\n\r\n"))
+            {
+                return;
+            }
+        }
+
+        // Тип чека ККТ: 0 - продажа, 1 - покупка, 2 - возврат продажи, 3 - возврат покупки
+        byte typeCheck = 0;
+        switch (dataCommand.TypeCheck)
+        {
+            case 1:
+                typeCheck = 2;
+                break;
+            case 10:
+                typeCheck = 1;
+                break;
+            case 11:
+                typeCheck = 3;
+                break;
+        }
+
+        array = ExchangeFrame(141u, PrimaryAddress, new MemoryStream(new byte[] { typeCheck }), 40000);
+        if (CheckResponseError(resultExecute, array, portOpen, true, "Ошибка открытия чека:\r\n\r\n"))
+        {
+            return;
+        }
+
+        MemoryStream memoryStream;
+        BinaryWriter bw;
+        foreach (NordeTo.Unit.DataCommand.CheckString checkString in dataCommand.CheckStrings)
+        {
+            if (checkString.Register != null)
+            {
+                // Налоговые группы: 1 - НДС 20%, 2 - НДС 10%, 3 - НДС 0%, 4 - без НДС
+                byte tax = 4;
+                switch (checkString.Register.Tax)
+                {
+                    case 20:
+                    case 120:
+                        tax = 1;
+                        break;
+                    case 10:
+                    case 110:
+                        tax = 2;
+                        break;
+                    case 0:
+                        tax = 3;
+                        break;
+                }
+
+                memoryStream = new MemoryStream();
+                bw = new BinaryWriter(memoryStream);
+                WriteDecimal(bw, checkString.Register.Quantity * 1000m, 5);
+                WriteDecimal(bw, checkString.Register.Price * 100m, 5);
+                bw.Write((byte)checkString.Register.Department);
+                bw.Write(new byte[] { tax, 0, 0, 0 });
+                WriteString(bw, checkString.Register.Name, 40, 0);
+                array = ExchangeFrame(128u + typeCheck, PrimaryAddress, memoryStream, 40000);
+                if (CheckResponseError(resultExecute, array, portOpen, true, "Ошибка регистрации позиции:\r\n\r\n"))
+                {
+                    return;
+                }
+            }
+
+            if (checkString.PrintText != null)
+            {
+                memoryStream = new MemoryStream();
+                bw = new BinaryWriter(memoryStream);
+                bw.Write((byte)2);
+                WriteString(bw, checkString.PrintText.Text, 40, 0);
+                array = ExchangeFrame(23u, PrimaryAddress, memoryStream, 40000);
+                if (CheckResponseError(resultExecute, array, portOpen, true, "Ошибка печати строки:\r\n\r\n"))
+                {
+                    return;
+                }
+            }
+
+            if (checkString.BarCode != null && !SendBarcode(checkString.BarCode))
+            {
+                CheckResponseError(resultExecute, null, portOpen, true, string.Empty);
+                return;
+            }
+        }
+
+        // Закрытие чека: наличные, оплата типа 2 (электронно), типов 3 и 4, скидка на чек, налоги, текст
+        memoryStream = new MemoryStream();
+        bw = new BinaryWriter(memoryStream);
+        WriteDecimal(bw, dataCommand.Cash * 100m, 5);
+        WriteDecimal(bw, dataCommand.ElectronicPayment * 100m, 5);
+        WriteDecimal(bw, 0m, 5);
+        WriteDecimal(bw, 0m, 5);
+        bw.Write((short)0);
+        bw.Write(new byte[] { 0, 0, 0, 0 });
+        WriteString(bw, string.Empty, 40, 0);
+        array = ExchangeFrame(133u, PrimaryAddress, memoryStream, 40000);
+        if (CheckResponseError(resultExecute, array, portOpen, true, "Ошибка закрытия чека:\r\n\r\n"))
+        {
+            return;
+        }
+
+        GetCheckAndSession(resultExecute);
+        if (portOpen)
+        {
+            PortClose();
+        }
+
+        resultExecute.Status = NordeTo.Unit.ExecuteStatus.Ok;
     }
 
     public override void OpenShift(NordeTo.Unit.DataCommand dataCommand,
-                                   NordeTo.Unit.ExecuteQuery resultExecute)
+                                   NordeTo.Unit.CommandResult resultExecute)
     {
         Error = string.Empty;
         bool portOpen = false;
@@ -161,21 +355,21 @@ internal sealed class KktDriver : SerialSocketPort
         array = ExchangeFrame(34u, SecondaryAddress,
                          new MemoryStream(new byte[] { (byte)now.Day, (byte)now.Month, (byte)(now.Year - 2000) }),
                          40000);
-        if (!CheckResponseError(null, array, false, false, StringTable.rh(-955148171)))
+        if (!CheckResponseError(null, array, false, false, StringTable.Get(-955148171)))
         {
             array = ExchangeFrame(33u, SecondaryAddress,
                              new MemoryStream(new byte[] { (byte)now.Hour, (byte)now.Minute, (byte)now.Second }),
                              40000);
-            CheckResponseError(null, array, false, false, StringTable.rh(-955148171));
+            CheckResponseError(null, array, false, false, StringTable.Get(-955148171));
             array = ExchangeFrame(35u, SecondaryAddress,
                              new MemoryStream(new byte[] { (byte)now.Day, (byte)now.Month, (byte)(now.Year - 2000) }),
                              40000);
-            CheckResponseError(null, array, false, false, StringTable.rh(-955148171));
+            CheckResponseError(null, array, false, false, StringTable.Get(-955148171));
         }
 
         Error = string.Empty;
         array = ExchangeFrame(224u, PrimaryAddress, new MemoryStream(), 40000);
-        if (CheckResponseError(resultExecute, array, portOpen, false, StringTable.rh(-955242563)))
+        if (CheckResponseError(resultExecute, array, portOpen, false, StringTable.Get(-955242563)))
         {
             return;
         }
@@ -191,7 +385,7 @@ internal sealed class KktDriver : SerialSocketPort
         resultExecute.Status = NordeTo.Unit.ExecuteStatus.Ok;
     }
 
-    public override void ZReport(NordeTo.Unit.DataCommand dataCommand, NordeTo.Unit.ExecuteQuery resultExecute,
+    public override void ZReport(NordeTo.Unit.DataCommand dataCommand, NordeTo.Unit.CommandResult resultExecute,
                                  bool cmdCloseComPort = false)
     {
         Error = string.Empty;
@@ -234,7 +428,7 @@ internal sealed class KktDriver : SerialSocketPort
         }
 
         array = ExchangeFrame(65u, PrimaryAddress, new MemoryStream(), 40000);
-        if (CheckResponseError(resultExecute, array, portOpen, false, StringTable.rh(-955242563)))
+        if (CheckResponseError(resultExecute, array, portOpen, false, StringTable.Get(-955242563)))
         {
             return;
         }
@@ -250,7 +444,7 @@ internal sealed class KktDriver : SerialSocketPort
         resultExecute.Status = NordeTo.Unit.ExecuteStatus.Ok;
     }
 
-    public override void XReport(NordeTo.Unit.DataCommand dataCommand, NordeTo.Unit.ExecuteQuery resultExecute)
+    public override void XReport(NordeTo.Unit.DataCommand dataCommand, NordeTo.Unit.CommandResult resultExecute)
     {
         Error = string.Empty;
         bool portOpen = false;
@@ -273,6 +467,12 @@ internal sealed class KktDriver : SerialSocketPort
             }
         }
 
+        byte[] array = ExchangeFrame(64u, PrimaryAddress, new MemoryStream(), 40000);
+        if (CheckResponseError(resultExecute, array, portOpen, false, "Ошибка снятия X-отчета:\r\n\r\n"))
+        {
+            return;
+        }
+
         if (portOpen)
         {
             PortClose();
@@ -281,7 +481,7 @@ internal sealed class KktDriver : SerialSocketPort
         resultExecute.Status = NordeTo.Unit.ExecuteStatus.Ok;
     }
 
-    public override void OfdReport(NordeTo.Unit.DataCommand dataCommand, NordeTo.Unit.ExecuteQuery resultExecute)
+    public override void OfdReport(NordeTo.Unit.DataCommand dataCommand, NordeTo.Unit.CommandResult resultExecute)
     {
         Error = string.Empty;
         bool portOpen = false;
@@ -338,13 +538,13 @@ internal sealed class KktDriver : SerialSocketPort
     }
 
     public override void OpenCashDrawer(NordeTo.Unit.DataCommand dataCommand,
-                                        NordeTo.Unit.ExecuteQuery resultExecute)
+                                        NordeTo.Unit.CommandResult resultExecute)
     {
         Error = "Функция не поддерживается";
         resultExecute.Status = NordeTo.Unit.ExecuteStatus.Error;
     }
 
-    public override void DepositingCash(NordeTo.Unit.DataCommand dataCommand, NordeTo.Unit.ExecuteQuery resultExecute)
+    public override void DepositingCash(NordeTo.Unit.DataCommand dataCommand, NordeTo.Unit.CommandResult resultExecute)
     {
         Error = string.Empty;
         bool portOpen = false;
@@ -391,7 +591,7 @@ internal sealed class KktDriver : SerialSocketPort
         bw.Write((byte)1);
         bw.Write((byte)0);
         array = ExchangeFrame(199u, PrimaryAddress, memoryStream, 40000);
-        if (CheckResponseError(resultExecute, array, portOpen, false, StringTable.rh(-955242047)))
+        if (CheckResponseError(resultExecute, array, portOpen, false, StringTable.Get(-955242047)))
         {
             return;
         }
@@ -405,7 +605,7 @@ internal sealed class KktDriver : SerialSocketPort
         resultExecute.Status = NordeTo.Unit.ExecuteStatus.Ok;
     }
 
-    public override void PaymentCash(NordeTo.Unit.DataCommand dataCommand, NordeTo.Unit.ExecuteQuery resultExecute)
+    public override void PaymentCash(NordeTo.Unit.DataCommand dataCommand, NordeTo.Unit.CommandResult resultExecute)
     {
         Error = string.Empty;
         bool portOpen = false;
@@ -452,7 +652,7 @@ internal sealed class KktDriver : SerialSocketPort
         bw.Write((byte)0);
         bw.Write((byte)0);
         array = ExchangeFrame(199u, PrimaryAddress, memoryStream, 40000);
-        if (CheckResponseError(resultExecute, array, portOpen, false, StringTable.rh(-955242047)))
+        if (CheckResponseError(resultExecute, array, portOpen, false, StringTable.Get(-955242047)))
         {
             return;
         }
@@ -466,7 +666,7 @@ internal sealed class KktDriver : SerialSocketPort
         resultExecute.Status = NordeTo.Unit.ExecuteStatus.Ok;
     }
 
-    public override void GetLineLength(NordeTo.Unit.DataCommand dataCommand, NordeTo.Unit.ExecuteQuery resultExecute)
+    public override void GetLineLength(NordeTo.Unit.DataCommand dataCommand, NordeTo.Unit.CommandResult resultExecute)
     {
         Error = string.Empty;
         if (!IsInit)
@@ -478,7 +678,7 @@ internal sealed class KktDriver : SerialSocketPort
         resultExecute.Status = NordeTo.Unit.ExecuteStatus.Ok;
     }
 
-    public override void KkmRegOfd(NordeTo.Unit.DataCommand dataCommand, NordeTo.Unit.ExecuteQuery resultExecute)
+    public override void KkmRegOfd(NordeTo.Unit.DataCommand dataCommand, NordeTo.Unit.CommandResult resultExecute)
     {
         Error = string.Empty;
         bool portOpen = false;
@@ -514,17 +714,17 @@ internal sealed class KktDriver : SerialSocketPort
                                     {
                                         (byte)now.Day, (byte)now.Month, (byte)(now.Year - 2000)
                                     }), 40000);
-            CheckResponseError(null, array, false, false, StringTable.rh(-955148171));
+            CheckResponseError(null, array, false, false, StringTable.Get(-955148171));
             this.Error = string.Empty;
             array = ExchangeFrame(33u, SecondaryAddress,
                              new MemoryStream(new byte[]
                                  { (byte)now.Hour, (byte)now.Minute, (byte)now.Second }), 40000);
-            CheckResponseError(null, array, false, false, StringTable.rh(-955148171));
+            CheckResponseError(null, array, false, false, StringTable.Get(-955148171));
             this.Error = string.Empty;
             array = ExchangeFrame(35u, SecondaryAddress,
                              new MemoryStream(new byte[] { (byte)now.Day, (byte)now.Month, (byte)(now.Year - 2000) }),
                              40000);
-            CheckResponseError(null, array, false, false, StringTable.rh(-955148171));
+            CheckResponseError(null, array, false, false, StringTable.Get(-955148171));
             this.Error = string.Empty;
             if (dataCommand.RegKkmOfd.Command == "RegOfd" || dataCommand.RegKkmOfd.Command == "RegOfdFn")
             {
@@ -569,7 +769,7 @@ internal sealed class KktDriver : SerialSocketPort
                 if (dataCommand.RegKkmOfd.RegNumber != string.Empty)
                 {
                     WriteCommandValue(100, 1, 3, dataCommand.RegKkmOfd.RegNumber, 0);
-                    if (CheckResponseError(resultExecute, null, portOpen, false, StringTable.rh(-955241586)))
+                    if (CheckResponseError(resultExecute, null, portOpen, false, StringTable.Get(-955241586)))
                     {
                         return;
                     }
@@ -597,14 +797,14 @@ internal sealed class KktDriver : SerialSocketPort
                 if (dataCommand.RegKkmOfd.InnOfd != string.Empty)
                 {
                     WriteCommandValue(100, 1, 9, dataCommand.RegKkmOfd.InnOfd, 0);
-                    if (CheckResponseError(resultExecute, null, portOpen, false, StringTable.rh(-955241586)))
+                    if (CheckResponseError(resultExecute, null, portOpen, false, StringTable.Get(-955241586)))
                     {
                         return;
                     }
                 }
             }
 
-            if (dataCommand.RegKkmOfd.Command == StringTable.rh(-955241643) || dataCommand.RegKkmOfd.Command == "RegOfdFn")
+            if (dataCommand.RegKkmOfd.Command == StringTable.Get(-955241643) || dataCommand.RegKkmOfd.Command == "RegOfdFn")
             {
                 if (dataCommand.RegKkmOfd.NameOrganization != string.Empty)
                 {
@@ -650,7 +850,7 @@ internal sealed class KktDriver : SerialSocketPort
             if (dataCommand.RegKkmOfd.Command == "RegOfdGeneralData" || dataCommand.RegKkmOfd.Command == "RegOfdFn")
             {
                 WriteCommandValue(100, 1, 5, (byte)num, 0);
-                if (CheckResponseError(resultExecute, null, portOpen, false, StringTable.rh(-955147699)))
+                if (CheckResponseError(resultExecute, null, portOpen, false, StringTable.Get(-955147699)))
                 {
                     return;
                 }
@@ -718,8 +918,8 @@ internal sealed class KktDriver : SerialSocketPort
 
                         Error = string.Empty;
                         resultExecute.URL = "http://service.ofd1.ru/?TOKEN=" + minValue.ToString("yyyy-MM-dd") +
-                                            StringTable.rh(-955241322) + num2.ToString("000000") +
-                                            StringTable.rh(-955241339) + num3.ToString("000000");
+                                            StringTable.Get(-955241322) + num2.ToString("000000") +
+                                            StringTable.Get(-955241339) + num3.ToString("000000");
                     }
                     else
                     {
@@ -743,7 +943,7 @@ internal sealed class KktDriver : SerialSocketPort
         }
     }
 
-    public override void GetDataKKT(NordeTo.Unit.DataCommand dataCommand, NordeTo.Unit.ExecuteQuery resultExecute)
+    public override void GetDataKKT(NordeTo.Unit.DataCommand dataCommand, NordeTo.Unit.CommandResult resultExecute)
     {
         Error = string.Empty;
         bool portOpen = false;
@@ -793,13 +993,13 @@ internal sealed class KktDriver : SerialSocketPort
         driver.PrimaryAddress = "11111111";
         if (ipAddress != string.Empty)
         {
-            driver.state.kind = SerialSocketPort.PortState.PortKind.Tcp;
+            driver.state.kind = SerialSocketPort.PortState.PortKind.Socket;
             driver.state.ipAddress = ipAddress;
             driver.state.port = port;
         }
         else
         {
-            driver.state.kind = SerialSocketPort.PortState.PortKind.Com;
+            driver.state.kind = SerialSocketPort.PortState.PortKind.Serial;
             driver.state.portName = portName;
         }
 
@@ -926,8 +1126,8 @@ internal sealed class KktDriver : SerialSocketPort
                 num3 = (uint)ReadDecimal(array, 47, 4);
                 num2 = (uint)ReadDecimal(array, 43, 4);
                 Kkm.InfoRegKkt = "http://service.ofd1.ru/?TOKEN=" + minValue.ToString("yyyy-MM-dd") +
-                                 StringTable.rh(-955241322) + num2.ToString("000000") +
-                                 StringTable.rh(-955241339) + num3.ToString("000000");
+                                 StringTable.Get(-955241322) + num2.ToString("000000") +
+                                 StringTable.Get(-955241339) + num3.ToString("000000");
                 Kkm.FN_DateEnd = minValue.AddMonths(13);
             }
             else
@@ -977,7 +1177,7 @@ internal sealed class KktDriver : SerialSocketPort
         }
     }
 
-    public override void GetCheckAndSession(NordeTo.Unit.ExecuteQuery tag)
+    public override void GetCheckAndSession(NordeTo.Unit.CommandResult tag)
     {
         tag.CheckNumber = int.Parse("65535");
         tag.SessionNumber = 0;
@@ -1222,7 +1422,7 @@ internal sealed class KktDriver : SerialSocketPort
 
             if (i > 0)
             {
-                log.apv(StringTable.rh(-955146886) + i.ToString());
+                log.WriteError(StringTable.Get(-955146886) + i.ToString());
             }
 
             if (Error != string.Empty)
@@ -1306,7 +1506,7 @@ internal sealed class KktDriver : SerialSocketPort
             }
 
             Error = string.Empty;
-            if (state.kind == SerialSocketPort.PortState.PortKind.Com)
+            if (state.kind == SerialSocketPort.PortState.PortKind.Serial)
             {
                 binaryWriter.Write((byte)2);
             }
@@ -1329,7 +1529,7 @@ internal sealed class KktDriver : SerialSocketPort
             }
 
             binaryWriter.Write(data.ToArray());
-            if (state.kind == SerialSocketPort.PortState.PortKind.Com)
+            if (state.kind == SerialSocketPort.PortState.PortKind.Serial)
             {
                 byte[] array = memoryStream.ToArray();
                 int num2 = 0;
@@ -1344,7 +1544,7 @@ internal sealed class KktDriver : SerialSocketPort
             byte b = 0;
             SetReadTimeout(500);
             SetWriteTimeout(500);
-            if (state.kind == SerialSocketPort.PortState.PortKind.Com)
+            if (state.kind == SerialSocketPort.PortState.PortKind.Serial)
             {
                 int num3 = 0;
                 System.Text.StringBuilder stringBuilder = new System.Text.StringBuilder();
@@ -1370,7 +1570,7 @@ internal sealed class KktDriver : SerialSocketPort
             }
 
             WriteBytes(memoryStream.ToArray(), 0, (int)memoryStream.Length);
-            if (state.kind == SerialSocketPort.PortState.PortKind.Com)
+            if (state.kind == SerialSocketPort.PortState.PortKind.Serial)
             {
                 try
                 {
@@ -1384,7 +1584,7 @@ internal sealed class KktDriver : SerialSocketPort
                 if (b != 6)
                 {
                     Error = "Error directing confirmation command";
-                    log.apv(Error);
+                    log.WriteError(Error);
                     result = false;
                     return result;
                 }
@@ -1393,7 +1593,7 @@ internal sealed class KktDriver : SerialSocketPort
         catch
         {
             Error = "Error writing data to port";
-            log.apv(Error);
+            log.WriteError(Error);
             if (NordeTo.Global.Settings.SetNotActiveOnError)
             {
                 IsInit = false;
@@ -1414,7 +1614,7 @@ internal sealed class KktDriver : SerialSocketPort
         BinaryWriter binaryWriter = new BinaryWriter(memoryStream);
         SetReadTimeout(responseTimeAwait);
         SetWriteTimeout(500);
-        if (state.kind == SerialSocketPort.PortState.PortKind.Com)
+        if (state.kind == SerialSocketPort.PortState.PortKind.Serial)
         {
             try
             {
@@ -1423,7 +1623,7 @@ internal sealed class KktDriver : SerialSocketPort
             catch (Exception)
             {
                 Error = "Error waiting for message confirmation";
-                log.apv(Error);
+                log.WriteError(Error);
                 if (NordeTo.Global.Settings.SetNotActiveOnError)
                 {
                     IsInit = false;
@@ -1434,7 +1634,7 @@ internal sealed class KktDriver : SerialSocketPort
             if (b != 2)
             {
                 Error = "Error confirming message";
-                log.apv(Error);
+                log.WriteError(Error);
                 if (NordeTo.Global.Settings.SetNotActiveOnError)
                 {
                     IsInit = false;
@@ -1452,7 +1652,7 @@ internal sealed class KktDriver : SerialSocketPort
         catch (Exception ex)
         {
             Error = "Error receiving the beginning of the response message |" + ex.Message;
-            log.apv(Error);
+            log.WriteError(Error);
             if (NordeTo.Global.Settings.SetNotActiveOnError)
             {
                 IsInit = false;
@@ -1470,7 +1670,7 @@ internal sealed class KktDriver : SerialSocketPort
             catch (Exception)
             {
                 Error = "Error receiving response message";
-                log.apv(Error);
+                log.WriteError(Error);
                 if (NordeTo.Global.Settings.SetNotActiveOnError)
                 {
                     IsInit = false;
@@ -1481,7 +1681,7 @@ internal sealed class KktDriver : SerialSocketPort
             binaryWriter.Write(b);
         }
 
-        if (state.kind == SerialSocketPort.PortState.PortKind.Com)
+        if (state.kind == SerialSocketPort.PortState.PortKind.Serial)
         {
             try
             {
@@ -1490,7 +1690,7 @@ internal sealed class KktDriver : SerialSocketPort
             catch (Exception)
             {
                 Error = "Error reading response message LRC";
-                log.apv(Error);
+                log.WriteError(Error);
                 if (NordeTo.Global.Settings.SetNotActiveOnError)
                 {
                     IsInit = false;
@@ -1514,7 +1714,7 @@ internal sealed class KktDriver : SerialSocketPort
             else
             {
                 Error = "Error decoding LRC";
-                log.apv(Error);
+                log.WriteError(Error);
             }
         }
 
@@ -1525,8 +1725,8 @@ internal sealed class KktDriver : SerialSocketPort
     {
         if (state.kind == SerialSocketPort.PortState.PortKind.None)
         {
-            Error = StringTable.rh(-955236885);
-            log.apv(Error);
+            Error = StringTable.Get(-955236885);
+            log.WriteError(Error);
             return false;
         }
 
@@ -1537,15 +1737,15 @@ internal sealed class KktDriver : SerialSocketPort
     {
         if (state.kind == SerialSocketPort.PortState.PortKind.None)
         {
-            Error = StringTable.rh(-955236885);
-            log.apv(Error);
+            Error = StringTable.Get(-955236885);
+            log.WriteError(Error);
             return false;
         }
 
         return base.PortClose();
     }
 
-    public bool CheckResponseError(NordeTo.Unit.ExecuteQuery tag, byte[] result, bool portOpen, bool start, string errorMessage)
+    public bool CheckResponseError(NordeTo.Unit.CommandResult tag, byte[] result, bool portOpen, bool start, string errorMessage)
     {
         if (Error != string.Empty)
         {
@@ -1678,103 +1878,103 @@ internal sealed class KktDriver : SerialSocketPort
                 text = "Таймаут обмена с принтером истёк";
                 break;
             case 51:
-                text = StringTable.rh(-955167092);
+                text = StringTable.Get(-955167092);
                 break;
             case 52:
                 text = "Ошибка связи с ЭКЛЗ";
                 break;
             case 55:
-                text = StringTable.rh(-955167210);
+                text = StringTable.Get(-955167210);
                 break;
             case 57:
                 text = "ФН (Фискальный Накопитель):";
                 break;
             case 60:
-                text = StringTable.rh(-955166374);
+                text = StringTable.Get(-955166374);
                 break;
             case 61:
-                text = StringTable.rh(-955146303);
+                text = StringTable.Get(-955146303);
                 break;
             case 69:
-                text = StringTable.rh(-955166538);
+                text = StringTable.Get(-955166538);
                 break;
             case 70:
-                text = StringTable.rh(-955166699);
+                text = StringTable.Get(-955166699);
                 break;
             case 73:
-                text = StringTable.rh(-955165760);
+                text = StringTable.Get(-955165760);
                 break;
             case 74:
-                text = StringTable.rh(-955165871);
+                text = StringTable.Get(-955165871);
                 break;
             case 77:
-                text = StringTable.rh(-955165946);
+                text = StringTable.Get(-955165946);
                 break;
             case 79:
-                text = StringTable.rh(-955166065);
+                text = StringTable.Get(-955166065);
                 break;
             case 80:
-                text = StringTable.rh(-955166114);
+                text = StringTable.Get(-955166114);
                 break;
             case 85:
-                text = StringTable.rh(-955166171);
+                text = StringTable.Get(-955166171);
                 break;
             case 90:
-                text = StringTable.rh(-955165302);
+                text = StringTable.Get(-955165302);
                 break;
             case 94:
-                text = StringTable.rh(-955165375);
+                text = StringTable.Get(-955165375);
                 break;
             case 95:
-                text = StringTable.rh(-955165418);
+                text = StringTable.Get(-955165418);
                 break;
             case 109:
-                text = StringTable.rh(-955165483);
+                text = StringTable.Get(-955165483);
                 break;
             case 114:
-                text = StringTable.rh(-955165554);
+                text = StringTable.Get(-955165554);
                 break;
             case 115:
-                text = StringTable.rh(-955165593);
+                text = StringTable.Get(-955165593);
                 break;
             case 124:
-                text = StringTable.rh(-955164678);
+                text = StringTable.Get(-955164678);
                 break;
             case 125:
-                text = StringTable.rh(-955164791);
+                text = StringTable.Get(-955164791);
                 break;
             case 142:
-                text = StringTable.rh(-955164842);
+                text = StringTable.Get(-955164842);
                 break;
             case 192:
-                text = StringTable.rh(-955164827);
+                text = StringTable.Get(-955164827);
                 break;
             case 196:
-                text = StringTable.rh(-955164952);
+                text = StringTable.Get(-955164952);
                 break;
             case 200:
-                text = StringTable.rh(-955165009);
+                text = StringTable.Get(-955165009);
                 break;
             case 207:
-                text = StringTable.rh(-955165078);
+                text = StringTable.Get(-955165078);
                 break;
             case 249:
-                text = StringTable.rh(-955164219);
+                text = StringTable.Get(-955164219);
                 break;
             case 250:
-                text = StringTable.rh(-955164304);
+                text = StringTable.Get(-955164304);
                 break;
             case 252:
-                text = StringTable.rh(-955164449);
+                text = StringTable.Get(-955164449);
                 break;
             case 253:
-                text = StringTable.rh(-955164532);
+                text = StringTable.Get(-955164532);
                 break;
             case 254:
-                text = StringTable.rh(-955164599);
+                text = StringTable.Get(-955164599);
                 break;
             case 255:
-                text = StringTable.rh(-955164654);
+                text = StringTable.Get(-955164654);
                 break;
         }
 
@@ -1793,34 +1993,34 @@ internal sealed class KktDriver : SerialSocketPort
         {
             if (command == 128u || command == 129u || command == 130u || command == 131u)
             {
-                details += StringTable.rh(-955146334);
+                details += StringTable.Get(-955146334);
             }
         }
 
         if (errorCode == 51 && command == 141u)
         {
-            details += StringTable.rh(-955146457);
+            details += StringTable.Get(-955146457);
         }
 
         if (errorCode == 51 && command == 43574u)
         {
-            details += StringTable.rh(-955146457);
+            details += StringTable.Get(-955146457);
         }
 
         if (errorCode == 51)
         {
-            details += StringTable.rh(-955146600);
+            details += StringTable.Get(-955146600);
         }
 
         if (errorCode == 51)
         {
             if (command == 43520u || command == 43521u)
             {
-                details += StringTable.rh(-955146641);
-                details += StringTable.rh(-955145770);
-                details += StringTable.rh(-955145958);
-                details += StringTable.rh(-955146095);
-                details += StringTable.rh(-955146216);
+                details += StringTable.Get(-955146641);
+                details += StringTable.Get(-955145770);
+                details += StringTable.Get(-955145958);
+                details += StringTable.Get(-955146095);
+                details += StringTable.Get(-955146216);
             }
         }
 
@@ -1866,8 +2066,8 @@ internal sealed class KktDriver : SerialSocketPort
             }
         }
 
-        Error = string.Concat(new object[] { errorMessage, StringTable.rh(-955223964), errorCode, StringTable.rh(-955224046),
-                                text, details, StringTable.rh(-955224008) });
+        Error = string.Concat(new object[] { errorMessage, StringTable.Get(-955223964), errorCode, StringTable.Get(-955224046),
+                                text, details, StringTable.Get(-955224008) });
         return true;
     }
 

@@ -5,6 +5,7 @@ using System.Reflection;
 using System.Text;
 using System.Threading.Tasks;
 using Microsoft.Win32;
+using System.ServiceProcess;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -61,6 +62,7 @@ internal sealed partial class CommandHost
             catch
             {
             }
+            ServiceBase.Run(new ServiceHost());
         }
         if (args.Length != 0 && args[0].IndexOf(StringTable.Get(-955251693)) != -1)
         {
@@ -181,7 +183,7 @@ internal sealed partial class CommandHost
         output.Flush();
     }
 
-    public static void WriteResult(NordeTo.Unit.RezultCommand result)
+    public static void WriteResult(NordeTo.Unit.CommandResult result)
     {
         string json = JsonConvert.SerializeObject(result);
         WriteBytes(Encoding.UTF8.GetBytes(json));

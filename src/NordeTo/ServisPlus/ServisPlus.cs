@@ -80,7 +80,7 @@ namespace NordeTo
                     case "TypeConnect":
                         if ((String)par.Value == "T")
                         {
-                            state.kind = PortState.PortKind.Network;
+                            state.kind = PortState.PortKind.Socket;
                         }
                         else if ((String)par.Value == "C")
                         {
@@ -245,6 +245,91 @@ namespace NordeTo
             t.Join((Int32)DataCommand.Timeout);
         }
 
+        void _RegisterCheck(DataCommand DataCommand, CommandResult RezultCommand)
+        {
+            Error = String.Empty;
+            Boolean portOpen = PortOpen();                                  //открываем порт
+
+            if (IsCommandBad(RezultCommand, null, portOpen, false, String.Empty)) return;
+
+            if (!IsInit) InitDevice();
+
+            if (IsCommandBad(RezultCommand, null, portOpen, false, String.Empty)) return;
+
+            String[] Buffer;
+            String TypeDoc;                                                 //Тип документа
+            switch (DataCommand.TypeCheck)
+            {
+                case 0: TypeDoc = "2"; break;                               //Продажа
+                case 1: TypeDoc = "3"; break;                               //Возврат продажи
+                case 10: TypeDoc = "6"; break;                              //Покупка
+                case 11: TypeDoc = "7"; break;                              //Возврат покупки
+                default:
+                    Error = "Тип чека " + DataCommand.TypeCheck + " не поддерживается";
+                    IsCommandBad(RezultCommand, null, portOpen, false, String.Empty);
+                    return;
+            }
+
+            try
+            {
+                Buffer = RunCommand(0x20, new String[] { TypeDoc, "", "", "" }, 5000);            //Открыть чек
+                if (IsCommandBad(RezultCommand, Buffer, portOpen, true, "Ошибка открытия документа")) return;
+                //----------------------------
+                foreach (DataCommand.CheckString Str in DataCommand.CheckStrings)
+                {
+                    if (Str.Register != null)
+                    {
+                        Byte NumNalog;
+                        if (!Nalogs.TryGetValue(Str.Register.Tax % 100, out NumNalog))             //110 и 120 - расчетные 10 и 20
+                        {
+                            Error = "В ККМ нет налоговой ставки " + Str.Register.Tax;
+                            IsCommandBad(RezultCommand, null, portOpen, true, String.Empty);
+                            return;
+                        }
+                        Buffer = RunCommand(0x21, new String[] { Str.Register.Name, "", Str.Register.Quantity.ToString("0.000").Replace(',', '.'), Str.Register.Price.ToString("0.00").Replace(',', '.'), NumNalog.ToString(), "", Str.Register.Department.ToString() }, 5000); //Регистрация позиции
+                        if (IsCommandBad(RezultCommand, Buffer, portOpen, true, "Ошибка регистрации позиции")) return;
+                    }
+                    else if (Str.PrintText != null)
+                    {
+                        Buffer = RunCommand(0x25, new String[] { Str.PrintText.Text, "0" }, 5000);    //Печать текста
+                        if (IsCommandBad(RezultCommand, Buffer, portOpen, true, "Ошибка печати текста")) return;
+                    }
+                    else if (Str.BarCode != null)
+                    {
+                        if (!PrintBarCode(Str.BarCode, false))
+                        {
+                            IsCommandBad(RezultCommand, null, portOpen, true, String.Empty);
+                            return;
+                        }
+                    }
+                }
+                //----------------------------
+                if (DataCommand.Cash != 0)
+                {
+                    Buffer = RunCommand(0x36, new String[] { "0", DataCommand.Cash.ToString("0.00").Replace(',', '.') }, 5000);  //Оплата наличными
+                    if (IsCommandBad(RezultCommand, Buffer, portOpen, true, "Ошибка регистрации индив. суммы и типа оплаты")) return;
+                }
+                if (DataCommand.ElectronicPayment != 0)
+                {
+                    Buffer = RunCommand(0x36, new String[] { "1", DataCommand.ElectronicPayment.ToString("0.00").Replace(',', '.') }, 5000);  //Оплата электронно
+                    if (IsCommandBad(RezultCommand, Buffer, portOpen, true, "Ошибка регистрации индив. суммы и типа оплаты")) return;
+                }
+                //----------------------------
+                Buffer = RunCommand(0x22, new String[] { "" }, 5000);                                        //Закрыть чек
+                if (IsCommandBad(RezultCommand, Buffer, portOpen, true, "Ошибка закрытия чека")) return;
+                if (Buffer.Length > 3) RezultCommand.CheckNumber = Global.IntParse(Buffer[3]);             //Номер документа
+            }
+            catch (Exception ex)                                            //исключение в потоке чека некому перехватить
+            {
+                Error = Global.GetErrorMessagee(ex);
+                IsCommandBad(RezultCommand, null, portOpen, true, "Ошибка регистрации чека: ");
+                return;
+            }
+            //---------------------------------------------
+            if (portOpen) PortClose();
+            RezultCommand.Status = ExecuteStatus.Ok;
+        }
+
 
         public override void OpenShift(DataCommand DataCommand, CommandResult RezultCommand)
         {
@@ -366,7 +451,7 @@ namespace NordeTo
 
             String[] Buffer;
 
-            Decimal Summa = DataCommand.Cash;                               //Сумма 
+            Decimal Summa = DataCommand.Amount;                               //Сумма 
 
 
             Buffer = RunCommand(0x20, new String[] { ";;6?5<", "", "", "" }, 5000);            //Открыть чек внесения наличных в кассу
@@ -402,7 +487,7 @@ namespace NordeTo
 
             String[] Buffer;
 
-            Decimal Summa = DataCommand.Cash;                               //Сумма 
+            Decimal Summa = DataCommand.Amount;                               //Сумма 
 
 
             Buffer = RunCommand(0x20, new String[] { ";;6C5i", "", "", "" }, 5000);            //Открыть чек оплаты наличными
@@ -435,10 +520,10 @@ namespace NordeTo
             {
                 try
                 {
-                    byte[] Recive = new byte[6];
-                    ((Socket)Socket).Send(PING, 0, 6, 0);
+                    byte[] Recive = new byte[5];
+                    ((Socket)Socket).Send(PING, 0, 11, 0);
                     Thread.Sleep(100);
-                    if (((Socket)Socket).Receive(Recive, 6, 0) == 6)
+                    if (((Socket)Socket).Receive(Recive, 5, 0) == 5)
                     {
                         if (ByteArrayComparer.AreEqual(Recive, SendPING))
                         {
@@ -763,7 +848,7 @@ namespace NordeTo
             {
                 if (Buffer.Length >= 3)
                 {
-                    if (Buffer[2] != "EE")
+                    if (Buffer[2] != "00")
                     {
                         CreateTextError(Buffer[2], ErrorText);
                         if (ClearCheck)

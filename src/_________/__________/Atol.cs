@@ -2,11 +2,11 @@ using System;
 
 namespace NordeTo
 {
-    public partial class Atol : KkmDevice
+    public partial class Atol : SerialSocketPort
     {
         public bool PrintBarCode(Unit.DataCommand.PrintBarcode PrintBarCode)
         {
-            if (PrintBarCode.BarcodeType != StringTable.rh(-955239546) && PrintBarCode.BarcodeType != StringTable.rh(-955239502) && PrintBarCode.BarcodeType != StringTable.rh(-955239509))
+            if (PrintBarCode.BarcodeType != StringTable.Get(-955239546) && PrintBarCode.BarcodeType != StringTable.Get(-955239502) && PrintBarCode.BarcodeType != StringTable.Get(-955239509))
             {
                 return PrintBarCodeGR(PrintBarCode);
             }
@@ -25,7 +25,7 @@ namespace NordeTo
                 text = string.Empty;
             }
             byte b = (byte)((text.Length == 0) ? 0 : 128);
-            if (PrintBarCode.BarcodeType == StringTable.rh(-955239546))
+            if (PrintBarCode.BarcodeType == StringTable.Get(-955239546))
             {
                 binaryWriter.Write((byte)(2 + b));
                 binaryWriter.Write((byte)2);
@@ -42,7 +42,7 @@ namespace NordeTo
                 binaryWriter.Write((byte)0);
                 binaryWriter.Write((byte)0);
             }
-            else if (PrintBarCode.BarcodeType == StringTable.rh(-955239502))
+            else if (PrintBarCode.BarcodeType == StringTable.Get(-955239502))
             {
                 binaryWriter.Write(b);
                 binaryWriter.Write((byte)2);
@@ -59,7 +59,7 @@ namespace NordeTo
                 binaryWriter.Write((byte)0);
                 binaryWriter.Write((byte)0);
             }
-            else if (PrintBarCode.BarcodeType == StringTable.rh(-955239509))
+            else if (PrintBarCode.BarcodeType == StringTable.Get(-955239509))
             {
                 binaryWriter.Write((byte)(1 + b));
                 binaryWriter.Write((byte)2);
@@ -76,9 +76,9 @@ namespace NordeTo
                 binaryWriter.Write((byte)90);
                 binaryWriter.Write((byte)0);
             }
-            base.StringToStream(binaryWriter, value, 500, -1);
-            byte[] array = base.RunCommand(Convert.ToByte(193), memoryStream, true, 0, 5000);
-            if (array.Length != 0 && base.IsCommandBad(null, array, false, false, StringTable.rh(-955239516), false))
+            StringToStream(binaryWriter, value, 500, -1);
+            byte[] array = RunCommand(Convert.ToByte(193), memoryStream, true, 0, 5000);
+            if (array.Length != 0 && IsCommandBad(null, array, false, false, StringTable.Get(-955239516), false))
             {
                 base.Error = string.Empty;
                 if (array[1] != 122)
@@ -103,9 +103,9 @@ namespace NordeTo
                     text = string.Empty;
                 }
                 binaryWriter.Write((byte)((text.Length == 0) ? 0 : 128));
-                base.StringToStream(binaryWriter, value, 500, -1);
-                array = base.RunCommand(Convert.ToByte(194), memoryStream, true, 0, 5000);
-                if (base.IsCommandBad(null, array, false, false, StringTable.rh(-955239516), false))
+                StringToStream(binaryWriter, value, 500, -1);
+                array = RunCommand(Convert.ToByte(194), memoryStream, true, 0, 5000);
+                if (IsCommandBad(null, array, false, false, StringTable.Get(-955239516), false))
                 {
                     return false;
                 }
@@ -223,27 +223,27 @@ namespace NordeTo
                 num12 = 160;
                 num13 = 160;
             }
-            if (b != 1 && (s == StringTable.rh(-955239509) || s == StringTable.rh(-955239502)))
+            if (b != 1 && (s == StringTable.Get(-955239509) || s == StringTable.Get(-955239502)))
             {
                 return true;
             }
-            if (s == StringTable.rh(-955239546))
+            if (s == StringTable.Get(-955239546))
             {
                 barcodeImage = BarcodeFactory.BuildBarcode(PrintBarCode.BarcodeType, PrintBarCode.Barcode, num4, num5);
             }
-            else if (s == StringTable.rh(-955239615))
+            else if (s == StringTable.Get(-955239615))
             {
                 barcodeImage = BarcodeFactory.BuildBarcode(PrintBarCode.BarcodeType, PrintBarCode.Barcode, num6, num7);
             }
-            else if (s == StringTable.rh(-955239566))
+            else if (s == StringTable.Get(-955239566))
             {
                 barcodeImage = BarcodeFactory.BuildBarcode(PrintBarCode.BarcodeType, PrintBarCode.Barcode, num8, num9);
             }
-            else if (s == StringTable.rh(-955239509))
+            else if (s == StringTable.Get(-955239509))
             {
                 barcodeImage = BarcodeFactory.BuildBarcode(PrintBarCode.BarcodeType, PrintBarCode.Barcode, num10, num11);
             }
-            else if (s == StringTable.rh(-955239502))
+            else if (s == StringTable.Get(-955239502))
             {
                 barcodeImage = BarcodeFactory.BuildBarcode(PrintBarCode.BarcodeType, PrintBarCode.Barcode, num12, num13);
             }
@@ -280,8 +280,8 @@ namespace NordeTo
                         num17 += (((b2 & 128) != 0) ? 1 : 0);
                         binaryWriter.Write((byte)num17);
                     }
-                    byte[] array = base.RunCommand(Convert.ToByte(142), memoryStream, true, 0, 5000);
-                    if (array.Length != 0 && base.IsCommandBad(null, array, false, true, StringTable.rh(-955239572), false))
+                    byte[] array = RunCommand(Convert.ToByte(142), memoryStream, true, 0, 5000);
+                    if (array.Length != 0 && IsCommandBad(null, array, false, true, StringTable.Get(-955239572), false))
                     {
                         return false;
                     }
@@ -381,8 +381,8 @@ namespace NordeTo
                     num5 += (((num4 & 128) != 0) ? 1 : 0);
                     binaryWriter.Write((byte)num5);
                 }
-                array = base.RunCommand(Convert.ToByte(142), memoryStream2, false, 0, 5000);
-                if (array.Length != 0 && base.IsCommandBad(null, array, false, true, StringTable.rh(-955239572), false))
+                array = RunCommand(Convert.ToByte(142), memoryStream2, false, 0, 5000);
+                if (array.Length != 0 && IsCommandBad(null, array, false, true, StringTable.Get(-955239572), false))
                 {
                     return false;
                 }

@@ -1,14 +1,13 @@
 using Newtonsoft.Json;
 using System;
 using System.IO;
-using Unit;
 
 namespace NordeTo
 {
     /// <summary>
     /// драйвер АТОЛ
     /// </summary>
-    public partial class Atol : KkmDevice
+    public partial class Atol : SerialSocketPort
     {
         /// <summary>
         /// 23.10.2018 дополнительная процедура начальной регистрации ККТ регистрация ОФД
@@ -418,13 +417,13 @@ namespace NordeTo
 
             if (IP != string.Empty)
             {
-                vKkm.state.kind = PortState.PortKind.TCP_IP;
+                vKkm.state.kind = PortState.PortKind.Socket;
                 vKkm.state.ipAddress = IP;
                 vKkm.state.port = Port;
             }
             else
             {
-                vKkm.state.kind = PortState.PortKind.Com;
+                vKkm.state.kind = PortState.PortKind.Serial;
                 vKkm.state.portName = Com;
             }
             bool vRez = false;
@@ -538,7 +537,7 @@ namespace NordeTo
                         case "9-0":
                             vNeedF = true;
                             break;
-                        case "4-0":
+                        case "5-1":
                             vMsg = "Блокировка по неправильному паролю налогового инспектора";
                             break;
                         case "8-0":

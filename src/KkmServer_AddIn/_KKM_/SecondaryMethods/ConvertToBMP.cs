@@ -25,40 +25,40 @@ public static class BarcodeFactory
     {
         if (!CshAssemblyResolved)
         {
-            Assembly.Load(StringTable.rh(-955224015));
+            Assembly.Load(StringTable.Get(-955224015));
             CshAssemblyResolved = true;
         }
 
         BarcodeType = BarcodeType.ToUpper();
         PrintJobImage image = null;
 
-        if (BarcodeType == StringTable.rh(-955239546))
+        if (BarcodeType == StringTable.Get(-955239546))
         {
             image = GenerateDefaultBarcode(data, width, height * 2);
         }
-        else if (BarcodeType == StringTable.rh(-955239615))
+        else if (BarcodeType == StringTable.Get(-955239615))
         {
             image = GenerateNoTextBarcodeType5(data, width, height);
         }
-        else if (BarcodeType == StringTable.rh(-955239566))
+        else if (BarcodeType == StringTable.Get(-955239566))
         {
             image = GenerateNoTextBarcodeType9(data, width, height);
         }
-        else if (BarcodeType == StringTable.rh(-955239509))
+        else if (BarcodeType == StringTable.Get(-955239509))
         {
             image = GenerateColumnBarcode(data, width, height);
         }
-        else if (BarcodeType == StringTable.rh(-955239502))
+        else if (BarcodeType == StringTable.Get(-955239502))
         {
             image = GenerateSquareBarcode(data, width, height);
         }
 
         Bitmap preview = new Bitmap(image.Image, image.Image.Width, image.Image.Height);
-        if (BarcodeType == StringTable.rh(-955239546))
+        if (BarcodeType == StringTable.Get(-955239546))
         {
             image.Preview = preview;
         }
-        else if (BarcodeType == StringTable.rh(-955239502))
+        else if (BarcodeType == StringTable.Get(-955239502))
         {
             image.Preview = new Bitmap(image.Image, image.Image.Width * 2, image.Image.Height * 2);
         }
@@ -173,7 +173,7 @@ public static class BarcodeFactory
         }
         catch (Exception ex)
         {
-            NordeTo.Global.WriteError(StringTable.rh(errorMessageId) + ex.Message);
+            NordeTo.Global.WriteError(StringTable.Get(errorMessageId) + ex.Message);
         }
         return barcodeImage;
     }
@@ -248,27 +248,27 @@ public static class BarcodeFactory
         float widthPercent = 0f;
         float heightPercent = 0f;
 
-        if (barcodeType == StringTable.rh(-955239546))
+        if (barcodeType == StringTable.Get(-955239546))
         {
             widthPercent = metrics.Slot0;
             heightPercent = metrics.Slot1;
         }
-        else if (barcodeType == StringTable.rh(-955239615))
+        else if (barcodeType == StringTable.Get(-955239615))
         {
             widthPercent = metrics.Slot2;
             heightPercent = metrics.Slot3;
         }
-        else if (barcodeType == StringTable.rh(-955239566))
+        else if (barcodeType == StringTable.Get(-955239566))
         {
             widthPercent = metrics.Slot4;
             heightPercent = metrics.Slot5;
         }
-        else if (barcodeType == StringTable.rh(-955239509))
+        else if (barcodeType == StringTable.Get(-955239509))
         {
             widthPercent = metrics.Slot6;
             heightPercent = metrics.Slot7 - 50f;
         }
-        else if (barcodeType == StringTable.rh(-955239502))
+        else if (barcodeType == StringTable.Get(-955239502))
         {
             widthPercent = metrics.Slot8;
             heightPercent = metrics.Slot9;

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Reflection;
 
-internal sealed class RecordSet
+internal sealed partial class RecordSet
 {
     private IEnumerable<CompositeKey> EnumerateKeys()
     {

@@ -5,7 +5,7 @@ using System.IO;
  
 namespace NordeTo
 {
-    public partial class Atol : KkmDevice
+    public partial class Atol : SerialSocketPort
     {        
         public bool SetValueInTable(Int32 Table, Int32 Row, Int32 Col, dynamic Value, Int32 Lenght = 0)
         {
@@ -40,7 +40,7 @@ namespace NordeTo
                     Lenght = CurrentValue.Length;
                     Value = Value.PadRight(Lenght);                                                
                 }                    
-                BufferWriteString(OutBin, Value, Lenght);
+                StringToStream(OutBin, Value, Lenght);
             }
             else if (Value.GetType() == typeof(byte))
             {
@@ -48,7 +48,7 @@ namespace NordeTo
             }
             else if (Value.GetType() == typeof(int))
             {
-                BufferWriteValue(OutBin, Value, (byte)Lenght);
+                IntToStream(OutBin, Value, (byte)Lenght);
             }
             else if (Value.GetType() == typeof(byte[]))
             {
@@ -70,6 +70,21 @@ namespace NordeTo
                 return false;
             }
             return true;
+        }
+
+        /// <summary>
+        /// Текст ошибки записи поля таблицы
+        /// </summary>
+        private const string ValueField = "Не удалось записать поле таблицы";
+
+        /// <summary>
+        /// Поле таблицы уже содержит строку (до длины Lenght, без хвостовых пробелов и нулей) - запись не нужна
+        /// </summary>
+        public bool NullableEqual(Int32 Table, Int32 Row, Int32 Col, string Value, Int32 Lenght)
+        {
+            string CurrentValue = GetValueInTable(Table, Row, Col, typeof(string), 0, true, false);
+            Error = string.Empty;
+            return CurrentValue != null && CurrentValue.TrimEnd(' ', '\0') == (Value.Length > Lenght ? Value.Substring(0, Lenght) : Value).TrimEnd(' ', '\0');
         }
     }
 }

@@ -11,7 +11,7 @@ namespace NordeTo
     /// <summary>
     /// Драйвер для всех касс на протоколе Атола
     /// </summary>
-    public partial class Atol : KkmDevice
+    public partial class Atol : SerialSocketPort
     {
         #region "Параметры сдкзе"
         #region "Служебные протокольные процедуры"
@@ -100,6 +100,10 @@ namespace NordeTo
         private int RetryCount = 0;
         private bool IsPrinting = false;
         private DateTime LastCommandTime;
+        /// <summary>
+        /// Код модели ККТ (ответ команды A5h), см. константы Dvc_
+        /// </summary>
+        public byte IdModel;
         /// <summary>
         /// Триум-Ф АТ 
         /// </summary>
@@ -207,7 +211,7 @@ namespace NordeTo
         /// <summary>
         /// Протокол взаимодействия с фискальником.
         /// </summary>
-        public enProtocol Protocol;
+        public enProtocol Protocol = enProtocol.Auto;
         /// <summary>
         /// Максимальное число символов на строку при печати (фиксированное)
         /// </summary>
@@ -274,11 +278,11 @@ namespace NordeTo
                 {
                     case "ComPortType":
                         if (par.Value == "1")
-                            state.kind = PortState.PortKind.Tcp;
+                            state.kind = PortState.PortKind.Socket;
                         else if (par.Value == "2")
-                            state.kind = PortState.PortKind.Usb;
+                            state.kind = PortState.PortKind.Serial;
                         else
-                            state.kind = PortState.PortKind.Com;
+                            state.kind = PortState.PortKind.Serial;
                         break;
                     case "TCPIP":
                         state.ipAddress = ((string)par.Value).Trim(); 
@@ -324,6 +328,62 @@ namespace NordeTo
         /// <returns>Результат выполнения</returns>
         public override bool InitDevice(bool FullInit = false, bool Program = false)
         {
+            Error = string.Empty;
+            bool OpenPort = PortOpen();
+            if (IsCommandBad(null, null, OpenPort)) return false;
+
+            //протокол не определен: версия 3 отвечает на очистку очереди, иначе версия 2
+            if (Protocol == enProtocol.Null || Protocol == enProtocol.Auto)
+            {
+                Protocol = enProtocol.Version3;
+                RunCommand(0x00, null, true, 0xC4, 300);
+                if (Error != string.Empty)
+                {
+                    Protocol = enProtocol.Version2;
+                    Error = string.Empty;
+                }
+            }
+
+            //тип устройства: код ошибки, версия протокола, тип, модель, режим (2), версия (5), название
+            byte[] array = RunCommand(0xA5, new MemoryStream());
+            if (IsCommandBad(null, array, OpenPort, false, "Не удалось получить тип устройства", true)) return false;
+            if (array.Length >= 11)
+            {
+                IdModel = array[3];
+                NameDevice = StringFromStream(array, 11, array.Length - 11).Trim();
+            }
+
+            //состояние ККТ: флаги (бит 1 - смена открыта) и заводской номер
+            array = RunCommand(0x3F, new MemoryStream());
+            if (IsCommandBad(null, null, OpenPort)) return false;
+            if (array.Length >= 14)
+            {
+                Kkm.NumberKkm = IntFromStream(array, 10, 4).ToString("D8");
+                SessionOpen = (array[9] & 0x02) != 0 ? 2 : 1;
+            }
+
+            //ККТ с фискальным накопителем отвечает на запрос статуса ФН
+            array = RunCommand(0xA4, new MemoryStream(new byte[] { 0x30 }));
+            auxiliaryEnabled = !IsCommandBad(null, array);
+            Error = string.Empty;
+
+            //ширина печатной области: в символах и в точках (регистр 24)
+            array = GetValueInRegistr(24, 0, 0, typeof(byte[]));
+            Error = string.Empty;
+            if (array.Length >= 5)
+            {
+                MaxPrintingWidth = (int)IntFromStream(array, 2, 1);
+                Kkm.PrintingWidth = MaxPrintingWidth;
+            }
+
+            IsInit = true;
+            IsInitDate = DateTime.Now;
+            if (FullInit)
+            {
+                ReadStatusOFD(true);
+                IsFullInitDate = DateTime.Now;
+            }
+            if (OpenPort) PortClose();
             return true;
         }
 
@@ -335,6 +395,113 @@ namespace NordeTo
 
         public override void RegisterCheck(Unit.DataCommand DataCommand, Unit.CommandResult RezultCommand)
         {
+            Error = string.Empty;
+            bool OpenPort = PortOpen();
+            if (IsCommandBad(RezultCommand, null, OpenPort)) return;
+
+            if (!IsInit)
+            {
+                InitDevice();
+            }
+            if (IsCommandBad(RezultCommand, null, OpenPort)) return;
+
+            if (auxiliaryEnabled && (DataCommand.CashierName != null) && (DataCommand.CashierName != string.Empty))
+            {
+                WriteProp(!DataCommand.NotPrint, 1021, DataCommand.CashierName, 64);
+                Error = string.Empty;
+            }
+
+            //входим в режим регистрации
+            EnterMode(1);
+            if (IsCommandBad(RezultCommand, null, OpenPort)) return;
+
+            //открываем чек: флаги (бит 1 - не печатать), тип: 1 - приход, 2 - возврат прихода, 4 - расход, 5 - возврат расхода
+            MemoryStream ms = new MemoryStream();
+            BinaryWriter bw = new BinaryWriter(ms);
+            bw.Write((byte)(DataCommand.NotPrint ? 2 : 0));
+            bw.Write((byte)(DataCommand.TypeCheck == 1 ? 2 : DataCommand.TypeCheck == 10 ? 4 : DataCommand.TypeCheck == 11 ? 5 : 1));
+            byte[] array = RunCommand(0x92, ms);
+            if (IsCommandBad(RezultCommand, array, OpenPort, true, "Не удалось открыть чек")) return;
+            //при ошибке открытый чек аннулируется
+            IsPrinting = true;
+
+            foreach (Unit.DataCommand.CheckString Str in DataCommand.CheckStrings)
+            {
+                array = null;
+                if (Str.Register != null)
+                {
+                    //налог: 1 - 20%, 2 - 10%, 3 - 0%, 4 - без НДС, 5 - 20/120, 6 - 10/110
+                    byte Tax = 4;
+                    switch (Str.Register.Tax)
+                    {
+                        case 20: Tax = 1; break;
+                        case 10: Tax = 2; break;
+                        case 0: Tax = 3; break;
+                        case 120: Tax = 5; break;
+                        case 110: Tax = 6; break;
+                    }
+                    //регистрация позиции: флаги, наименование (64), цена (6), количество (5), скидка (тип, знак, размер (6)), налог, секция, штрихкод (16), резерв
+                    ms = new MemoryStream();
+                    bw = new BinaryWriter(ms);
+                    bw.Write((byte)0);
+                    StringToStream(bw, Str.Register.Name, 64, 0);
+                    IntToStream(bw, (int)Math.Round(Str.Register.Price * 100), 6);
+                    IntToStream(bw, (int)Math.Round(Str.Register.Quantity * 1000), 5);
+                    bw.Write((byte)1);
+                    bw.Write((byte)1);
+                    IntToStream(bw, 0, 6);
+                    bw.Write(Tax);
+                    bw.Write((byte)Str.Register.Department);
+                    bw.Write(new byte[17]);
+                    array = RunCommand(0xE6, ms);
+                }
+                else if (Str.PrintText != null)
+                {
+                    //печать строки
+                    ms = new MemoryStream();
+                    bw = new BinaryWriter(ms);
+                    StringToStream(bw, Str.PrintText.Text);
+                    array = RunCommand(0x4C, ms);
+                }
+                else if (Str.BarCode != null && !PrintBarCode(Str.BarCode) && Error == string.Empty)
+                {
+                    Error = "Не удалось напечатать штрихкод";
+                }
+                else if (Str.PrintImage != null && !PrintImage(Str.PrintImage) && Error == string.Empty)
+                {
+                    Error = "Не удалось напечатать картинку";
+                }
+                if (IsCommandBad(RezultCommand, array, OpenPort, true, "Не удалось зарегистрировать строку чека")) return;
+            }
+
+            //оплата: 1 - наличными, 2 - электронными
+            decimal[] Payment = new decimal[] { 0, DataCommand.Cash, DataCommand.ElectronicPayment };
+            for (byte TypePayment = 1; TypePayment <= 2; TypePayment++)
+            {
+                if (Payment[TypePayment] == 0) continue;
+                ms = new MemoryStream();
+                bw = new BinaryWriter(ms);
+                bw.Write((byte)0);
+                bw.Write(TypePayment);
+                IntToStream(bw, (int)Math.Round(Payment[TypePayment] * 100), 5);
+                array = RunCommand(0x99, ms);
+                if (IsCommandBad(RezultCommand, array, OpenPort, true, "Не удалось оплатить чек")) return;
+            }
+
+            //закрываем чек
+            ms = new MemoryStream();
+            bw = new BinaryWriter(ms);
+            bw.Write((byte)0);
+            bw.Write((byte)1);
+            IntToStream(bw, 0, 5);
+            array = RunCommand(0x4A, ms);
+            if (IsCommandBad(RezultCommand, array, OpenPort, true, "Не удалось закрыть чек")) return;
+            IsPrinting = false;
+
+            GetCheckAndSession(RezultCommand);
+
+            if (OpenPort) PortClose();
+            RezultCommand.Status = Unit.ExecuteStatus.Ok;
         }
 
         /// <summary>

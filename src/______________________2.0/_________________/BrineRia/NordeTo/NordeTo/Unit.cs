@@ -11,7 +11,7 @@ public partial class SerialSocketPort : NordeTo.Unit {
         log = new SerialSocketPort.LogWriter(this);
     }
 
-    public override void ExecuteCommand(NordeTo.Unit.DataCommand dataCommand, NordeTo.Unit.RezultCommand rezultCommand) {
+    public override void ExecuteCommand(NordeTo.Unit.DataCommand dataCommand, NordeTo.Unit.CommandResult rezultCommand) {
         ClearLog();
         base.ExecuteCommand(dataCommand, rezultCommand);
     }
@@ -303,6 +303,7 @@ public partial class SerialSocketPort : NordeTo.Unit {
         }
 
         public enum PortKind {
+            None = 0,
             Socket = 1,
             Serial = 2
         }

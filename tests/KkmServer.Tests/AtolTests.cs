@@ -1,0 +1,225 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using KkmStandIn;
+using NordeTo;
+using Xunit;
+
+namespace KkmServer.Tests
+{
+    /// <summary>Задания драйвера Атол против заглушки (--atol), на каждый тест своя заглушка.</summary>
+    public class AtolTests : IDisposable
+    {
+        readonly StandInDevice device = new AtolDevice(0).Start();
+        readonly Atol unit;
+
+        public AtolTests()
+        {
+            Global.DeviceSettings settings = new Global.DeviceSettings { NumDevice = 1 };
+            settings.TypeDevice.Protocol = "Atol";
+            settings.Paramets["ComPortType"] = "1";
+            settings.Paramets["TCPIP"] = "127.0.0.1";
+            settings.Paramets["TCPPort"] = device.Port.ToString();
+            unit = (Atol)Global.CreateUnit(settings);
+        }
+
+        public void Dispose()
+        {
+            device.Stop();
+        }
+
+        Unit.CommandResult Ok(string command, Action<Unit.DataCommand> fill = null)
+        {
+            Unit.DataCommand data = new Unit.DataCommand { Command = command, CashierName = "Иванов И.И." };
+            fill?.Invoke(data);
+            Unit.CommandResult result = new Unit.CommandResult();
+            unit.ExecuteCommand(data, result);
+            Assert.True(result.Status == Unit.ExecuteStatus.Ok && result.Error == string.Empty, command + ": " + result.Error);
+            return result;
+        }
+
+        [Fact]
+        public void GetDataKKT_AnswersDeviceData()
+        {
+            Unit.DataKKT info = Ok("GetDataKKT").Info;
+            Assert.Equal(Atol.enProtocol.Version3, unit.Protocol);
+            Assert.Equal("АТОЛ 30Ф", unit.NameDevice);
+            Assert.Equal("12345678", info.NumberKkm);
+            Assert.Equal("9999078900001234", info.Fn_Number);
+            Assert.Equal(1, info.SessionState);
+            Assert.Equal(0m, info.BalanceCash);
+        }
+
+        [Fact]
+        public void OpenShift_AnswersSessionNumber()
+        {
+            Assert.Equal(1, Ok("OpenShift").SessionNumber);
+            Assert.Equal(2, Ok("GetDataKKT").Info.SessionState);
+        }
+
+        [Fact]
+        public void RegisterCheck_AnswersCheckNumber()
+        {
+            int before = Ok("OpenShift").CheckNumber;
+            Unit.CommandResult result = Ok("RegisterCheck", d =>
+            {
+                d.CheckStrings.Add(new Unit.DataCommand.CheckString { Register = new Unit.DataCommand.RegisterString { Name = "Хлеб", Quantity = 2, Price = 10.5m, Tax = 20 } });
+                d.CheckStrings.Add(new Unit.DataCommand.CheckString { Register = new Unit.DataCommand.RegisterString { Name = "Молоко", Quantity = 1, Price = 5m, Tax = 10 } });
+                d.CheckStrings.Add(new Unit.DataCommand.CheckString { PrintText = new Unit.DataCommand.PrintString { Text = "Спасибо за покупку" } });
+                d.CheckStrings.Add(new Unit.DataCommand.CheckString { BarCode = new Unit.DataCommand.PrintBarcode { BarcodeType = "EAN13", Barcode = "4601234567893" } });
+                d.Cash = 30m;
+            });
+            Assert.Equal(before + 1, result.CheckNumber);
+            Assert.Equal(1, result.SessionNumber);
+        }
+
+        [Fact]
+        public void DepositingCash_ShowsInGetDataKKT()
+        {
+            Ok("DepositingCash", d => d.Amount = 100m);
+            Assert.Equal(100m, Ok("GetDataKKT").Info.BalanceCash);
+        }
+
+        [Fact]
+        public void PaymentCash_TakesFromTheDrawer()
+        {
+            Ok("DepositingCash", d => d.Amount = 100m);
+            Ok("PaymentCash", d => d.Amount = 40m);
+            Assert.Equal(60m, Ok("GetDataKKT").Info.BalanceCash);
+        }
+
+        [Fact]
+        public void XReport_Prints()
+        {
+            Ok("XReport");
+        }
+
+        [Fact]
+        public void CloseShift_ClosesTheShift()
+        {
+            Ok("OpenShift");
+            Ok("CloseShift");
+            Assert.Equal(1, Ok("GetDataKKT").Info.SessionState);
+        }
+
+        [Fact]
+        public void OfdReport_Prints()
+        {
+            Ok("OfdReport");
+        }
+
+        [Fact]
+        public void OpenCashDrawer_Opens()
+        {
+            Ok("OpenCashDrawer");
+        }
+
+        [Fact]
+        public void GetLineLength_AnswersDeviceWidth()
+        {
+            Assert.Equal(48, Ok("GetLineLength").LineLength);
+        }
+
+        [Fact]
+        public void KkmRegOfd_AnswersRegistrationResult()
+        {
+            Unit.CommandResult result = Ok("KkmRegOfd", d =>
+            {
+                Unit.DataCommand.DataRegKkmOfd reg = d.RegKkmOfd;
+                reg.Command = "RegOfdAndFnOnly";
+                reg.UrlServerOfd = "ofd.example";
+                reg.PortServerOfd = "7777";
+                reg.UrlOfd = "nalog.ru";
+                reg.InnOfd = "7704211201";
+                reg.InnOrganization = "7701234567";
+                reg.RegNumber = "0000000001012345";
+                reg.NameOrganization = "ООО Ромашка";
+                reg.AddressSettle = "Москва";
+                reg.TaxVariant = "0";
+            });
+            Assert.StartsWith("ДАТА ОКОНЧАНИЯ", result.URL);
+        }
+
+        [Fact]
+        public void TestCommunication_TrueForDeviceFalseForClosedPort()
+        {
+            Assert.True(Atol.TestСommunication("127.0.0.1", device.Port.ToString(), string.Empty));
+            device.Stop();
+            Assert.False(Atol.TestСommunication("127.0.0.1", device.Port.ToString(), string.Empty));
+        }
+
+        [Fact]
+        public void V3Frame_HasCrc8AndStuffsFeFd()
+        {
+            Atol atol = new Atol(null, 0);
+            int crc = 0xFF;
+            foreach (byte b in Encoding.ASCII.GetBytes("123456789"))
+            {
+                crc = atol.AtolCalcCRC(crc, b);
+            }
+            Assert.Equal(0xF7, (byte)crc); // CRC-8: полином 31h, начальное FFh
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            atol.state.kind = SerialSocketPort.PortState.PortKind.Socket;
+            atol.state.ipAddress = "127.0.0.1";
+            atol.state.port = ((IPEndPoint)listener.LocalEndpoint).Port.ToString();
+            atol.PortOpen();
+            using (TcpClient client = listener.AcceptTcpClient())
+            {
+                atol.v3SendFrame(0x4C, 0xC1, 1, new MemoryStream(new byte[] { 0xFE, 0xFD, 0x31 }));
+                byte[] sent = new byte[16];
+                for (int read = 0; read < sent.Length; read += client.GetStream().Read(sent, read, sent.Length - read))
+                {
+                }
+                // FE, длина 9, пакет 1, C1, флаги, задание 0, пароль 30 (BCD), команда 4C, данные со стаффингом, CRC
+                crc = 0xFF;
+                foreach (byte b in new byte[] { 1, 0xC1, 1, 0, 0x00, 0x30, 0x4C, 0xFE, 0xFD, 0x31 })
+                {
+                    crc = atol.AtolCalcCRC(crc, b);
+                }
+                Assert.Equal(new byte[] { 0xFE, 9, 0, 1, 0xC1, 1, 0, 0x00, 0x30, 0x4C, 0xFD, 0xEE, 0xFD, 0xED, 0x31, (byte)crc }, sent);
+            }
+            atol.PortClose();
+            listener.Stop();
+        }
+
+        [Fact]
+        public void Bcd_WritesAndReadsDecimalDigits()
+        {
+            Atol atol = new Atol(null, 0);
+            byte[] bytes = atol.IntToStream(new BinaryWriter(new MemoryStream()), 1234567, 5, true);
+            Assert.Equal(new byte[] { 0x00, 0x01, 0x23, 0x45, 0x67 }, bytes);
+            Assert.Equal(1234567L, atol.IntFromStream(bytes, 0, 5));
+        }
+
+        [Fact]
+        public void EnterMode_WalksThroughModeZero()
+        {
+            Assert.True(unit.EnterMode(1));
+            Assert.Equal("10", new string(unit.GetMode()));
+            Assert.True(unit.EnterMode(4));
+            Assert.Equal("40", new string(unit.GetMode()));
+            Assert.True(unit.EnterMode(0));
+            Assert.Equal("00", new string(unit.GetMode()));
+        }
+
+        [Fact]
+        public void ErrorTexts_NameCodeAndDetails()
+        {
+            Atol atol = new Atol(null, 0);
+            Assert.True(atol.CreateTextError(0x7A, "Команда"));
+            Assert.StartsWith("Команда", atol.Error);
+            Assert.Contains("122", atol.Error);
+            Assert.Contains(StringTable.Get(-955231888), atol.Error);
+            atol.CreateTextError(0x02, "Команда");
+            Assert.Contains(StringTable.Get(-955236248), atol.Error);
+            // ошибка в ответе ККТ (второй байт) - результат с ошибкой
+            Unit.CommandResult result = new Unit.CommandResult();
+            Assert.True(unit.IsCommandBad(result, unit.RunCommand(0x77, new MemoryStream()), false, false, "Команда"));
+            Assert.Equal(Unit.ExecuteStatus.Error, result.Status);
+            Assert.Contains(StringTable.Get(-955231888), unit.Error);
+        }
+    }
+}

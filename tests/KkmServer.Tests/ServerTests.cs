@@ -1,0 +1,185 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using KkmStandIn;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using NordeTo;
+using Xunit;
+
+namespace KkmServer.Tests
+{
+    /// <summary>
+    /// Три заглушки ККТ и Settings.json рядом с KkmServer.exe, указывающий на них.
+    /// </summary>
+    public sealed class ServerFixture : IDisposable
+    {
+        public readonly string Folder = AppDomain.CurrentDomain.BaseDirectory;
+        public readonly int ServerPort;
+        readonly StandInDevice[] devices = { new AtolDevice(0).Start(), new ServisPlusDevice(0).Start(), new KktDevice(0).Start() };
+
+        public ServerFixture()
+        {
+            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            ServerPort = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            string path = Path.Combine(Folder, "Settings.json");
+            JObject settings = JObject.Parse(File.ReadAllText(path));
+            settings["ServerPort"] = ServerPort;
+            settings["Devices"][0]["Paramets"]["TCPPort"] = devices[0].Port.ToString();
+            settings["Devices"][1]["Paramets"]["PortIP"] = devices[1].Port.ToString();
+            settings["Devices"][2]["Paramets"]["COM_PORTS"] = devices[2].Port.ToString();
+            File.WriteAllText(path, settings.ToString());
+        }
+
+        public Process Start(string fileName, string arguments)
+        {
+            ProcessStartInfo info = new ProcessStartInfo(fileName, arguments);
+            info.WorkingDirectory = Folder;
+            info.UseShellExecute = false;
+            info.RedirectStandardInput = true;
+            info.RedirectStandardOutput = true;
+            return Process.Start(info);
+        }
+
+        public void Dispose()
+        {
+            foreach (StandInDevice device in devices)
+            {
+                device.Stop();
+            }
+        }
+    }
+
+    public class ServerTests : IClassFixture<ServerFixture>
+    {
+        readonly ServerFixture fixture;
+
+        public ServerTests(ServerFixture fixture)
+        {
+            this.fixture = fixture;
+        }
+
+        static JObject Exchange(Process host, string json)
+        {
+            byte[] data = Encoding.UTF8.GetBytes(json);
+            Stream input = host.StandardInput.BaseStream;
+            byte[] frame = new byte[4 + data.Length];
+            BitConverter.GetBytes(data.Length).CopyTo(frame, 0);
+            data.CopyTo(frame, 4);
+            input.Write(frame, 0, frame.Length);
+            input.Flush();
+            BinaryReader output = new BinaryReader(host.StandardOutput.BaseStream);
+            return JObject.Parse(Encoding.UTF8.GetString(output.ReadBytes(output.ReadInt32())));
+        }
+
+        [Fact]
+        public void NativeMessagingAnswersServerDataAndRunsCommands()
+        {
+            Process host = fixture.Start("mono", "KkmServer.exe chrome-extension://test/");
+            JObject data = Exchange(host, "{\"Command\":\"GetServerData\",\"IdCommand\":\"1\"}");
+            Assert.Equal("http://localhost:" + fixture.ServerPort + "/", (string)data["UriProgram"]);
+            Assert.Equal("Admin", (string)data["LoginAdmin"]);
+            Assert.Equal(Global.Verson, (string)data["Verson"]);
+            Assert.Equal("1", (string)data["IdCommand"]);
+            Assert.Equal(new[] { "Atol", "ServisPlus", "KktDriver" }, data["Units"].Select(u => (string)u["UnitName"]));
+            JObject rezult = Exchange(host, "{\"Command\":\"GetLineLength\",\"NumDevice\":2,\"IdCommand\":\"2\"}");
+            Assert.Equal("2", (string)rezult["IdCommand"]);
+            Assert.Equal((int)Unit.ExecuteStatus.Ok, (int)rezult["Status"]);
+            Assert.Equal(40, (int)rezult["LineLength"]);
+            host.StandardInput.Close();
+            Assert.True(host.WaitForExit(20000));
+        }
+
+        [Fact]
+        public void ServiceServesHttpAndEndsOnSigterm()
+        {
+            string lockFile = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".lock");
+            Process service = fixture.Start("mono-service", "--no-daemon -l:" + lockFile + " KkmServer.exe");
+            try
+            {
+                string uri = "http://localhost:" + fixture.ServerPort + "/Execute";
+                Unit.CommandResult rezult = null;
+                for (int i = 0; rezult == null; i++)
+                {
+                    try
+                    {
+                        rezult = Post(uri, "{\"Command\":\"GetLineLength\",\"NumDevice\":2,\"IdCommand\":\"5\"}");
+                    }
+                    catch (WebException) when (i < 100)
+                    {
+                        System.Threading.Thread.Sleep(200);
+                    }
+                }
+                Assert.Equal(Unit.ExecuteStatus.Ok, rezult.Status);
+                Assert.Equal(40, rezult.LineLength);
+                Assert.Equal("5", rezult.IdCommand);
+                Process.Start("kill", "-TERM " + service.Id).WaitForExit();
+                Assert.True(service.WaitForExit(20000));
+            }
+            finally
+            {
+                if (!service.HasExited)
+                {
+                    service.Kill();
+                }
+                File.Delete(lockFile);
+            }
+        }
+
+        static Unit.CommandResult Post(string uri, string json)
+        {
+            using (WebClient client = new WebClient())
+            {
+                client.Encoding = Encoding.UTF8;
+                return JsonConvert.DeserializeObject<Unit.CommandResult>(client.UploadString(uri, json));
+            }
+        }
+
+        [Fact]
+        public void ExecutePicksUnitAndReportsErrors()
+        {
+            Global.UnitManager.Units.Clear();
+            JObject settings = JObject.Parse(File.ReadAllText(Path.Combine(fixture.Folder, "Settings.json")));
+            Global.UnitManager.Units[2] = Global.CreateUnit(settings["Devices"][1].ToObject<Global.DeviceSettings>());
+
+            Unit.CommandResult first = MenegerServer.Execute(new Unit.DataCommand { Command = "GetLineLength", NumDevice = 0, IdCommand = "a" });
+            Assert.Equal(Unit.ExecuteStatus.Ok, first.Status);
+            Assert.Equal("a", first.IdCommand);
+
+            Unit.CommandResult noDevice = MenegerServer.Execute(new Unit.DataCommand { Command = "GetLineLength", NumDevice = 7 });
+            Assert.Equal(Unit.ExecuteStatus.Error, noDevice.Status);
+            Assert.Contains("7", noDevice.Error);
+
+            Unit.CommandResult noCommand = MenegerServer.Execute(new Unit.DataCommand { Command = "Unknown", NumDevice = 2 });
+            Assert.Equal(Unit.ExecuteStatus.Error, noCommand.Status);
+            Assert.Contains("Unknown", noCommand.Error);
+
+            Unit.CommandResult notSuported = MenegerServer.Execute(new Unit.DataCommand { Command = "OfdReport", NumDevice = 2 });
+            Assert.Equal(Unit.ExecuteStatus.Error, notSuported.Status);
+            Assert.Equal(Global.NameErrorType.notSuport, notSuported.Error);
+            Global.UnitManager.Units.Clear();
+        }
+
+        [Fact]
+        public void ParametersLoadFromEachDriversForm()
+        {
+            Global.DeviceSettings settings = new Global.DeviceSettings();
+            Unit atol = new Atol(settings, 1);
+            Unit servisPlus = new ServisPlus(settings, 2);
+            Unit kkt = new KktDriver(settings, 3);
+            atol.LoadParamets();
+            servisPlus.LoadParamets();
+            kkt.LoadParamets();
+            Assert.Equal("5555", (string)atol.UnitParamets["TCPPort"]);
+            Assert.Equal("57600", (string)servisPlus.UnitParamets["ComSpeed"]);
+            Assert.Equal("30000000", (string)kkt.UnitParamets["PasswordAdmin"]);
+            Assert.Equal("30303030", (string)kkt.UnitParamets["CodeProtokolOFD"]);
+        }
+    }
+}
