@@ -167,6 +167,20 @@ namespace KkmServer.Tests
         }
 
         [Fact]
+        public void EthOverUsbWritesPortOfNamePort()
+        {
+            Global.UnitManager.Units.Clear();
+            Unit atol = new Atol(new Global.DeviceSettings(), 1);
+            atol.UnitParamets["NamePort"] = "port:/5555";
+            Global.UnitManager.Units[1] = atol;
+            EthOverUsb.CalcCom();
+            EthOverUsb.SaveSetting();
+            Global.UnitManager.Units.Clear();
+            string conf = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "EOU", "devices.conf");
+            Assert.Contains("<port>5555</port>", File.ReadAllText(conf));
+        }
+
+        [Fact]
         public void ParametersLoadFromEachDriversForm()
         {
             Global.DeviceSettings settings = new Global.DeviceSettings();

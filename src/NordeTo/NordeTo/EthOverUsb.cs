@@ -118,9 +118,9 @@ namespace NordeTo
                 if (unit.Value.SettDr.TypeDevice.Type == TypeDevice.enType.ФискальныйРегистратор && unit.Value.UnitParamets.ContainsKey("NamePort") && (dynamic)unit.Value.UnitParamets["NamePort"] != string.Empty
                     && ((dynamic)unit.Value.UnitParamets["NamePort"]).ToString().IndexOf("port:/") == 0
                     && ((dynamic)unit.Value.UnitParamets["NamePort"]).Length > 3
-                    && Ports.Contains(((dynamic)unit.Value.UnitParamets["NamePort"]).Substring(3)) == false)
+                    && Ports.Contains(((dynamic)unit.Value.UnitParamets["NamePort"]).Substring(6)) == false)
                 {
-                    Ports.Add(((dynamic)unit.Value.UnitParamets["NamePort"]).Substring(3));
+                    Ports.Add(((dynamic)unit.Value.UnitParamets["NamePort"]).Substring(6));
                 }
 
             }
