@@ -451,7 +451,7 @@ namespace NordeTo
                         byte[] ByteValue;
                         ByteValue = GetValueInRegistr(55, 0, 0, typeof(byte[]), 0, 0);
 
-                        if (ByteValue.Length >= 7)
+                        if (ByteValue.Length >= 8)
                         {
                             int ErrorDevice, ErrorToBlocks;
 
@@ -517,9 +517,10 @@ namespace NordeTo
                             }
 
                             Error = TextError + StringTable.Get(-955223964) + ErrorByte + StringTable.Get(-955224046) + ErrorDevice.ToString() + StringTable.Get(-955224054) + DetailsErr + StringTable.Get(-955224064) + ErrorToBlocks + StringTable.Get(-955224008);
+                            return true;
                         }
 
-                        return true;
+                        break;
                     }
                     catch
                     {

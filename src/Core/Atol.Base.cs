@@ -29,6 +29,10 @@ namespace NordeTo
 			}
 			if (EnterMode(4) == false)
 			{
+				if (id == true)
+				{
+					PortClose();
+				}
 				return;
 			}
 			Kkm.UrlOfd = InvokeByName(GetValueInTable(19, 1, 6, typeof(string)), StringTable.Get(-955239700));

@@ -44,6 +44,8 @@ namespace NordeTo
             bw.Write((byte)Col);
             // 46h    Прочитать поле таблицы
             byte[] arr = RunCommand(0x46, Msg, true, 0, 5000);
+            // прочитанное значение
+            dynamic Value = null;
             if (IsCommandBad(null, arr, false, false, "Выполнить команду", false))
             {
                 Error = String.Empty;
@@ -52,19 +54,19 @@ namespace NordeTo
             {
                 if (Type == typeof(byte))
                 {
-                    return arr[2];
+                    Value = arr[2];
                 }
                 if (Type == typeof(int))
                 {
-                    return IntFromStream(arr, 2, Lenght);
+                    Value = IntFromStream(arr, 2, Lenght);
                 }
                 if (Type == typeof(string))
                 {
-                    return KkmStringFromStream(arr, 2, arr.Length - 2, NulTerminate);
+                    Value = KkmStringFromStream(arr, 2, arr.Length - 2, NulTerminate);
                 }
                 if (Type == typeof(byte[]))
                 {
-                    return arr;
+                    Value = arr;
                 }
             }
             // перевести кассу в режим 0
@@ -73,7 +75,7 @@ namespace NordeTo
                 // переходим в режим 0
                 EnterMode(0);
             }
-            return null;
+            return Value;
         }
 
         /// <summary>
@@ -470,9 +472,13 @@ namespace NordeTo
             bu = new byte[] { 0x06 };
             WriteBytes(bu, 0, 1);
 
+            // признак что контрольная сумма пакета сошлась
+            bool IsCrcOk = false;
             // принимаем данные
             for (int Count = 1; Count <= 5; Count++)
             {
+                // пакет принимаем заново
+                msg.SetLength(0);
                 SetReadTimeout(2000);
                 // пробуем получить ответ от ККМ
                 try
@@ -572,12 +578,25 @@ namespace NordeTo
                     // посылаем подтверждение ACK
                     bu[0] = 0x06;
                     WriteBytes(bu, 0, 1);
+                    IsCrcOk = true;
                     // выходим
                     break;
                 }
                 // посылаем NAK
                 bu[0] = 0x15;
                 WriteBytes(bu, 0, 1);
+            }
+            // если все попытки с неверной контрольной суммой
+            if (!IsCrcOk)
+            {
+                // ставим ошибку
+                Error = "ккм выдал ответ с неверной контрольной суммой";
+                // пишем ошибку в лог
+                log.WriteError(Error);
+                // меняем состояние на ошибка
+                if (Global.Settings.SetNotActiveOnError) IsInit = false;
+                // выходим
+                return (byte[])msg.ToArray();
             }
             // считываем завершающий байт
             try
@@ -963,10 +982,17 @@ namespace NordeTo
                             log.WriteError("Команда не исполнилась на ККТ");
                             System.Threading.Thread.Sleep(200);
                             n3SendCount++;
-                            // очищаем буфер на атоле
+                            // очищаем буфер на атоле и выходим
                             if (n3SendCount > 10)
                             {
-                                v3SendFrame((byte)0, 0xC4, 0, null);
+                                RunCommand(0, null, true, 0xC4, 5000);
+                                // ставим ошибку
+                                Error = "Команда не исполнилась на ККТ";
+                                // меняем состояние на ошибка
+                                if (Global.Settings.SetNotActiveOnError) IsInit = false;
+                                log.WriteError(Error);
+                                // выходим
+                                return tBuff;
                             }
                             // отправляем запрос повторно
                             OldMs.Position = 0;

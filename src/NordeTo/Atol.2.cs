@@ -94,13 +94,13 @@ namespace NordeTo
                     }
                     return answer[7];
                 }
-                if (Type == typeof(int))
+                if (Type == typeof(short))
                 {
                     if (valueLength == 0)
                     {
-                        return 0;
+                        return (short)0;
                     }
-                    return (answer[7] << 8) + answer[8];
+                    return (short)((answer[7] << 8) + answer[8]);
                 }
                 if (Type == typeof(int))
                 {

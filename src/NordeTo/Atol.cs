@@ -87,7 +87,7 @@ namespace NordeTo
 
                 if (Prop is string)
                 { // Строковый формат
-                    if (MaxLenght == 0) MaxLenght = Prop.Length;
+                    if (MaxLenght <= 0) MaxLenght = Prop.Length;
                     if (Prop.Length < MaxLenght) MaxLenght = Prop.Length;
                     if (Prop.Length > MaxLenght) Prop = Prop.Substring(0, MaxLenght);
                     BW.Write((byte)(MaxLenght & 0xFF));

@@ -81,7 +81,7 @@ namespace KkmStandIn
             }
         }
 
-        byte[] Execute(byte command, byte[] p)
+        protected virtual byte[] Execute(byte command, byte[] p)
         {
             DateTime now = DateTime.Now;
             byte[] ok = { 0x55, 0, 0 };

@@ -345,8 +345,9 @@ namespace NordeTo
             byte[] array = Convert.FromBase64String(PrintImage.Image);
             System.IO.MemoryStream memoryStream = new System.IO.MemoryStream(array, 0, array.Length);
             memoryStream.Write(array, 0, array.Length);
-            System.Drawing.Image image = System.Drawing.Image.FromStream(memoryStream, true);
-            System.Drawing.Bitmap bitmap = new System.Drawing.Bitmap(image);
+            memoryStream.Position = 0;
+            using System.Drawing.Image image = System.Drawing.Image.FromStream(memoryStream, true);
+            using System.Drawing.Bitmap bitmap = new System.Drawing.Bitmap(image);
             int num2 = image.Width / 8;
             int num3 = 0;
             int height = image.Height;
@@ -362,7 +363,7 @@ namespace NordeTo
                 binaryWriter.Write((byte)0);
                 binaryWriter.Write(b);
                 binaryWriter.Write((byte)0);
-                binaryWriter.Write((byte)((num * 8 - image.Width) / 2));
+                binaryWriter.Write((byte)Math.Max(0, (num * 8 - image.Width) / 2));
                 for (int j = 0; j < num2; j++)
                 {
                     int num4 = 0;

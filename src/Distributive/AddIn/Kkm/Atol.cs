@@ -34,6 +34,11 @@ namespace NordeTo
             {
                 RezultCommand.Status = ExecuteStatus.Error;
                 Error = "Операция невозможна, открыт чек или слишком длинная смена";
+                if (vPortWasOpen)
+                {
+                    PortClose();
+                }
+                return;
             }            
             byte[] vBytes;
             var vDt = DateTime.Now;
@@ -280,7 +285,7 @@ namespace NordeTo
                     System.Threading.Thread.Sleep(100);
                 }
                 //читаем фн
-                uint vFn = (uint)IntFromStream(vTlv, 1, 6);
+                long vFn = IntFromStream(vTlv, 1, 6);
                 //читаем дату и время окончания
                 DateTime vFiscalWork = new DateTime(2000 + (int)IntFromStream(vTlv, 9, 1),
                     (int)IntFromStream(vTlv, 8, 1),
@@ -462,12 +467,16 @@ namespace NordeTo
         {
             char[] vRez = new char[2] { (char)0x39, (char)0x30 };
             Error = string.Empty;
-            this.PortOpen();
+            var vPortWasOpen = this.PortOpen();
             if (Error != string.Empty)
             {
                 return vRez;
             }
             var vBytes = RunCommand(0x45, new MemoryStream(), true);
+            if (vPortWasOpen)
+            {
+                PortClose();
+            }
             if (vBytes == null || vBytes.Length < 3)
             {
                 Error = "ККТ вернул пустой режим или слишком короткий";
@@ -512,6 +521,10 @@ namespace NordeTo
                     //если все совпадает то выходим
                     if (pMode == int.Parse(vMd[0].ToString()) && vMd[1] == '0')
                     {
+                        if (vPortWasOpen)
+                        {
+                            PortClose();
+                        }
                         return true;
                     }
                     var vModeR = vMd[0].ToString() + "-" + vMd[1].ToString();
@@ -628,7 +641,7 @@ namespace NordeTo
                     {
                         break;
                     }
-                    else if (!vNeedZ)
+                    else if (!vNeedZ && !vNeedF)
                     {
                         if (vMsg != string.Empty)
                         {

@@ -37,6 +37,11 @@ namespace NordeTo
                 else
                 {                                                
                     string CurrentValue = GetValueInTable(Table, Row, Col, typeof(string), 0, true, false);
+                    if (CurrentValue == null)
+                    {
+                        Error = ValueField;
+                        return false;
+                    }
                     Lenght = CurrentValue.Length;
                     Value = Value.PadRight(Lenght);                                                
                 }                    
@@ -66,7 +71,6 @@ namespace NordeTo
             }
             else
             {
-                Error = string.Empty;
                 return false;
             }
             return true;

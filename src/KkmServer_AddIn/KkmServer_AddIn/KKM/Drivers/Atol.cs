@@ -676,12 +676,6 @@ namespace NordeTo
         /// <param name="RezultCommand">Ответ на выполнение команды</param>
         public override void OfdReport(Unit.DataCommand DataCommand, Unit.CommandResult RezultCommand)
         {
-            if (!auxiliaryEnabled)
-            {
-                Error = Global.NameErrorType.notSuport;
-                return;
-            }
-
             byte[] array = null;
             Error = string.Empty;
             bool OpenPort = PortOpen();
@@ -692,6 +686,13 @@ namespace NordeTo
                 InitDevice();
             }
             if (IsCommandBad(RezultCommand, null, OpenPort)) return; 
+
+            if (!auxiliaryEnabled)
+            {
+                Error = Global.NameErrorType.notSuport;
+                if (OpenPort) PortClose();
+                return;
+            }
 
             EnterMode(0);
             if (IsCommandBad(RezultCommand, null, OpenPort)) return;
@@ -839,6 +840,7 @@ namespace NordeTo
             {
                 InitDevice();
             }
+            if (IsCommandBad(RezultCommand, null)) return;
 
             RezultCommand.LineLength = Kkm.PrintingWidth;
             RezultCommand.Status = Unit.ExecuteStatus.Ok;    
