@@ -35,7 +35,6 @@ namespace NordeTo
                 {
                     return;
                 }
-                IsStarted = true;
                 string Folder = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
                 Settings = JsonConvert.DeserializeObject<SettingsServer>(File.ReadAllText(Path.Combine(Folder, "Settings.json")));
                 UriProgram = "http://localhost:" + Settings.ServerPort + "/";
@@ -47,6 +46,7 @@ namespace NordeTo
                         UnitManager.Units[SettDr.NumDevice] = Unit;
                     }
                 }
+                IsStarted = true;
                 try
                 {
                     Listener = new HttpListener();
@@ -212,10 +212,12 @@ namespace NordeTo
                 ProcessStartInfo Info = new ProcessStartInfo(FileName, Arguments);
                 Info.UseShellExecute = false;
                 Info.CreateNoWindow = !ShowWindow;
-                Process Proc = Process.Start(Info);
-                if (WaitForExit)
+                using (Process Proc = Process.Start(Info))
                 {
-                    Proc.WaitForExit();
+                    if (WaitForExit)
+                    {
+                        Proc.WaitForExit();
+                    }
                 }
             }
             catch (Exception ex)

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading.Tasks;
 using KkmStandIn;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -67,13 +68,29 @@ namespace KkmServer.Tests
 
         static JObject Exchange(Process host, string json)
         {
-            byte[] data = Encoding.UTF8.GetBytes(json);
+            Send(host, json);
+            return Receive(host);
+        }
+
+        /// <summary>
+        /// Пишет сообщения одной записью в stdin хоста, не закрывая его.
+        /// </summary>
+        static void Send(Process host, params string[] jsons)
+        {
+            MemoryStream frames = new MemoryStream();
+            foreach (string json in jsons)
+            {
+                byte[] data = Encoding.UTF8.GetBytes(json);
+                frames.Write(BitConverter.GetBytes(data.Length), 0, 4);
+                frames.Write(data, 0, data.Length);
+            }
             Stream input = host.StandardInput.BaseStream;
-            byte[] frame = new byte[4 + data.Length];
-            BitConverter.GetBytes(data.Length).CopyTo(frame, 0);
-            data.CopyTo(frame, 4);
-            input.Write(frame, 0, frame.Length);
+            input.Write(frames.ToArray(), 0, (int)frames.Length);
             input.Flush();
+        }
+
+        static JObject Receive(Process host)
+        {
             BinaryReader output = new BinaryReader(host.StandardOutput.BaseStream);
             return JObject.Parse(Encoding.UTF8.GetString(output.ReadBytes(output.ReadInt32())));
         }
@@ -94,6 +111,30 @@ namespace KkmServer.Tests
             Assert.Equal(40, (int)rezult["LineLength"]);
             host.StandardInput.Close();
             Assert.True(host.WaitForExit(20000));
+        }
+
+        [Fact]
+        public void NativeMessagingAnswersEachOfMessagesSentTogether()
+        {
+            Process host = fixture.Start("mono", "KkmServer.exe chrome-extension://test/");
+            try
+            {
+                Send(host, "{\"Command\":\"GetLineLength\",\"NumDevice\":2,\"IdCommand\":\"1\"}",
+                    "{\"Command\":\"GetLineLength\",\"NumDevice\":3,\"IdCommand\":\"2\"}");
+                Task<JObject[]> answers = Task.Run(() => new[] { Receive(host), Receive(host) });
+                Assert.True(answers.Wait(20000));
+                Assert.Equal(new[] { "1", "2" }, answers.Result.Select(a => (string)a["IdCommand"]).OrderBy(id => id));
+                Assert.All(answers.Result, a => Assert.Equal((int)Unit.ExecuteStatus.Ok, (int)a["Status"]));
+                host.StandardInput.Close();
+                Assert.True(host.WaitForExit(20000));
+            }
+            finally
+            {
+                if (!host.HasExited)
+                {
+                    host.Kill();
+                }
+            }
         }
 
         [Fact]
@@ -142,6 +183,33 @@ namespace KkmServer.Tests
         }
 
         [Fact]
+        public void ServerStartsOnceSettingsAreReadable()
+        {
+            string path = Path.Combine(Path.GetDirectoryName(typeof(Global).Assembly.Location), "Settings.json");
+            string text = File.ReadAllText(Path.Combine(fixture.Folder, "Settings.json"));
+            File.WriteAllText(path, "{");
+            try
+            {
+                Assert.ThrowsAny<JsonException>(() => Global.StartServer(false));
+            }
+            finally
+            {
+                File.WriteAllText(path, text);
+            }
+            Global.StartServer(false);
+            try
+            {
+                Unit.CommandResult rezult = Post("http://localhost:" + fixture.ServerPort + "/Execute", "{\"Command\":\"GetLineLength\",\"NumDevice\":2,\"IdCommand\":\"6\"}");
+                Assert.Equal(Unit.ExecuteStatus.Ok, rezult.Status);
+                Assert.Equal(40, rezult.LineLength);
+            }
+            finally
+            {
+                Global.StopServer(false);
+            }
+        }
+
+        [Fact]
         public void ExecutePicksUnitAndReportsErrors()
         {
             Global.UnitManager.Units.Clear();
@@ -178,6 +246,25 @@ namespace KkmServer.Tests
             Global.UnitManager.Units.Clear();
             string conf = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "EOU", "devices.conf");
             Assert.Contains("<port>5555</port>", File.ReadAllText(conf));
+        }
+
+        [Fact]
+        public void DoubleValueConvertsBoxedNumberOfObjectValue()
+        {
+            ObjectValue boxed = new ObjectValue();
+            boxed.SetValue(7);
+            Assert.Equal(7.0, ((DoubleValue)new DoubleValue().AssignFrom(boxed)).GetValue());
+        }
+
+        [Fact]
+        public void BooleanValueConvertsPointerValues()
+        {
+            IntPtrValue pointer = new IntPtrValue();
+            pointer.SetIntPtr(new IntPtr(1));
+            UIntPtrValue unsigned = new UIntPtrValue();
+            unsigned.AssignObject(UIntPtr.Zero);
+            Assert.True(((BooleanValue)new BooleanValue().AssignFrom(pointer)).GetBool());
+            Assert.False(((BooleanValue)new BooleanValue().AssignFrom(unsigned)).GetBool());
         }
 
         [Fact]

@@ -80,16 +80,18 @@ public sealed class RawPrinterHelper : IDisposable
 			docInfo.DocName = ((documentName == null) ? string.Empty : documentName);
 			if (StartDocPrinter(printerHandle, 1, ref docInfo) == 0)
 			{
+				int error = Marshal.GetLastWin32Error();
 				ClosePrinter(printerHandle);
 				printerHandle = IntPtr.Zero;
-				throw new Win32Exception(Marshal.GetLastWin32Error());
+				throw new Win32Exception(error);
 			}
 			if (!StartPagePrinter(printerHandle))
 			{
+				int error = Marshal.GetLastWin32Error();
 				EndDocPrinter(printerHandle);
 				ClosePrinter(printerHandle);
 				printerHandle = IntPtr.Zero;
-				throw new Win32Exception(Marshal.GetLastWin32Error());
+				throw new Win32Exception(error);
 			}
 		}
 	}

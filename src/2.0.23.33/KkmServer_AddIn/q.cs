@@ -67,11 +67,11 @@ internal sealed class BooleanValue : DataValue
 				return this;
 
 			case 17:
-				this.SetBool(Convert.ToBoolean(((IntPtrValue)(source)).GetIntPtr()));
+				this.SetBool(Convert.ToBoolean((long)((IntPtrValue)(source)).GetIntPtr()));
 				return this;
 
 			case 21:
-				this.SetBool(Convert.ToBoolean(((UIntPtrValue)(source)).GetUIntPtr()));
+				this.SetBool(Convert.ToBoolean((ulong)((UIntPtrValue)(source)).GetUIntPtr()));
 				return this;
 
 			case 23:

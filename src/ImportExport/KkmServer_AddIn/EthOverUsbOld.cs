@@ -58,11 +58,13 @@ namespace NordeTo
         {
             try
             {
-                ServiceController serviceController = new ServiceController("EthUsb");
-                if (serviceController.Status == ServiceControllerStatus.Running)
-                    mStatus = "Run";
-                else
-                    mStatus = "Stop";
+                using (ServiceController serviceController = new ServiceController("EthUsb"))
+                {
+                    if (serviceController.Status == ServiceControllerStatus.Running)
+                        mStatus = "Run";
+                    else
+                        mStatus = "Stop";
+                }
             }
             catch
             {

@@ -161,15 +161,8 @@ internal sealed partial class CommandHost
         Stream input = Console.OpenStandardInput();
         byte[] lengthBytes = new byte[4];
         input.Read(lengthBytes, 0, 4);
-        char[] buffer = new char[BitConverter.ToInt32(lengthBytes, 0)];
-        using (StreamReader reader = new StreamReader(input))
-        {
-            while (reader.Peek() >= 0)
-            {
-                reader.Read(buffer, 0, buffer.Length);
-            }
-        }
-        return new string(buffer);
+        byte[] buffer = new BinaryReader(input).ReadBytes(BitConverter.ToInt32(lengthBytes, 0));
+        return Encoding.UTF8.GetString(buffer);
     }
 
     public static void WriteBytes(byte[] data)

@@ -55,8 +55,10 @@ namespace NordeTo
             }
             try
             {
-                ServiceController sc = new ServiceController("FTUsbSrv");
-                sc.Start();
+                using (ServiceController sc = new ServiceController("FTUsbSrv"))
+                {
+                    sc.Start();
+                }
             }catch
             {
                 Global.ExecuteWinCommand(string.Empty, true, path, false);
@@ -74,8 +76,10 @@ namespace NordeTo
             {
                 try
                 {
-                    ServiceController sc = new ServiceController("FTUsbSrv");
-                    sc.Stop();
+                    using (ServiceController sc = new ServiceController("FTUsbSrv"))
+                    {
+                        sc.Stop();
+                    }
                 }
                 catch
                 {
@@ -92,14 +96,16 @@ namespace NordeTo
         {
             try
             {
-                ServiceController sc = new ServiceController("FTUsbSrv");
-                if(sc.Status == ServiceControllerStatus.Running)
+                using (ServiceController sc = new ServiceController("FTUsbSrv"))
                 {
-                 Status = "Running";
-                }
-                else
-                {
-                 Status = "Stopped";
+                    if(sc.Status == ServiceControllerStatus.Running)
+                    {
+                     Status = "Running";
+                    }
+                    else
+                    {
+                     Status = "Stopped";
+                    }
                 }
 
 
@@ -117,7 +123,7 @@ namespace NordeTo
             {
                 if (unit.Value.SettDr.TypeDevice.Type == TypeDevice.enType.ФискальныйРегистратор && unit.Value.UnitParamets.ContainsKey("NamePort") && (dynamic)unit.Value.UnitParamets["NamePort"] != string.Empty
                     && ((dynamic)unit.Value.UnitParamets["NamePort"]).ToString().IndexOf("port:/") == 0
-                    && ((dynamic)unit.Value.UnitParamets["NamePort"]).Length > 3
+                    && ((dynamic)unit.Value.UnitParamets["NamePort"]).Length > 6
                     && Ports.Contains(((dynamic)unit.Value.UnitParamets["NamePort"]).Substring(6)) == false)
                 {
                     Ports.Add(((dynamic)unit.Value.UnitParamets["NamePort"]).Substring(6));

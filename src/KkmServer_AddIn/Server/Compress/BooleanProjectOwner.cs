@@ -107,7 +107,7 @@ internal sealed class DoubleValue : DataValue
             break;
         
         case 23:
-            SetValue((double)((ObjectValue)parent).GetValue());
+            SetValue(Convert.ToDouble(((ObjectValue)parent).GetValue()));
             break;
         
         default:
