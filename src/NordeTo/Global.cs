@@ -212,12 +212,10 @@ namespace NordeTo
                 ProcessStartInfo Info = new ProcessStartInfo(FileName, Arguments);
                 Info.UseShellExecute = false;
                 Info.CreateNoWindow = !ShowWindow;
-                using (Process Proc = Process.Start(Info))
+                using Process Proc = Process.Start(Info);
+                if (WaitForExit)
                 {
-                    if (WaitForExit)
-                    {
-                        Proc.WaitForExit();
-                    }
+                    Proc.WaitForExit();
                 }
             }
             catch (Exception ex)

@@ -114,7 +114,7 @@ namespace KkmServer.Tests
         }
 
         [Fact]
-        public void NativeMessagingAnswersEachOfMessagesSentTogether()
+        public async Task NativeMessagingAnswersEachOfMessagesSentTogether()
         {
             Process host = fixture.Start("mono", "KkmServer.exe chrome-extension://test/");
             try
@@ -122,9 +122,9 @@ namespace KkmServer.Tests
                 Send(host, "{\"Command\":\"GetLineLength\",\"NumDevice\":2,\"IdCommand\":\"1\"}",
                     "{\"Command\":\"GetLineLength\",\"NumDevice\":3,\"IdCommand\":\"2\"}");
                 Task<JObject[]> answers = Task.Run(() => new[] { Receive(host), Receive(host) });
-                Assert.True(answers.Wait(20000));
-                Assert.Equal(new[] { "1", "2" }, answers.Result.Select(a => (string)a["IdCommand"]).OrderBy(id => id));
-                Assert.All(answers.Result, a => Assert.Equal((int)Unit.ExecuteStatus.Ok, (int)a["Status"]));
+                Assert.True(await Task.WhenAny(answers, Task.Delay(20000)) == answers);
+                Assert.Equal(new[] { "1", "2" }, (await answers).Select(a => (string)a["IdCommand"]).OrderBy(id => id));
+                Assert.All(await answers, a => Assert.Equal((int)Unit.ExecuteStatus.Ok, (int)a["Status"]));
                 host.StandardInput.Close();
                 Assert.True(host.WaitForExit(20000));
             }

@@ -58,13 +58,11 @@ namespace NordeTo
         {
             try
             {
-                using (ServiceController serviceController = new ServiceController("EthUsb"))
-                {
-                    if (serviceController.Status == ServiceControllerStatus.Running)
-                        mStatus = "Run";
-                    else
-                        mStatus = "Stop";
-                }
+                using ServiceController serviceController = new ServiceController("EthUsb");
+                if (serviceController.Status == ServiceControllerStatus.Running)
+                    mStatus = "Run";
+                else
+                    mStatus = "Stop";
             }
             catch
             {

@@ -159,9 +159,10 @@ internal sealed partial class CommandHost
     public static string ReadMessage()
     {
         Stream input = Console.OpenStandardInput();
+        BinaryReader reader = new BinaryReader(input);
         byte[] lengthBytes = new byte[4];
-        input.Read(lengthBytes, 0, 4);
-        byte[] buffer = new BinaryReader(input).ReadBytes(BitConverter.ToInt32(lengthBytes, 0));
+        reader.ReadBytes(4).CopyTo(lengthBytes, 0);
+        byte[] buffer = reader.ReadBytes(BitConverter.ToInt32(lengthBytes, 0));
         return Encoding.UTF8.GetString(buffer);
     }
 

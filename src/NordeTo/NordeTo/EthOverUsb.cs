@@ -55,10 +55,8 @@ namespace NordeTo
             }
             try
             {
-                using (ServiceController sc = new ServiceController("FTUsbSrv"))
-                {
-                    sc.Start();
-                }
+                using ServiceController sc = new ServiceController("FTUsbSrv");
+                sc.Start();
             }catch
             {
                 Global.ExecuteWinCommand(string.Empty, true, path, false);
@@ -76,10 +74,8 @@ namespace NordeTo
             {
                 try
                 {
-                    using (ServiceController sc = new ServiceController("FTUsbSrv"))
-                    {
-                        sc.Stop();
-                    }
+                    using ServiceController sc = new ServiceController("FTUsbSrv");
+                    sc.Stop();
                 }
                 catch
                 {
@@ -96,16 +92,14 @@ namespace NordeTo
         {
             try
             {
-                using (ServiceController sc = new ServiceController("FTUsbSrv"))
+                using ServiceController sc = new ServiceController("FTUsbSrv");
+                if(sc.Status == ServiceControllerStatus.Running)
                 {
-                    if(sc.Status == ServiceControllerStatus.Running)
-                    {
-                     Status = "Running";
-                    }
-                    else
-                    {
-                     Status = "Stopped";
-                    }
+                 Status = "Running";
+                }
+                else
+                {
+                 Status = "Stopped";
                 }
 
 
