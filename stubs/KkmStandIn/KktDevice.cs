@@ -78,9 +78,10 @@ namespace KkmStandIn
                 case 0x26: // шрифт 1: 576 точек, символ 12 точек
                     data = new byte[] { 0x40, 0x02, 12, 24, 1 };
                     return 0;
-                case 0x1A: // денежный регистр: наличность
-                    data = new byte[6];
-                    Put(data, 0, cash, 6);
+                case 0x1A: // денежный регистр: оператор, наличность
+                    data = new byte[7];
+                    data[0] = 30;
+                    Put(data, 1, cash, 6);
                     return 0;
                 case 0xE0: // открытие смены
                 case 0x41: // Z-отчет
@@ -215,7 +216,7 @@ namespace KkmStandIn
             return data;
         }
 
-        /// <summary>Теги документа о регистрации: 1012 дата и время, 1077 ФП, 1189 версия ФФД.</summary>
+        /// <summary>Теги документа о регистрации: 1012 дата и время, 1077 ФП, 1189 версия ФФД (4 - ФФД 1.2).</summary>
         static byte[] Tag(int tag)
         {
             switch (tag)
@@ -227,7 +228,7 @@ namespace KkmStandIn
                     Put(data, 0, RegSign, 4);
                     return data;
                 case 1189:
-                    return new byte[] { 2 };
+                    return new byte[] { 4 };
             }
             return new byte[4];
         }

@@ -1,3 +1,5 @@
+using System;
+using System.Runtime.InteropServices;
 using Xunit;
 
 namespace KkmServer.Tests
@@ -77,6 +79,50 @@ namespace KkmServer.Tests
         {
             int bit = y * image.FirstValue + x;
             return (image.Data[bit / 8] >> (bit % 8) & 1) == 1;
+        }
+    }
+
+    // The memory of the whole process is measured, so this runs alone, after the parallel tests.
+    [CollectionDefinition("BarcodeMemory", DisableParallelization = true)]
+    public class BarcodeMemoryCollection
+    {
+    }
+
+    [Collection("BarcodeMemory")]
+    public class BarcodeFactoryMemoryTests
+    {
+        private const string Receipt = "t=20240101T1200&s=123.45&fn=9999078900012345&i=12345&fp=1234567890&n=1";
+
+        // Each PDF417 drawing is about 180 KB, so 150 kept copies would be over 25 MB.
+        [Fact]
+        public void BuildBarcode_RepeatedlyKeepsNoCopyOfTheImage()
+        {
+            BarcodeFactory.BuildBarcode("PDF417", Receipt, 240, 104);
+            long before = Allocated();
+            for (int i = 0; i < 150; i++)
+            {
+                BarcodeFactory.BuildBarcode("PDF417", Receipt, 240, 104);
+            }
+            long grown = Allocated() - before;
+            Assert.True(grown < 8L << 20, grown / 1024 + " KB more");
+        }
+
+        // The pixels of the images are in libgdiplus, which takes them from malloc.
+        [DllImport("libc")]
+        private static extern MallInfo mallinfo();
+
+        private struct MallInfo
+        {
+            public int Arena, OrdBlks, SmBlks, HBlks, HBlkHd, UsmBlks, FsmBlks, UordBlks, FordBlks, KeepCost;
+        }
+
+        private static long Allocated()
+        {
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            GC.Collect();
+            MallInfo info = mallinfo();
+            return (long)info.UordBlks + info.HBlkHd;
         }
     }
 }

@@ -16,13 +16,22 @@ namespace KkmServer.Tests
 
         public KktDriverTests()
         {
+            unit = CreateUnit("30");
+        }
+
+        /// <summary>Драйвер на заглушке; protokol - пароль оператора (null - по умолчанию).</summary>
+        Unit CreateUnit(string protokol)
+        {
             Global.DeviceSettings settings = new Global.DeviceSettings { NumDevice = 3 };
             settings.TypeDevice.Protocol = "KktDriver";
             settings.Paramets["PasswordAdmin"] = "T";
             settings.Paramets["LogFile"] = "127.0.0.1";
             settings.Paramets["COM_PORTS"] = device.Port.ToString();
-            settings.Paramets["TimeAfterError"] = "30";
-            unit = Global.CreateUnit(settings);
+            if (protokol != null)
+            {
+                settings.Paramets["Protokol"] = protokol;
+            }
+            return Global.CreateUnit(settings);
         }
 
         public void Dispose()
@@ -61,6 +70,19 @@ namespace KkmServer.Tests
             Assert.True(info.FN_IsFiscal);
             Assert.Equal(1, info.SessionState);
             Assert.Equal(0m, info.BalanceCash);
+        }
+
+        [Fact]
+        public void GetDataKKT_BalanceCashIsTheRegisterAfterTheOperatorByte()
+        {
+            Ok("DepositingCash", d => d.Amount = 1234.56m);
+            Assert.Equal(1234.56m, Ok("GetDataKKT").Info.BalanceCash);
+        }
+
+        [Fact]
+        public void GetDataKKT_FfdVersionIsTheOneTheDeviceReports()
+        {
+            Assert.Equal(4, Ok("GetDataKKT").Info.FfdVersion);
         }
 
         [Fact]
@@ -116,6 +138,17 @@ namespace KkmServer.Tests
         {
             Ok("XReport");
             Assert.Contains(">> 05 40 1E 00 00 00", Sent());
+        }
+
+        [Fact]
+        public void XReport_WithDefaultSettingsSendsProtokolPasswordNotTimeAfterError()
+        {
+            // по умолчанию Protokol = 11111111 (C7 8A A9 00), TimeAfterError = 0
+            Unit byDefault = CreateUnit(null);
+            Unit.CommandResult result = new Unit.CommandResult();
+            byDefault.ExecuteCommand(new Unit.DataCommand { Command = "XReport" }, result);
+            Assert.True(result.Status == Unit.ExecuteStatus.Ok, result.Error);
+            Assert.Contains(">> 05 40 C7 8A A9 00", string.Join("\n", byDefault.NetLogs));
         }
 
         [Fact]

@@ -70,6 +70,26 @@ namespace KkmServer.Tests
         }
 
         [Fact]
+        public void RegisterCheckPastTimeoutIsErrorAndTheNextCheckHasThePort()
+        {
+            Unit.DataCommand data = new Unit.DataCommand { Command = "RegisterCheck", Cash = 100, Timeout = 1 };
+            for (int i = 0; i < 300; i++)
+            {
+                data.CheckStrings.Add(new Unit.DataCommand.CheckString { PrintText = new Unit.DataCommand.PrintString { Text = "Строка " + i } });
+            }
+            data.CheckStrings.Add(Item("Молоко", 100, 20));
+            Unit.CommandResult result = Run(data);
+            Assert.Equal(Unit.ExecuteStatus.Error, result.Status);
+            Assert.Equal("Чек не зарегистрирован за 1 мс", result.Error);
+
+            Unit.DataCommand next = new Unit.DataCommand { Command = "RegisterCheck", Cash = 100 };
+            next.CheckStrings.Add(Item("Молоко", 100, 20));
+            result = Run(next);
+            Assert.True(result.Status == Unit.ExecuteStatus.Ok, result.Error);
+            Assert.Equal(1, result.CheckNumber);                        //прерванный чек не закрыт
+        }
+
+        [Fact]
         public void RegisterCheckWithShortEan13GivesDriverError()
         {
             Unit.DataCommand data = new Unit.DataCommand { Command = "RegisterCheck", Cash = 10 };

@@ -83,7 +83,7 @@ internal sealed class KktDriver : SerialSocketPort
             {
                 state.baudRate = int.Parse(((string)keyValuePair.Value).Trim());
             }
-            else if (key == "TimeAfterError")
+            else if (key == "Protokol")
             {
                 PrimaryAddress = ((string)keyValuePair.Value).Trim();
             }
@@ -974,7 +974,7 @@ internal sealed class KktDriver : SerialSocketPort
         byte[] array = ExchangeFrame(26u, PrimaryAddress, new MemoryStream(new byte[] { 1 }), 40000);
         if (!CheckResponseError(null, array, false, false, string.Empty))
         {
-            decimal num = ReadDecimal(array, 2, 6);
+            decimal num = ReadDecimal(array, 3, 6);
             resultExecute.Info.BalanceCash = num / 100m;
         }
 
@@ -1004,8 +1004,8 @@ internal sealed class KktDriver : SerialSocketPort
         }
 
         bool result = false;
-        driver.ExchangeFrame(17u, driver.SecondaryAddress, new MemoryStream(), 200);
-        if (!driver.CheckResponseError(null, null, false, false, "Провал проверки на соотвествие пароля"))
+        byte[] array = driver.ExchangeFrame(17u, driver.SecondaryAddress, new MemoryStream(), 200);
+        if (!driver.CheckResponseError(null, array, false, false, "Провал проверки на соотвествие пароля"))
         {
             result = true;
         }
@@ -1157,8 +1157,11 @@ internal sealed class KktDriver : SerialSocketPort
                 {
                     Kkm.FfdVersion = array[3];
                 }
+                else
+                {
+                    Kkm.FfdVersion = 2;
+                }
 
-                Kkm.FfdVersion = 2;
                 Error = string.Empty;
             }
             else
@@ -1168,7 +1171,6 @@ internal sealed class KktDriver : SerialSocketPort
         }
         catch (Exception)
         {
-            Kkm.InfoRegKkt = "NotReploc";
         }
 
         if (portOpen)
@@ -2049,17 +2051,17 @@ internal sealed class KktDriver : SerialSocketPort
                     details += "| +ФН: Исчерпание ресурса хранения ФН |";
                 }
 
-                if ((array[16] & 22) > 0)
+                if ((array[16] & 16) > 0)
                 {
                     details += "| +ФН: (сообщение о регистрации) Исчерпание ресурса хранения ФН |";
                 }
 
-                if ((array[16] & 50) > 0)
+                if ((array[16] & 32) > 0)
                 {
                     details += "| +ФН: (сообщение о рег-и с признаком шифрования) Исчерпание ресурса хранения ФН |";
                 }
 
-                if ((array[16] & 100) > 0)
+                if ((array[16] & 64) > 0)
                 {
                     details += "| FN: Исчерпан ресурс КС ФН |";
                 }

@@ -215,7 +215,7 @@ namespace NordeTo
                 }
                 else
                 {
-                    bb = (Int32)Decimal.Parse(Buffer[3].Replace('.', ','));
+                    bb = (Int32)Decimal.Parse(Buffer[3], System.Globalization.CultureInfo.InvariantCulture);
                     if (bb == 0 && Nalogs.ContainsKey(0) == true) bb = -1;
 
                     if (!Nalogs.ContainsKey(bb))
@@ -242,7 +242,12 @@ namespace NordeTo
         {
             Thread t = new Thread(() => _RegisterCheck(DataCommand, RezultCommand));
             t.Start();
-            t.Join((Int32)DataCommand.Timeout);
+            if (!t.Join((Int32)DataCommand.Timeout))
+            {
+                t.Abort();                                                  //чек не уложился в Timeout: прерываем поток чека (он отменяет чек) и ждем, пока он освободит порт
+                t.Join();
+                Error = "Чек не зарегистрирован за " + DataCommand.Timeout + " мс";
+            }
         }
 
         void _RegisterCheck(DataCommand DataCommand, CommandResult RezultCommand)
@@ -650,7 +655,7 @@ namespace NordeTo
                 return AnswerBuff;                                          //Ошибку посылки характеризуем ошибкой выполнения команды
             }
             //------------
-            MsgBuff = GetFrame(5000);                          //Считывание ответа ККМ
+            MsgBuff = GetFrame(TimeOut);                       //Считывание ответа ККМ
 
             if (Error != string.Empty)
             {
@@ -740,7 +745,6 @@ namespace NordeTo
             BinaryWriter BW = new BinaryWriter(RecBuff);
 
             SetReadTimeout(TimeOut);                                       //тайм аут чтения порта
-            SetReadTimeout(5000);
             try
             {
                 control1 = ReadByteWithTimeout(false);                     //Байт STX
@@ -786,7 +790,8 @@ namespace NordeTo
                 Error = ("Сбой при чтении байта");
                 return MEMBodycon.ToArray();
             }
-            Int32 control = Convert.ToInt32(((char)control1).ToString() + ((char)control2).ToString(), 16);//Из пришедшего в 16 виде кода делаем 10
+            Int32 control;                                                 //Из пришедшего в 16 виде кода делаем 10, не 16-ричный код - фрейм некорректен
+            if (!Int32.TryParse(((char)control1).ToString() + ((char)control2).ToString(), System.Globalization.NumberStyles.AllowHexSpecifier, null, out control)) control = -1;
             byte[] frame1 = MEMBodycon.ToArray();
             Int32 Bcc = 0;
             for (Int32 i = 0; i < frame1.Length; i++)

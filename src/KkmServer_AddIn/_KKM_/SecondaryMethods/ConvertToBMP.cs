@@ -20,7 +20,7 @@ public static class BarcodeFactory
     /// <param name="data">Кодируемые данные</param>
     /// <param name="width">Ширина итогового изображения</param>
     /// <param name="height">Высота итогового изображения</param>
-    /// <returns>Изображение штрихкода и его растровая матрица</returns>
+    /// <returns>Изображение штрихкода и его растровая матрица; null для неизвестного типа</returns>
     public static PrintJobImage BuildBarcode(string BarcodeType, string data, int width, int height)
     {
         if (!CshAssemblyResolved)
@@ -51,6 +51,11 @@ public static class BarcodeFactory
         else if (BarcodeType == StringTable.Get(-955239502))
         {
             image = GenerateSquareBarcode(data, width, height);
+        }
+
+        if (image == null)
+        {
+            return null;
         }
 
         Bitmap preview = new Bitmap(image.Image, image.Image.Width, image.Image.Height);
@@ -194,7 +199,7 @@ public static class BarcodeFactory
             graphics.DrawImage(source, 0, -topCrop, source.Width, source.Height);
         }
 
-        Image croppedImage = Image.FromHbitmap(cropped.GetHbitmap());
+        Image croppedImage = cropped;
         PrintJobImage result = new PrintJobImage();
         Bitmap scaled = new Bitmap(croppedImage, width, height);
         result.FirstValue = width;

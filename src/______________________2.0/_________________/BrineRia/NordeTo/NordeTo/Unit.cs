@@ -3,6 +3,7 @@ public partial class SerialSocketPort : NordeTo.Unit {
     public SerialSocketPort.LogWriter log;
     private int bytesRead;
     private byte[] readBuffer = new byte[1];
+    private System.IAsyncResult pendingReceive;
     private System.Net.Sockets.SocketFlags socketFlags;
 
     public SerialSocketPort(NordeTo.Global.DeviceSettings settings, int index)
@@ -74,6 +75,7 @@ public partial class SerialSocketPort : NordeTo.Unit {
             base.IsInit = false;
         }
         if (error != string.Empty) {
+            state.socket.Close();
             base.Error = error;
             log.Write(base.Error);
             state.Connected = false;
@@ -85,13 +87,14 @@ public partial class SerialSocketPort : NordeTo.Unit {
     }
 
     public virtual bool CloseSocket() {
-        if (state.socket != null && state.socket.Connected) {
+        if (state.socket != null) {
             try {
                 state.socket.Shutdown(System.Net.Sockets.SocketShutdown.Both);
                 state.socket.Close();
                 state.socket.Dispose();
                 log.Write(StringTable.Get(-955108974));
             } catch (System.Exception) {
+                state.socket.Close();
             }
         }
         state.Connected = false;
@@ -196,7 +199,9 @@ public partial class SerialSocketPort : NordeTo.Unit {
         } else if (state.kind == SerialSocketPort.PortState.PortKind.Socket) {
             state.socket.Send(buffer, offset, count, socketFlags);
         }
-        log.Write(buffer);
+        byte[] sent = new byte[count];
+        System.Array.Copy(buffer, offset, sent, 0, count);
+        log.Write(sent);
     }
 
     public virtual byte ReadByteWithTimeout(bool noWait) {
@@ -255,11 +260,14 @@ public partial class SerialSocketPort : NordeTo.Unit {
         }
         if (state.kind == SerialSocketPort.PortState.PortKind.Socket) {
             try {
-                System.IAsyncResult result = state.socket.BeginReceive(readBuffer, 0, 1, socketFlags, null, null);
+                // прием, не дождавшийся байта, остается ждать его: следующий вызов забирает его, а не начинает новый
+                System.IAsyncResult result = pendingReceive != null && pendingReceive.AsyncState == state.socket ? pendingReceive : state.socket.BeginReceive(readBuffer, 0, 1, socketFlags, null, state.socket);
+                pendingReceive = null;
                 result.AsyncWaitHandle.WaitOne(state.socket.ReceiveTimeout);
                 if (result.IsCompleted) {
                     bytesRead = state.socket.EndReceive(result);
                 } else {
+                    pendingReceive = result;
                     bytesRead = 0;
                 }
                 if (bytesRead == 1) {
