@@ -82,7 +82,7 @@ namespace KkmServer.Tests
         }
     }
 
-    // The memory of the whole process is measured, so this runs alone, after the parallel tests.
+    // Меряется память всего процесса, поэтому тест идет один, после параллельных.
     [CollectionDefinition("BarcodeMemory", DisableParallelization = true)]
     public class BarcodeMemoryCollection
     {
@@ -93,7 +93,7 @@ namespace KkmServer.Tests
     {
         private const string Receipt = "t=20240101T1200&s=123.45&fn=9999078900012345&i=12345&fp=1234567890&n=1";
 
-        // Each PDF417 drawing is about 180 KB, so 150 kept copies would be over 25 MB.
+        // Каждое изображение PDF417 - около 180 КБ: 150 оставшихся копий - больше 25 МБ.
         [Fact]
         public void BuildBarcode_RepeatedlyKeepsNoCopyOfTheImage()
         {
@@ -104,17 +104,19 @@ namespace KkmServer.Tests
                 BarcodeFactory.BuildBarcode("PDF417", Receipt, 240, 104);
             }
             long grown = Allocated() - before;
-            Assert.True(grown < 8L << 20, grown / 1024 + " KB more");
+            Assert.True(grown < 8L << 20, "больше на " + grown / 1024 + " КБ");
         }
 
-        // The pixels of the images are in libgdiplus, which takes them from malloc.
+        // Пиксели изображений хранит libgdiplus, память берется из malloc.
         [DllImport("libc")]
         private static extern MallInfo mallinfo();
 
+#pragma warning disable CS0649 // поля заполняет mallinfo
         private struct MallInfo
         {
             public int Arena, OrdBlks, SmBlks, HBlks, HBlkHd, UsmBlks, FsmBlks, UordBlks, FordBlks, KeepCost;
         }
+#pragma warning restore CS0649
 
         private static long Allocated()
         {

@@ -1171,6 +1171,10 @@ internal sealed class KktDriver : SerialSocketPort
         }
         catch (Exception)
         {
+            if (Kkm.InfoRegKkt == string.Empty)
+            {
+                Kkm.InfoRegKkt = "NotReploc";
+            }
         }
 
         if (portOpen)
