@@ -32,6 +32,17 @@ namespace KkmServer.Tests
             return (Atol)Global.CreateUnit(settings);
         }
 
+        /// <summary>Драйвер без настроек на слушателе теста, который отвечает сам.</summary>
+        static Atol AtolOn(TcpListener listener, Atol.enProtocol protocol)
+        {
+            Atol atol = new Atol(null, 0);
+            atol.Protocol = protocol;
+            atol.state.kind = SerialSocketPort.PortState.PortKind.Socket;
+            atol.state.ipAddress = "127.0.0.1";
+            atol.state.port = ((IPEndPoint)listener.LocalEndpoint).Port.ToString();
+            return atol;
+        }
+
         /// <summary>Заглушка, в которой тест подменяет ответы на отдельные команды.</summary>
         class ScriptedAtol : AtolDevice
         {
@@ -341,11 +352,7 @@ namespace KkmServer.Tests
         {
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
-            Atol atol = new Atol(null, 0);
-            atol.Protocol = Atol.enProtocol.Version2;
-            atol.state.kind = SerialSocketPort.PortState.PortKind.Socket;
-            atol.state.ipAddress = "127.0.0.1";
-            atol.state.port = ((IPEndPoint)listener.LocalEndpoint).Port.ToString();
+            Atol atol = AtolOn(listener, Atol.enProtocol.Version2);
             atol.PortOpen();
             using (TcpClient client = listener.AcceptTcpClient())
             {
@@ -390,11 +397,7 @@ namespace KkmServer.Tests
         {
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
-            Atol atol = new Atol(null, 0);
-            atol.Protocol = Atol.enProtocol.Version3;
-            atol.state.kind = SerialSocketPort.PortState.PortKind.Socket;
-            atol.state.ipAddress = "127.0.0.1";
-            atol.state.port = ((IPEndPoint)listener.LocalEndpoint).Port.ToString();
+            Atol atol = AtolOn(listener, Atol.enProtocol.Version3);
             // ККТ на каждое задание отвечает B1 (задание не исполнено), на очистку очереди - A5
             Thread peer = new Thread(() =>
             {
