@@ -243,18 +243,15 @@ namespace KkmServer.Tests
         [Fact]
         public void V3Frame_HasCrc8AndStuffsFeFd()
         {
-            Atol atol = new Atol(null, 0);
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            Atol atol = AtolOn(listener, Atol.enProtocol.Auto);
             int crc = 0xFF;
             foreach (byte b in Encoding.ASCII.GetBytes("123456789"))
             {
                 crc = atol.AtolCalcCRC(crc, b);
             }
             Assert.Equal(0xF7, (byte)crc); // CRC-8: полином 31h, начальное FFh
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            atol.state.kind = SerialSocketPort.PortState.PortKind.Socket;
-            atol.state.ipAddress = "127.0.0.1";
-            atol.state.port = ((IPEndPoint)listener.LocalEndpoint).Port.ToString();
             atol.PortOpen();
             using (TcpClient client = listener.AcceptTcpClient())
             {
