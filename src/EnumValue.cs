@@ -1,7 +1,7 @@
 using System;
 
 /// <summary>
-/// Enum Owner
+/// Значение перечисления.
 /// </summary>
 internal sealed class EnumValue : DataValue
 {

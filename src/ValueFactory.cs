@@ -160,7 +160,7 @@ internal static class ValueFactory
                 {
                     obj = Activator.CreateInstance(type);
                 }
-                result = new ObjectValue2(obj);
+                result = new StructValue(obj);
             }
             else
             {
@@ -174,7 +174,7 @@ internal static class ValueFactory
                     {
                     }
                 }
-                result = new ObjectValue2(value);
+                result = new StructValue(value);
             }
             return result;
         }

@@ -1,10 +1,10 @@
 using System;
 
-internal sealed class ObjectValue2 : DataValue
+internal sealed class StructValue : DataValue
 {
 	private object boxed;
 
-	public ObjectValue2(object value)
+	public StructValue(object value)
 	{
 		if (value != null && !(value is ValueType))
 		{
@@ -50,7 +50,7 @@ internal sealed class ObjectValue2 : DataValue
 			case 4:
 				if (this.GetBoxed() != null)
 				{
-					object otherValue = ((ObjectValue2)(source)).GetBoxed();
+					object otherValue = ((StructValue)(source)).GetBoxed();
 					Type type = this.GetBoxed().GetType();
 					if (otherValue != null && !type.IsPrimitive && !type.IsEnum && type.IsAssignableFrom(otherValue.GetType()))
 					{
@@ -67,7 +67,7 @@ internal sealed class ObjectValue2 : DataValue
 				}
 				else
 				{
-					this.SetBoxed(((ObjectValue2)(source)).GetBoxed());
+					this.SetBoxed(((StructValue)(source)).GetBoxed());
 				}
 				return this;
 
@@ -81,7 +81,7 @@ internal sealed class ObjectValue2 : DataValue
 
 	public override DataValue Duplicate()
 	{
-		ObjectValue2 copy = new ObjectValue2(this.boxed);
+		StructValue copy = new StructValue(this.boxed);
 		copy.SetDeclaredType(this.GetDeclaredType());
 		return copy;
 	}
