@@ -7,7 +7,7 @@ using System.Drawing;
 #pragma warning disable CS1591 // Отсутствует заметка XML для открытого видимого типа или члена
 public static class BarcodeFactory
 {
-    private static bool CshAssemblyResolved = false;
+    private static bool BarcodeAssemblyLoaded = false;
 
     static BarcodeFactory()
     {
@@ -23,10 +23,10 @@ public static class BarcodeFactory
     /// <returns>Изображение штрихкода и его растровая матрица; null для неизвестного типа</returns>
     public static PrintJobImage BuildBarcode(string BarcodeType, string data, int width, int height)
     {
-        if (!CshAssemblyResolved)
+        if (!BarcodeAssemblyLoaded)
         {
             Assembly.Load(StringTable.Get(-955224015));
-            CshAssemblyResolved = true;
+            BarcodeAssemblyLoaded = true;
         }
 
         BarcodeType = BarcodeType.ToUpper();
@@ -38,11 +38,11 @@ public static class BarcodeFactory
         }
         else if (BarcodeType == StringTable.Get(-955239615))
         {
-            image = GenerateNoTextBarcodeType5(data, width, height);
+            image = GenerateCode39Barcode(data, width, height);
         }
         else if (BarcodeType == StringTable.Get(-955239566))
         {
-            image = GenerateNoTextBarcodeType9(data, width, height);
+            image = GenerateCode128Barcode(data, width, height);
         }
         else if (BarcodeType == StringTable.Get(-955239509))
         {
@@ -98,7 +98,7 @@ public static class BarcodeFactory
     /// <summary>
     /// Линейный штрихкод без подписи
     /// </summary>
-    public static PrintJobImage GenerateNoTextBarcodeType5(string data, int width, int height)
+    public static PrintJobImage GenerateCode39Barcode(string data, int width, int height)
     {
         Image barcodeImage = GenerateImage(new BarcodeSettings
         {
@@ -113,7 +113,7 @@ public static class BarcodeFactory
     /// <summary>
     /// Линейный штрихкод без подписи
     /// </summary>
-    public static PrintJobImage GenerateNoTextBarcodeType9(string data, int width, int height)
+    public static PrintJobImage GenerateCode128Barcode(string data, int width, int height)
     {
         Image barcodeImage = GenerateImage(new BarcodeSettings
         {
@@ -199,27 +199,26 @@ public static class BarcodeFactory
             graphics.DrawImage(source, 0, -topCrop, source.Width, source.Height);
         }
 
-        Image croppedImage = cropped;
         PrintJobImage result = new PrintJobImage();
-        Bitmap scaled = new Bitmap(croppedImage, width, height);
-        result.FirstValue = width;
-        result.SecondValue = height;
+        Bitmap scaled = new Bitmap(cropped, width, height);
+        result.Width = width;
+        result.Height = height;
 
-        int byteCount = result.FirstValue * result.SecondValue / 8;
-        if (byteCount * 8 < result.FirstValue * result.SecondValue)
+        int byteCount = result.Width * result.Height / 8;
+        if (byteCount * 8 < result.Width * result.Height)
         {
             byteCount++;
         }
 
-        result.Image = croppedImage;
+        result.Image = cropped;
         result.Thumbnail = scaled;
         result.Data = new byte[byteCount];
 
         int byteIndex = 0;
         int bitIndex = 0;
-        for (int y = 0; y < result.SecondValue; y++)
+        for (int y = 0; y < result.Height; y++)
         {
-            for (int x = 0; x < result.FirstValue; x++)
+            for (int x = 0; x < result.Width; x++)
             {
                 Color pixel = scaled.GetPixel(x, y);
                 if (pixel.R + pixel.G + pixel.B < 386)
@@ -255,28 +254,28 @@ public static class BarcodeFactory
 
         if (barcodeType == StringTable.Get(-955239546))
         {
-            widthPercent = metrics.Slot0;
-            heightPercent = metrics.Slot1;
+            widthPercent = metrics.Ean13Width;
+            heightPercent = metrics.Ean13Height;
         }
         else if (barcodeType == StringTable.Get(-955239615))
         {
-            widthPercent = metrics.Slot2;
-            heightPercent = metrics.Slot3;
+            widthPercent = metrics.Code39Width;
+            heightPercent = metrics.Code39Height;
         }
         else if (barcodeType == StringTable.Get(-955239566))
         {
-            widthPercent = metrics.Slot4;
-            heightPercent = metrics.Slot5;
+            widthPercent = metrics.Code128Width;
+            heightPercent = metrics.Code128Height;
         }
         else if (barcodeType == StringTable.Get(-955239509))
         {
-            widthPercent = metrics.Slot6;
-            heightPercent = metrics.Slot7 - 50f;
+            widthPercent = metrics.Pdf417Width;
+            heightPercent = metrics.Pdf417Height - 50f;
         }
         else if (barcodeType == StringTable.Get(-955239502))
         {
-            widthPercent = metrics.Slot8;
-            heightPercent = metrics.Slot9;
+            widthPercent = metrics.QrWidth;
+            heightPercent = metrics.QrHeight;
         }
 
         width = width + width / 100f * widthPercent;

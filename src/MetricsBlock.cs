@@ -3,14 +3,14 @@
 /// </summary>
 public sealed class MetricsBlock
 {
-    public float Slot0;
-    public float Slot1;
-    public float Slot2;
-    public float Slot3;
-    public float Slot4;
-    public float Slot5;
-    public float Slot6;
-    public float Slot7;
-    public float Slot8;
-    public float Slot9;
+    public float Ean13Width;
+    public float Ean13Height;
+    public float Code39Width;
+    public float Code39Height;
+    public float Code128Width;
+    public float Code128Height;
+    public float Pdf417Width;
+    public float Pdf417Height;
+    public float QrWidth;
+    public float QrHeight;
 }

@@ -2,9 +2,9 @@ using System.Drawing;
 
 public sealed class PrintJobImage
 {
-	public int FirstValue;
+	public int Width;
 
-	public int SecondValue;
+	public int Height;
 
 	public byte[] Data = new byte[0];
 

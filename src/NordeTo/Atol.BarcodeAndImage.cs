@@ -249,9 +249,9 @@ namespace NordeTo
             }
             if (barcodeImage != null)
             {
-                int num14 = barcodeImage.FirstValue / 8;
+                int num14 = barcodeImage.Width / 8;
                 int num15 = 0;
-                int num16 = barcodeImage.SecondValue;
+                int num16 = barcodeImage.Height;
                 if (b != 1)
                 {
                     num15 = num16 / 2;
@@ -265,7 +265,7 @@ namespace NordeTo
                     binaryWriter.Write((byte)0);
                     binaryWriter.Write(b);
                     binaryWriter.Write((byte)0);
-                    binaryWriter.Write((byte)((num * 8 - barcodeImage.FirstValue) / 2));
+                    binaryWriter.Write((byte)((num * 8 - barcodeImage.Width) / 2));
                     for (num3 = 0; num3 < num14; num3++)
                     {
                         byte b2 = barcodeImage.Data[num2 * num14 + num3];

@@ -19,20 +19,20 @@ namespace KkmServer.Tests
         {
             PrintJobImage image = BarcodeFactory.BuildBarcode(type, data, width, height);
 
-            Assert.Equal(width, image.FirstValue);
+            Assert.Equal(width, image.Width);
             if (type == "EAN13")
             {
-                Assert.Equal(height * 2, image.SecondValue);
+                Assert.Equal(height * 2, image.Height);
             }
             else if (type == "PDF417")
             {
-                Assert.True(image.SecondValue > 0); // follows the proportions of the drawn code
+                Assert.True(image.Height > 0); // follows the proportions of the drawn code
             }
             else
             {
-                Assert.Equal(height, image.SecondValue);
+                Assert.Equal(height, image.Height);
             }
-            Assert.Equal((image.FirstValue * image.SecondValue + 7) / 8, image.Data.Length);
+            Assert.Equal((image.Width * image.Height + 7) / 8, image.Data.Length);
 
             if (type == "QR")
             {
@@ -56,9 +56,9 @@ namespace KkmServer.Tests
             }
             else
             {
-                int row = image.SecondValue / 4;
+                int row = image.Height / 4;
                 int firstDark = -1, bars = 0;
-                for (int x = 0; x < image.FirstValue; x++)
+                for (int x = 0; x < image.Width; x++)
                 {
                     bool dark = Dark(image, x, row);
                     if (dark && (x == 0 || !Dark(image, x - 1, row)))
@@ -77,7 +77,7 @@ namespace KkmServer.Tests
 
         private static bool Dark(PrintJobImage image, int x, int y)
         {
-            int bit = y * image.FirstValue + x;
+            int bit = y * image.Width + x;
             return (image.Data[bit / 8] >> (bit % 8) & 1) == 1;
         }
     }
