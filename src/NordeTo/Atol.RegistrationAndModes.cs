@@ -414,7 +414,7 @@ namespace NordeTo
         /// <summary>
         /// проверить на работоспособность соединение с KKT
         /// </summary>
-        public static bool TestСommunication(string IP, string Port, string Com)
+        public static bool TestCommunication(string IP, string Port, string Com)
         {
             var vKkm = new Atol(null, 0);
             vKkm.AccessPassword = string.Empty;

@@ -517,7 +517,7 @@ namespace NordeTo
             RezultCommand.Status = ExecuteStatus.Ok;
 
         }
-        public static bool TestСommunication(object Socket)
+        public static bool TestCommunication(object Socket)
         {
             Byte[] PING = new Byte[] { (byte)(0x02), (byte)(0x50), (byte)(0x4f), (byte)(0x4e), (byte)(0x45), (byte)(0x20), (byte)(0x41),(byte)(0x30), (byte)0x03,(byte)0x34,(byte)0x36 };
             Byte[] SendPING = new Byte[] { (byte)(0x02), (byte)(0x20), (byte)(0x41), (byte)(0x30), (byte)(0x30) };

@@ -235,9 +235,9 @@ namespace KkmServer.Tests
         [Fact]
         public void TestCommunication_TrueForDeviceFalseForClosedPort()
         {
-            Assert.True(Atol.TestСommunication("127.0.0.1", device.Port.ToString(), string.Empty));
+            Assert.True(Atol.TestCommunication("127.0.0.1", device.Port.ToString(), string.Empty));
             device.Stop();
-            Assert.False(Atol.TestСommunication("127.0.0.1", device.Port.ToString(), string.Empty));
+            Assert.False(Atol.TestCommunication("127.0.0.1", device.Port.ToString(), string.Empty));
         }
 
         [Fact]

@@ -139,7 +139,7 @@ namespace KkmServer.Tests
             using (Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
             {
                 socket.Connect("127.0.0.1", device.Port);
-                Assert.True(ServisPlus.TestСommunication(socket));
+                Assert.True(ServisPlus.TestCommunication(socket));
             }
         }
 
@@ -167,7 +167,7 @@ namespace KkmServer.Tests
         {
             Wire wire = new Wire("\x02 A000\x03" + "53");                 //верная BCC - 52
             wire.SendFrame(0xA0, new MemoryStream());
-            Assert.Equal("\x02PONE A0\x03" + "46", Encoding.ASCII.GetString(wire.Sent.ToArray()));  //PING из TestСommunication
+            Assert.Equal("\x02PONE A0\x03" + "46", Encoding.ASCII.GetString(wire.Sent.ToArray()));  //PING из TestCommunication
             wire.GetFrame(500);
             Assert.Equal("Ошибка.Фрейм некорректен", wire.Error);
         }
