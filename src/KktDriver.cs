@@ -94,7 +94,7 @@ internal sealed class KktDriver : SerialSocketPort
         }
     }
 
-    public override bool InitDevice(bool onlyInit = false, bool newSession = false)
+    public override bool InitDevice(bool FullInit = false, bool Program = false)
     {
         Error = string.Empty;
         bool portOpen = false;
@@ -151,7 +151,7 @@ internal sealed class KktDriver : SerialSocketPort
 
         Error = string.Empty;
         IsInit = true;
-        if (onlyInit)
+        if (FullInit)
         {
             ReadStatusOFD(true, false, false);
         }
@@ -1013,7 +1013,7 @@ internal sealed class KktDriver : SerialSocketPort
         return result;
     }
 
-    public override void ReadStatusOFD(bool onlyInit = false, bool newSession = false, bool bGetFiscalParams = false)
+    public override void ReadStatusOFD(bool FullInit = false, bool ReadInfoReg = false, bool NoInit = false)
     {
         MemoryStream memoryStream = new MemoryStream();
         BinaryWriter bw = new BinaryWriter(memoryStream);
@@ -1024,7 +1024,7 @@ internal sealed class KktDriver : SerialSocketPort
         {
             Kkm.Fn_Number = ReadTypedValue(100, 1, 16, typeof(string), 0);
             Kkm.UrlOfd = ReadTypedValue(8, 2, 1, typeof(string), 0);
-            if (onlyInit)
+            if (FullInit)
             {
                 Kkm.TaxVariant = string.Empty;
                 byte b = ReadTypedValue(100, 1, 4, typeof(byte), 0);

@@ -11,7 +11,7 @@ namespace NordeTo
             {
                 return;
             }
-            if (auxiliaryEnabled)
+            if (HasFn)
             {
                 BinaryWriter writer;
                 int nameLength, propLength;
@@ -48,7 +48,7 @@ namespace NordeTo
 
         public object ReadProp(int Teg, Type Type)
         {
-            if (auxiliaryEnabled)
+            if (HasFn)
             {
                 MemoryStream stream = new MemoryStream();
                 BinaryWriter writer = new BinaryWriter(stream);

@@ -8,9 +8,9 @@ namespace NordeTo
 {
 	public partial class Atol : SerialSocketPort
 	{
-		public override void ReadStatusOFD(bool Full = false, bool ReadInfoGer = false, bool NoInit = false)
+		public override void ReadStatusOFD(bool Full = false, bool ReadInfoReg = false, bool NoInit = false)
 		{
-			if (auxiliaryEnabled == false)
+			if (HasFn == false)
 				return;
 			Error = string.Empty;
 			bool id = PortOpen();
@@ -39,7 +39,7 @@ namespace NordeTo
 			Kkm.UrlServerOfd = InvokeByName(GetValueInTable(19, 1, 1, typeof(string)), StringTable.Get(-955239700));
 			byte[] @if = GetValueInTable(19, 1, 2, typeof(byte[]), 2); Kkm.PortServerOfd = (((@if[2] << 8) + @if[3])).ToString();
 			EnterMode(0);
-			if (Full == true & IsCommandPending == false)
+			if (Full == true & IsFullOfdStatusRead == false)
 			{
 				i = RunCommand((byte)0xA4, new MemoryStream(new byte[] { 0x43 }));
 				for (int ic = 1; ic < 20; ic++)
@@ -255,7 +255,7 @@ namespace NordeTo
 			}
 			Kkm.OFD_Error = cag.ToString();
 			if (Kkm.OFD_Error == StringTable.Get(-955239926)) { Kkm.OFD_Error = string.Empty; }
-			if (ReadInfoGer == true)
+			if (ReadInfoReg == true)
 			{
 				try
 				{
@@ -274,7 +274,7 @@ namespace NordeTo
 				}
 			}
 			LastCommandTime = DateTime.Now;
-			IsCommandPending = Full;
+			IsFullOfdStatusRead = Full;
 			if (id == true)
 			{
 				PortClose();
@@ -290,7 +290,7 @@ namespace NordeTo
 		public override void GetCheckAndSession(Unit.CommandResult RezultCommand)
 		{
 			int cont = 0; bool sm = false;
-			if (auxiliaryEnabled == true)
+			if (HasFn == true)
 			{
 				Error = string.Empty;
 				cont = GetValueInRegistr(53, 0, 0, typeof(Int32), 3, 0);
@@ -303,7 +303,7 @@ namespace NordeTo
 					sm = true;
 				}
 			}
-			if ((auxiliaryEnabled == false) || (sm == false))
+			if ((HasFn == false) || (sm == false))
 			{
 				cont = GetValueInRegistr(19, 0, 0, typeof(Int32), 2, 2);
 			}

@@ -14,7 +14,7 @@ namespace NordeTo
         /// </summary>
         public override void KkmRegOfd(DataCommand DataCommand, CommandResult RezultCommand)
         {
-            if (!auxiliaryEnabled)
+            if (!HasFn)
             {
                 Error = "Фискализация фискальника только через Платформу В8";
                 return;
@@ -228,7 +228,7 @@ namespace NordeTo
             {
                 return;
             }
-            IsCommandPending = false;
+            IsFullOfdStatusRead = false;
             vBytes = RunCommand(vMode, new MemoryStream(), true);
             if (this.IsCommandBad(RezultCommand, vBytes, vPortWasOpen, false, "Не удалось выполнить регистрацию , повторите её "))
             {
@@ -348,7 +348,7 @@ namespace NordeTo
                 SessionOpen = 3;
             }
             //ошибка в ОФД
-            if (auxiliaryEnabled)
+            if (HasFn)
             {
                 Kkm.OFD_NumErrorDoc = 0;
                 Kkm.OFD_DateErrorDoc = new DateTime();

@@ -9,9 +9,9 @@ namespace NordeTo
     {        
         public bool SetValueInTable(Int32 Table, Int32 Row, Int32 Col, dynamic Value, Int32 Lenght = 0)
         {
-            if (Value.GetType() == typeof(string) && Lenght == 0 && RetryCount != 0)
+            if (Value.GetType() == typeof(string) && Lenght == 0 && LastStringLength != 0)
             {
-                bool Done = NullableEqual(Table, Row, Col, Value, RetryCount);
+                bool Done = FieldAlreadyEquals(Table, Row, Col, Value, LastStringLength);
                 if (Done)
                 {
                     return Done;
@@ -39,7 +39,7 @@ namespace NordeTo
                     string CurrentValue = GetValueInTable(Table, Row, Col, typeof(string), 0, true, false);
                     if (CurrentValue == null)
                     {
-                        Error = ValueField;
+                        Error = WriteFieldErrorText;
                         return false;
                     }
                     Lenght = CurrentValue.Length;
@@ -61,12 +61,12 @@ namespace NordeTo
             }
 
             byte[] Res = RunCommand(80, OutStr, true, 0, 5000);
-            bool An = IsCommandBad(null, Res, false, false, ValueField, false);
+            bool An = IsCommandBad(null, Res, false, false, WriteFieldErrorText, false);
             if (!An)
             {
                 if (Value.GetType() == typeof(string))
                 {
-                    RetryCount = Lenght; 
+                    LastStringLength = Lenght; 
                 }                
             }
             else
@@ -79,12 +79,12 @@ namespace NordeTo
         /// <summary>
         /// Текст ошибки записи поля таблицы
         /// </summary>
-        private const string ValueField = "Не удалось записать поле таблицы";
+        private const string WriteFieldErrorText = "Не удалось записать поле таблицы";
 
         /// <summary>
         /// Поле таблицы уже содержит строку (до длины Lenght, без хвостовых пробелов и нулей) - запись не нужна
         /// </summary>
-        public bool NullableEqual(Int32 Table, Int32 Row, Int32 Col, string Value, Int32 Lenght)
+        public bool FieldAlreadyEquals(Int32 Table, Int32 Row, Int32 Col, string Value, Int32 Lenght)
         {
             string CurrentValue = GetValueInTable(Table, Row, Col, typeof(string), 0, true, false);
             Error = string.Empty;

@@ -218,10 +218,10 @@ namespace NordeTo
                     {
                         TrFlag++;
                     }
-                    ReceiveSequence++;
-                    if (ReceiveSequence >= 223)
+                    TaskId++;
+                    if (TaskId >= 223)
                     {
-                        ReceiveSequence = 0;
+                        TaskId = 0;
                     }
                     ms = v3SendFrame(Command, 0xC1, (byte)TrFlag, Msg);
                 }
@@ -254,7 +254,7 @@ namespace NordeTo
                 if (TrCommand == 0)
                 {
                     // получить пакет
-                    arr = v3GetFrame(NeedResult, TransmitSequence, ReceiveSequence, ms, Timeout, 0xC1);
+                    arr = v3GetFrame(NeedResult, TransmitSequence, TaskId, ms, Timeout, 0xC1);
                 }
                 else
                 {
@@ -716,9 +716,9 @@ namespace NordeTo
                     // считаем контрольную сумму
                     iKKL = AtolCalcCRC(iKKL, (byte)TrFlag);
                     // номер запроса
-                    binf.Write((byte)ReceiveSequence);
+                    binf.Write((byte)TaskId);
                     // считаем контрольную сумму
-                    iKKL = AtolCalcCRC(iKKL, (byte)ReceiveSequence);
+                    iKKL = AtolCalcCRC(iKKL, (byte)TaskId);
                     // записываем пароль кассира
                     var Temp = IntToStream(binf, Global.IntParse(AccessPassword), 2, true);
                     // считаем контрольную сумму
@@ -1183,7 +1183,7 @@ namespace NordeTo
             {
                 // очищаем очередь
                 RunCommand(0, null, true, 0xC4, 5000);
-                IsPrinting = false;
+                IsCheckOpen = false;
             }
             // возвращаем результат
             return res;
@@ -1205,7 +1205,7 @@ namespace NordeTo
             // проверяем что порт открыт и протокол 3 то
             if (state.Connected && Protocol == enProtocol.Version3)
             {
-                if (IsPrinting)
+                if (IsCheckOpen)
                 {
                     // сохраняем текущую ошибку, потом записываем старую ошибку
                     string ErrText = Error;
@@ -1217,7 +1217,7 @@ namespace NordeTo
             // проверяем что порт открыт
             if (state.Connected)
             {
-                IsPrinting = false;
+                IsCheckOpen = false;
             }
             // вызываем родителя и кладем его результат
             return base.PortClose();
@@ -1238,7 +1238,7 @@ namespace NordeTo
             // если есть ошибка
             if (Error != String.Empty)
             {
-                if (IsPrinting)
+                if (IsCheckOpen)
                 {
                     // сохраняем текущую ошибку, потом записываем старую ошибку
                     string ErrText = Error;

@@ -74,7 +74,7 @@ namespace NordeTo
 
             }
 
-            if (auxiliaryEnabled)
+            if (HasFn)
             { // Записать стандартное свойство
                 var MS = new MemoryStream();
                 var BW = new BinaryWriter(MS);

@@ -13,7 +13,7 @@ namespace NordeTo
     /// </summary>
     public partial class Atol : SerialSocketPort
     {
-        #region "Параметры сдкзе"
+        #region "Параметры"
         #region "Служебные протокольные процедуры"
 
         /// <summary>
@@ -93,12 +93,12 @@ namespace NordeTo
 
         #region "Типы фискальных устройств"
         private byte TransmitSequence = 0;
-        private byte ReceiveSequence = 0;
-        private bool auxiliaryEnabled = false;
-        private bool IsCommandPending = false;
+        private byte TaskId = 0;
+        private bool HasFn = false;
+        private bool IsFullOfdStatusRead = false;
         private int CommandTimeout = 0;
-        private int RetryCount = 0;
-        private bool IsPrinting = false;
+        private int LastStringLength = 0;
+        private bool IsCheckOpen = false;
         private DateTime LastCommandTime;
         /// <summary>
         /// Код модели ККТ (ответ команды A5h), см. константы Dvc_
@@ -364,7 +364,7 @@ namespace NordeTo
 
             //ККТ с фискальным накопителем отвечает на запрос статуса ФН
             array = RunCommand(0xA4, new MemoryStream(new byte[] { 0x30 }));
-            auxiliaryEnabled = !IsCommandBad(null, array);
+            HasFn = !IsCommandBad(null, array);
             Error = string.Empty;
 
             //ширина печатной области: в символах и в точках (регистр 24)
@@ -405,7 +405,7 @@ namespace NordeTo
             }
             if (IsCommandBad(RezultCommand, null, OpenPort)) return;
 
-            if (auxiliaryEnabled && (DataCommand.CashierName != null) && (DataCommand.CashierName != string.Empty))
+            if (HasFn && (DataCommand.CashierName != null) && (DataCommand.CashierName != string.Empty))
             {
                 WriteProp(!DataCommand.NotPrint, 1021, DataCommand.CashierName, 64);
                 Error = string.Empty;
@@ -423,7 +423,7 @@ namespace NordeTo
             byte[] array = RunCommand(0x92, ms);
             if (IsCommandBad(RezultCommand, array, OpenPort, true, "Не удалось открыть чек")) return;
             //при ошибке открытый чек аннулируется
-            IsPrinting = true;
+            IsCheckOpen = true;
 
             foreach (Unit.DataCommand.CheckString Str in DataCommand.CheckStrings)
             {
@@ -496,7 +496,7 @@ namespace NordeTo
             IntToStream(bw, 0, 5);
             array = RunCommand(0x4A, ms);
             if (IsCommandBad(RezultCommand, array, OpenPort, true, "Не удалось закрыть чек")) return;
-            IsPrinting = false;
+            IsCheckOpen = false;
 
             GetCheckAndSession(RezultCommand);
 
@@ -522,7 +522,7 @@ namespace NordeTo
             if (IsCommandBad(RezultCommand, null, OpenPort)) return;
 
 
-            if (auxiliaryEnabled && (DataCommand.CashierName != null) && (DataCommand.CashierName != string.Empty))
+            if (HasFn && (DataCommand.CashierName != null) && (DataCommand.CashierName != string.Empty))
             {
                 WriteProp(!DataCommand.NotPrint, 1021, DataCommand.CashierName, 64);
                 Error = string.Empty;
@@ -597,7 +597,7 @@ namespace NordeTo
             EnterMode(3);
             if (IsCommandBad(RezultCommand, null, OpenPort)) return; 
 
-            if (auxiliaryEnabled && (DataCommand.CashierName != null) && (DataCommand.CashierName != string.Empty))
+            if (HasFn && (DataCommand.CashierName != null) && (DataCommand.CashierName != string.Empty))
             {
                 WriteProp(!DataCommand.NotPrint, 1021, DataCommand.CashierName, 64);
                 Error = string.Empty;
@@ -687,7 +687,7 @@ namespace NordeTo
             }
             if (IsCommandBad(RezultCommand, null, OpenPort)) return; 
 
-            if (!auxiliaryEnabled)
+            if (!HasFn)
             {
                 Error = Global.NameErrorType.notSuport;
                 if (OpenPort) PortClose();

@@ -211,7 +211,7 @@ namespace NordeTo
             RezultCommand.Info = Kkm;
         }
 
-        public virtual void ReadStatusOFD(bool FullInit = false, bool ReadInfoGer = false, bool NoInit = false)
+        public virtual void ReadStatusOFD(bool FullInit = false, bool ReadInfoReg = false, bool NoInit = false)
         {
         }
 
