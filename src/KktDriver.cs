@@ -8,17 +8,17 @@ internal sealed class KktDriver : SerialSocketPort
 {
     private int cashierIndex;
 
-    public string PrimaryAddress = "11111111";
+    public string OperatorPassword = "11111111";
 
-    public string SecondaryAddress = "30303030";
+    public string AdminPassword = "30303030";
 
     private System.Text.Encoding encoding = System.Text.Encoding.GetEncoding(1251);
 
     public SortedList<int, byte> PendingBytes = new SortedList<int, byte>();
 
-    public Dictionary<int, int> ArgumentLengths = new Dictionary<int, int>();
+    public Dictionary<int, int> TableRows = new Dictionary<int, int>();
 
-    public KktDriver(NordeTo.Global.DeviceSettings ircDevice, int physicalIndex) : base(ircDevice, physicalIndex)
+    public KktDriver(NordeTo.Global.DeviceSettings settings, int index) : base(settings, index)
     {
         Kkm.IsKKT = true;
     }
@@ -38,9 +38,9 @@ internal sealed class KktDriver : SerialSocketPort
             "[ JSON ]\r\n\r\nProtokol = 11111111\r\nCodeProtokolOFD = 30303030\r\n<!--$COM_PORTS-->\r\nPasswordAdmin = \"30000000\"\r\nAutoSelfServiceKKTPasswordOnError=0\r\nLogError=0\r\nLogFile=\r\nLogReadWrite=0\r\nTimeAfterError=0\r\nTestModeByDefault=0";
         string[] ports = SerialPort.GetPortNames();
         string comPorts = string.Empty;
-        foreach (string text2 in ports)
+        foreach (string portName in ports)
         {
-            comPorts = comPorts + "COM_PORTS = { [\"" + text2 + "\"] = \"" + text2 + "\" }\r\n";
+            comPorts = comPorts + "COM_PORTS = { [\"" + portName + "\"] = \"" + portName + "\" }\r\n";
         }
         text = text.Replace("<!--$COM_PORTS-->\r\n", comPorts);
         LoadParametsFromXML(text);
@@ -85,11 +85,11 @@ internal sealed class KktDriver : SerialSocketPort
             }
             else if (key == "Protokol")
             {
-                PrimaryAddress = ((string)keyValuePair.Value).Trim();
+                OperatorPassword = ((string)keyValuePair.Value).Trim();
             }
             else if (key == "CodeProtokolOFD")
             {
-                SecondaryAddress = ((string)keyValuePair.Value).Trim();
+                AdminPassword = ((string)keyValuePair.Value).Trim();
             }
         }
     }
@@ -107,7 +107,7 @@ internal sealed class KktDriver : SerialSocketPort
         }
 
         NameDevice = ReadString(array, 8, 0, true);
-        array = ExchangeFrame(17u, PrimaryAddress, new MemoryStream(), 40000);
+        array = ExchangeFrame(17u, OperatorPassword, new MemoryStream(), 40000);
         if (CheckResponseError(null, array, portOpen, false, "Getting Kkm status error:\r\n\r\n"))
         {
             return false;
@@ -127,23 +127,23 @@ internal sealed class KktDriver : SerialSocketPort
         }
 
         // Таблица 1 - структура таблиц: в поле 1 строки номер таблицы, в полях 5... типы ее полей
-        ArgumentLengths.Clear();
+        TableRows.Clear();
         for (int i = 1; i < 256; i++)
         {
-            byte block = ReadTypedValue(1, i, 1, typeof(byte), 0);
-            if (block == 0)
+            byte table = ReadTableField(1, i, 1, typeof(byte), 0);
+            if (table == 0)
             {
                 break;
             }
 
-            ArgumentLengths[block] = i;
+            TableRows[table] = i;
         }
 
         Error = string.Empty;
         // Заводской номер ККТ: таблица 18, поле 1
-        Kkm.NumberKkm = ReadTypedValue(18, 1, 1, typeof(string), 0);
+        Kkm.NumberKkm = ReadTableField(18, 1, 1, typeof(string), 0);
         // Параметры шрифта 1 (26h): ширина печати в точках (2 байта), ширина символа в точках
-        array = ExchangeFrame(38u, SecondaryAddress, new MemoryStream(new byte[] { 1 }), 40000);
+        array = ExchangeFrame(38u, AdminPassword, new MemoryStream(new byte[] { 1 }), 40000);
         if (!CheckResponseError(null, array, false, false, string.Empty) && array[4] != 0)
         {
             Kkm.PrintingWidth = (int)ReadDecimal(array, 2, 2) / array[4];
@@ -182,7 +182,7 @@ internal sealed class KktDriver : SerialSocketPort
         byte[] array;
         for (;;)
         {
-            array = ExchangeFrame(17u, PrimaryAddress, new MemoryStream(), 40000);
+            array = ExchangeFrame(17u, OperatorPassword, new MemoryStream(), 40000);
             if (CheckResponseError(null, array, portOpen, false, "Getting Kkm status error:\r\n\r\n"))
             {
                 return;
@@ -194,12 +194,12 @@ internal sealed class KktDriver : SerialSocketPort
                 break;
             }
 
-            ExchangeFrame(136u, PrimaryAddress, new MemoryStream(), 40000);
+            ExchangeFrame(136u, OperatorPassword, new MemoryStream(), 40000);
         }
 
         if (dataCommand.CashierName != null && dataCommand.CashierName != string.Empty)
         {
-            WriteCommandValue(2, cashierIndex, 2, dataCommand.CashierName, 0);
+            WriteTableField(2, cashierIndex, 2, dataCommand.CashierName, 0);
             if (CheckResponseError(resultExecute, null, portOpen, true, "Record cashier name error:\r\n\r\n"))
             {
                 return;
@@ -221,7 +221,7 @@ internal sealed class KktDriver : SerialSocketPort
                 break;
         }
 
-        array = ExchangeFrame(141u, PrimaryAddress, new MemoryStream(new byte[] { typeCheck }), 40000);
+        array = ExchangeFrame(141u, OperatorPassword, new MemoryStream(new byte[] { typeCheck }), 40000);
         if (CheckResponseError(resultExecute, array, portOpen, true, "Ошибка открытия чека:\r\n\r\n"))
         {
             return;
@@ -257,7 +257,7 @@ internal sealed class KktDriver : SerialSocketPort
                 bw.Write((byte)checkString.Register.Department);
                 bw.Write(new byte[] { tax, 0, 0, 0 });
                 WriteString(bw, checkString.Register.Name, 40, 0);
-                array = ExchangeFrame(128u + typeCheck, PrimaryAddress, memoryStream, 40000);
+                array = ExchangeFrame(128u + typeCheck, OperatorPassword, memoryStream, 40000);
                 if (CheckResponseError(resultExecute, array, portOpen, true, "Ошибка регистрации позиции:\r\n\r\n"))
                 {
                     return;
@@ -270,7 +270,7 @@ internal sealed class KktDriver : SerialSocketPort
                 bw = new BinaryWriter(memoryStream);
                 bw.Write((byte)2);
                 WriteString(bw, checkString.PrintText.Text, 40, 0);
-                array = ExchangeFrame(23u, PrimaryAddress, memoryStream, 40000);
+                array = ExchangeFrame(23u, OperatorPassword, memoryStream, 40000);
                 if (CheckResponseError(resultExecute, array, portOpen, true, "Ошибка печати строки:\r\n\r\n"))
                 {
                     return;
@@ -294,7 +294,7 @@ internal sealed class KktDriver : SerialSocketPort
         bw.Write((short)0);
         bw.Write(new byte[] { 0, 0, 0, 0 });
         WriteString(bw, string.Empty, 40, 0);
-        array = ExchangeFrame(133u, PrimaryAddress, memoryStream, 40000);
+        array = ExchangeFrame(133u, OperatorPassword, memoryStream, 40000);
         if (CheckResponseError(resultExecute, array, portOpen, true, "Ошибка закрытия чека:\r\n\r\n"))
         {
             return;
@@ -327,7 +327,7 @@ internal sealed class KktDriver : SerialSocketPort
         byte[] array;
         for (;;)
         {
-            array = ExchangeFrame(17u, PrimaryAddress, new MemoryStream(), 40000);
+            array = ExchangeFrame(17u, OperatorPassword, new MemoryStream(), 40000);
             if (CheckResponseError(null, array, portOpen, false, "Getting Kkm status error:\r\n\r\n"))
             {
                 return;
@@ -339,12 +339,12 @@ internal sealed class KktDriver : SerialSocketPort
                 break;
             }
 
-            ExchangeFrame(136u, PrimaryAddress, new MemoryStream(), 40000);
+            ExchangeFrame(136u, OperatorPassword, new MemoryStream(), 40000);
         }
 
         if (dataCommand.CashierName != null && dataCommand.CashierName != string.Empty)
         {
-            WriteCommandValue(2, cashierIndex, 2, dataCommand.CashierName, 0);
+            WriteTableField(2, cashierIndex, 2, dataCommand.CashierName, 0);
             if (CheckResponseError(resultExecute, null, portOpen, true, "Record cashier name error:\r\n\r\n"))
             {
                 return;
@@ -352,23 +352,23 @@ internal sealed class KktDriver : SerialSocketPort
         }
 
         DateTime now = DateTime.Now;
-        array = ExchangeFrame(34u, SecondaryAddress,
+        array = ExchangeFrame(34u, AdminPassword,
                          new MemoryStream(new byte[] { (byte)now.Day, (byte)now.Month, (byte)(now.Year - 2000) }),
                          40000);
         if (!CheckResponseError(null, array, false, false, StringTable.Get(-955148171)))
         {
-            array = ExchangeFrame(33u, SecondaryAddress,
+            array = ExchangeFrame(33u, AdminPassword,
                              new MemoryStream(new byte[] { (byte)now.Hour, (byte)now.Minute, (byte)now.Second }),
                              40000);
             CheckResponseError(null, array, false, false, StringTable.Get(-955148171));
-            array = ExchangeFrame(35u, SecondaryAddress,
+            array = ExchangeFrame(35u, AdminPassword,
                              new MemoryStream(new byte[] { (byte)now.Day, (byte)now.Month, (byte)(now.Year - 2000) }),
                              40000);
             CheckResponseError(null, array, false, false, StringTable.Get(-955148171));
         }
 
         Error = string.Empty;
-        array = ExchangeFrame(224u, PrimaryAddress, new MemoryStream(), 40000);
+        array = ExchangeFrame(224u, OperatorPassword, new MemoryStream(), 40000);
         if (CheckResponseError(resultExecute, array, portOpen, false, StringTable.Get(-955242563)))
         {
             return;
@@ -403,7 +403,7 @@ internal sealed class KktDriver : SerialSocketPort
         byte[] array;
         for (;;)
         {
-            array = ExchangeFrame(17u, PrimaryAddress, new MemoryStream(), 40000);
+            array = ExchangeFrame(17u, OperatorPassword, new MemoryStream(), 40000);
             if (CheckResponseError(null, array, portOpen, false, "Getting Kkm status error:\r\n\r\n"))
             {
                 return;
@@ -415,19 +415,19 @@ internal sealed class KktDriver : SerialSocketPort
                 break;
             }
 
-            ExchangeFrame(136u, PrimaryAddress, new MemoryStream(), 40000);
+            ExchangeFrame(136u, OperatorPassword, new MemoryStream(), 40000);
         }
 
         if (dataCommand.CashierName != null && dataCommand.CashierName != string.Empty)
         {
-            WriteCommandValue(2, cashierIndex, 2, dataCommand.CashierName, 0);
+            WriteTableField(2, cashierIndex, 2, dataCommand.CashierName, 0);
             if (CheckResponseError(resultExecute, null, portOpen, true, "Record cashier name error:\r\n\r\n"))
             {
                 return;
             }
         }
 
-        array = ExchangeFrame(65u, PrimaryAddress, new MemoryStream(), 40000);
+        array = ExchangeFrame(65u, OperatorPassword, new MemoryStream(), 40000);
         if (CheckResponseError(resultExecute, array, portOpen, false, StringTable.Get(-955242563)))
         {
             return;
@@ -460,14 +460,14 @@ internal sealed class KktDriver : SerialSocketPort
 
         if (dataCommand.CashierName != null && dataCommand.CashierName != string.Empty)
         {
-            WriteCommandValue(2, cashierIndex, 2, dataCommand.CashierName, 0);
+            WriteTableField(2, cashierIndex, 2, dataCommand.CashierName, 0);
             if (CheckResponseError(resultExecute, null, portOpen, true, "Record cashier name error:\r\n\r\n"))
             {
                 return;
             }
         }
 
-        byte[] array = ExchangeFrame(64u, PrimaryAddress, new MemoryStream(), 40000);
+        byte[] array = ExchangeFrame(64u, OperatorPassword, new MemoryStream(), 40000);
         if (CheckResponseError(resultExecute, array, portOpen, false, "Ошибка снятия X-отчета:\r\n\r\n"))
         {
             return;
@@ -498,7 +498,7 @@ internal sealed class KktDriver : SerialSocketPort
         byte[] array;
         for (;;)
         {
-            array = ExchangeFrame(17u, PrimaryAddress, new MemoryStream(), 40000);
+            array = ExchangeFrame(17u, OperatorPassword, new MemoryStream(), 40000);
             if (CheckResponseError(null, array, portOpen, false, "Getting Kkm status error:\r\n\r\n"))
             {
                 return;
@@ -510,19 +510,19 @@ internal sealed class KktDriver : SerialSocketPort
                 break;
             }
 
-            ExchangeFrame(136u, PrimaryAddress, new MemoryStream(), 40000);
+            ExchangeFrame(136u, OperatorPassword, new MemoryStream(), 40000);
         }
 
         if (dataCommand.CashierName != null && dataCommand.CashierName != string.Empty)
         {
-            WriteCommandValue(2, cashierIndex, 2, dataCommand.CashierName, 0);
+            WriteTableField(2, cashierIndex, 2, dataCommand.CashierName, 0);
             if (CheckResponseError(resultExecute, null, portOpen, true, "Record cashier name error:\r\n\r\n"))
             {
                 return;
             }
         }
 
-        array = ExchangeFrame(43536u, PrimaryAddress, new MemoryStream(), 40000);
+        array = ExchangeFrame(43536u, OperatorPassword, new MemoryStream(), 40000);
         if (CheckResponseError(resultExecute, array, portOpen, false, "Выполнение ОФД сверки:\r\n\r\n"))
         {
             return;
@@ -540,7 +540,7 @@ internal sealed class KktDriver : SerialSocketPort
     public override void OpenCashDrawer(NordeTo.Unit.DataCommand dataCommand,
                                         NordeTo.Unit.CommandResult resultExecute)
     {
-        Error = "Функция не поддерживается";
+        Error = NordeTo.Global.NameErrorType.notSuport;
         resultExecute.Status = NordeTo.Unit.ExecuteStatus.Error;
     }
 
@@ -561,7 +561,7 @@ internal sealed class KktDriver : SerialSocketPort
         byte[] array;
         for (;;)
         {
-            array = ExchangeFrame(17u, PrimaryAddress, new MemoryStream(), 40000);
+            array = ExchangeFrame(17u, OperatorPassword, new MemoryStream(), 40000);
             if (CheckResponseError(null, array, portOpen, false, "Getting Kkm status error:\r\n\r\n"))
             {
                 return;
@@ -573,12 +573,12 @@ internal sealed class KktDriver : SerialSocketPort
                 break;
             }
 
-            ExchangeFrame(136u, PrimaryAddress, new MemoryStream(), 40000);
+            ExchangeFrame(136u, OperatorPassword, new MemoryStream(), 40000);
         }
 
         if (dataCommand.CashierName != null && dataCommand.CashierName != string.Empty)
         {
-            WriteCommandValue(2, cashierIndex, 2, dataCommand.CashierName, 0);
+            WriteTableField(2, cashierIndex, 2, dataCommand.CashierName, 0);
             if (CheckResponseError(resultExecute, null, portOpen, true, "Record cashier name error:\r\n\r\n"))
             {
                 return;
@@ -590,7 +590,7 @@ internal sealed class KktDriver : SerialSocketPort
         WriteDecimal(bw, dataCommand.Amount * 100m, 5);
         bw.Write((byte)1);
         bw.Write((byte)0);
-        array = ExchangeFrame(199u, PrimaryAddress, memoryStream, 40000);
+        array = ExchangeFrame(199u, OperatorPassword, memoryStream, 40000);
         if (CheckResponseError(resultExecute, array, portOpen, false, StringTable.Get(-955242047)))
         {
             return;
@@ -622,7 +622,7 @@ internal sealed class KktDriver : SerialSocketPort
         byte[] array;
         for (;;)
         {
-            array = ExchangeFrame(17u, PrimaryAddress, new MemoryStream(), 40000);
+            array = ExchangeFrame(17u, OperatorPassword, new MemoryStream(), 40000);
             if (CheckResponseError(null, array, portOpen, false, "Getting Kkm status error:\r\n\r\n"))
             {
                 return;
@@ -634,12 +634,12 @@ internal sealed class KktDriver : SerialSocketPort
                 break;
             }
 
-            ExchangeFrame(136u, PrimaryAddress, new MemoryStream(), 40000);
+            ExchangeFrame(136u, OperatorPassword, new MemoryStream(), 40000);
         }
 
         if (dataCommand.CashierName != null && dataCommand.CashierName != string.Empty)
         {
-            WriteCommandValue(2, cashierIndex, 2, dataCommand.CashierName, 0);
+            WriteTableField(2, cashierIndex, 2, dataCommand.CashierName, 0);
             if (CheckResponseError(resultExecute, null, portOpen, true, "Record cashier name error:\r\n\r\n"))
             {
                 return;
@@ -651,7 +651,7 @@ internal sealed class KktDriver : SerialSocketPort
         WriteDecimal(bw, dataCommand.Amount * 100m, 5);
         bw.Write((byte)0);
         bw.Write((byte)0);
-        array = ExchangeFrame(199u, PrimaryAddress, memoryStream, 40000);
+        array = ExchangeFrame(199u, OperatorPassword, memoryStream, 40000);
         if (CheckResponseError(resultExecute, array, portOpen, false, StringTable.Get(-955242047)))
         {
             return;
@@ -701,7 +701,7 @@ internal sealed class KktDriver : SerialSocketPort
         {
             if (dataCommand.CashierName != null && dataCommand.CashierName != string.Empty)
             {
-                WriteCommandValue(100, 1, 8, dataCommand.CashierName, 0);
+                WriteTableField(100, 1, 8, dataCommand.CashierName, 0);
                 if (CheckResponseError(resultExecute, null, portOpen, true, string.Empty))
                 {
                     return;
@@ -709,19 +709,19 @@ internal sealed class KktDriver : SerialSocketPort
             }
 
             DateTime now = DateTime.Now;
-            byte[] array = ExchangeFrame(34u, SecondaryAddress,
+            byte[] array = ExchangeFrame(34u, AdminPassword,
                                     new MemoryStream(new byte[]
                                     {
                                         (byte)now.Day, (byte)now.Month, (byte)(now.Year - 2000)
                                     }), 40000);
             CheckResponseError(null, array, false, false, StringTable.Get(-955148171));
             this.Error = string.Empty;
-            array = ExchangeFrame(33u, SecondaryAddress,
+            array = ExchangeFrame(33u, AdminPassword,
                              new MemoryStream(new byte[]
                                  { (byte)now.Hour, (byte)now.Minute, (byte)now.Second }), 40000);
             CheckResponseError(null, array, false, false, StringTable.Get(-955148171));
             this.Error = string.Empty;
-            array = ExchangeFrame(35u, SecondaryAddress,
+            array = ExchangeFrame(35u, AdminPassword,
                              new MemoryStream(new byte[] { (byte)now.Day, (byte)now.Month, (byte)(now.Year - 2000) }),
                              40000);
             CheckResponseError(null, array, false, false, StringTable.Get(-955148171));
@@ -730,7 +730,7 @@ internal sealed class KktDriver : SerialSocketPort
             {
                 if (dataCommand.RegKkmOfd.UrlServerOfd != string.Empty)
                 {
-                    WriteCommandValue(8, 1, 1,
+                    WriteTableField(8, 1, 1,
                              dataCommand.RegKkmOfd.UrlServerOfd + ":" + dataCommand.RegKkmOfd.PortServerOfd, 0);
                     if (CheckResponseError(resultExecute, null, portOpen, false, "Ошибка записи адреса сервера ОФД:\r\n\r\n"))
                     {
@@ -740,7 +740,7 @@ internal sealed class KktDriver : SerialSocketPort
 
                 if (dataCommand.RegKkmOfd.UrlOfd != string.Empty)
                 {
-                    WriteCommandValue(8, 2, 1, dataCommand.RegKkmOfd.UrlOfd, 0);
+                    WriteTableField(8, 2, 1, dataCommand.RegKkmOfd.UrlOfd, 0);
                     if (CheckResponseError(resultExecute, null, portOpen, false, "Error writing URL OFD:\r\n\r\n"))
                     {
                         return;
@@ -749,7 +749,7 @@ internal sealed class KktDriver : SerialSocketPort
 
                 if (dataCommand.RegKkmOfd.NameOFD != string.Empty)
                 {
-                    WriteCommandValue(100, 1, 13, dataCommand.RegKkmOfd.NameOFD, 0);
+                    WriteTableField(100, 1, 13, dataCommand.RegKkmOfd.NameOFD, 0);
                     if (CheckResponseError(resultExecute, null, portOpen, false, "Error loading OFD name:\r\n\r\n"))
                     {
                         return;
@@ -768,7 +768,7 @@ internal sealed class KktDriver : SerialSocketPort
             {
                 if (dataCommand.RegKkmOfd.RegNumber != string.Empty)
                 {
-                    WriteCommandValue(100, 1, 3, dataCommand.RegKkmOfd.RegNumber, 0);
+                    WriteTableField(100, 1, 3, dataCommand.RegKkmOfd.RegNumber, 0);
                     if (CheckResponseError(resultExecute, null, portOpen, false, StringTable.Get(-955241586)))
                     {
                         return;
@@ -777,14 +777,14 @@ internal sealed class KktDriver : SerialSocketPort
 
                 if (dataCommand.RegKkmOfd.InnOrganization != string.Empty)
                 {
-                    WriteCommandValue(100, 1, 1, dataCommand.RegKkmOfd.InnOrganization, 0);
+                    WriteTableField(100, 1, 1, dataCommand.RegKkmOfd.InnOrganization, 0);
                     if (CheckResponseError(resultExecute, null, portOpen, false, "Error writing TIN:\r\n\r\n"))
                     {
                         return;
                     }
                 }
 
-                WriteCommandValue(100, 1, 14, 0, 0);
+                WriteTableField(100, 1, 14, 0, 0);
                 if (CheckResponseError(resultExecute, null, portOpen,
                              false, "Ошибка очистки признака производства по подакцизным товарам:\r\n\r\n"))
                 {
@@ -796,7 +796,7 @@ internal sealed class KktDriver : SerialSocketPort
             {
                 if (dataCommand.RegKkmOfd.InnOfd != string.Empty)
                 {
-                    WriteCommandValue(100, 1, 9, dataCommand.RegKkmOfd.InnOfd, 0);
+                    WriteTableField(100, 1, 9, dataCommand.RegKkmOfd.InnOfd, 0);
                     if (CheckResponseError(resultExecute, null, portOpen, false, StringTable.Get(-955241586)))
                     {
                         return;
@@ -808,7 +808,7 @@ internal sealed class KktDriver : SerialSocketPort
             {
                 if (dataCommand.RegKkmOfd.NameOrganization != string.Empty)
                 {
-                    WriteCommandValue(100, 1, 6, dataCommand.RegKkmOfd.NameOrganization, 0);
+                    WriteTableField(100, 1, 6, dataCommand.RegKkmOfd.NameOrganization, 0);
                     if (CheckResponseError(resultExecute, null, portOpen, false, "Error writing TIN:\r\n\r\n"))
                     {
                         return;
@@ -817,7 +817,7 @@ internal sealed class KktDriver : SerialSocketPort
 
                 if (dataCommand.RegKkmOfd.AddressSettle != string.Empty)
                 {
-                    WriteCommandValue(100, 1, 7, dataCommand.RegKkmOfd.AddressSettle, 0);
+                    WriteTableField(100, 1, 7, dataCommand.RegKkmOfd.AddressSettle, 0);
                     if (CheckResponseError(resultExecute, null, portOpen, false, "Error writing settlement address:\r\n\r\n"))
                     {
                         return;
@@ -826,7 +826,7 @@ internal sealed class KktDriver : SerialSocketPort
 
                 if (dataCommand.RegKkmOfd.PlaceSettle != string.Empty)
                 {
-                    WriteCommandValue(100, 1, 12, dataCommand.RegKkmOfd.PlaceSettle, 0);
+                    WriteTableField(100, 1, 12, dataCommand.RegKkmOfd.PlaceSettle, 0);
                     if (CheckResponseError(resultExecute, null, portOpen, false, "Error during write settlement location:\r\n\r\n"))
                     {
                         return;
@@ -840,7 +840,7 @@ internal sealed class KktDriver : SerialSocketPort
                     length += (byte)(1 << int.Parse(text));
                 }
 
-                WriteCommandValue(100, 1, 4, length, 0);
+                WriteTableField(100, 1, 4, length, 0);
                 if (CheckResponseError(resultExecute, null, portOpen, false, "Ошибка записи системы налогообложения:\r\n\r\n"))
                 {
                     return;
@@ -849,7 +849,7 @@ internal sealed class KktDriver : SerialSocketPort
 
             if (dataCommand.RegKkmOfd.Command == "RegOfdGeneralData" || dataCommand.RegKkmOfd.Command == "RegOfdFn")
             {
-                WriteCommandValue(100, 1, 5, (byte)num, 0);
+                WriteTableField(100, 1, 5, (byte)num, 0);
                 if (CheckResponseError(resultExecute, null, portOpen, false, StringTable.Get(-955147699)))
                 {
                     return;
@@ -858,19 +858,19 @@ internal sealed class KktDriver : SerialSocketPort
 
             if (dataCommand.RegKkmOfd.Command == "RegOfdFn")
             {
-                array = ExchangeFrame(43520u, SecondaryAddress, new MemoryStream(), 40000);
+                array = ExchangeFrame(43520u, AdminPassword, new MemoryStream(), 40000);
             }
             else if (dataCommand.RegKkmOfd.Command == "RegOfdFnClear")
             {
-                array = ExchangeFrame(43552u, SecondaryAddress, new MemoryStream(), 40000);
+                array = ExchangeFrame(43552u, AdminPassword, new MemoryStream(), 40000);
             }
             else if (dataCommand.RegKkmOfd.Command == "RegOfdData")
             {
-                array = ExchangeFrame(43521u, SecondaryAddress, new MemoryStream(), 40000);
+                array = ExchangeFrame(43521u, AdminPassword, new MemoryStream(), 40000);
             }
             else
             {
-                array = ExchangeFrame(43522u, SecondaryAddress, new MemoryStream(), 40000);
+                array = ExchangeFrame(43522u, AdminPassword, new MemoryStream(), 40000);
             }
 
             if (CheckResponseError(resultExecute, array, portOpen, false, "Ошибка записи данных в ККТ:\r\n\r\n"))
@@ -882,7 +882,7 @@ internal sealed class KktDriver : SerialSocketPort
                 try
                 {
                     uint num2 = 0u;
-                    array = ExchangeFrame(43537u, PrimaryAddress, new MemoryStream(), 40000);
+                    array = ExchangeFrame(43537u, OperatorPassword, new MemoryStream(), 40000);
                     if (!CheckResponseError(null, array, false, false, string.Empty) && array.Length >= 7)
                     {
                         num2 = (uint)ReadDecimal(array, 3, 4);
@@ -891,7 +891,7 @@ internal sealed class KktDriver : SerialSocketPort
                     MemoryStream memoryStream = new MemoryStream();
                     BinaryWriter bw = new BinaryWriter(memoryStream);
                     WriteDecimal(bw, num2, 4);
-                    array = ExchangeFrame(43541u, PrimaryAddress, memoryStream, 40000);
+                    array = ExchangeFrame(43541u, OperatorPassword, memoryStream, 40000);
                     if (!CheckResponseError(null, array, false, false, string.Empty))
                     {
                         uint num3 = 0u;
@@ -899,7 +899,7 @@ internal sealed class KktDriver : SerialSocketPort
                         memoryStream = new MemoryStream();
                         bw = new BinaryWriter(memoryStream);
                         WriteDecimal(bw, 1077m, 4);
-                        array = ExchangeFrame(43542u, PrimaryAddress, memoryStream, 40000);
+                        array = ExchangeFrame(43542u, OperatorPassword, memoryStream, 40000);
                         if (!CheckResponseError(null, array, false, false, string.Empty))
                         {
                             num3 = (uint)ReadDecimal(array, 3, 4);
@@ -910,7 +910,7 @@ internal sealed class KktDriver : SerialSocketPort
                         memoryStream = new MemoryStream();
                         bw = new BinaryWriter(memoryStream);
                         WriteDecimal(bw, 1012m, 4);
-                        array = ExchangeFrame(43542u, PrimaryAddress, memoryStream, 40000);
+                        array = ExchangeFrame(43542u, OperatorPassword, memoryStream, 40000);
                         if (!CheckResponseError(null, array, false, false, string.Empty))
                         {
                             minValue = new DateTime(2000 + array[5], array[4], array[3], array[8], array[7], 0);
@@ -962,16 +962,16 @@ internal sealed class KktDriver : SerialSocketPort
             ReadStatusOFD(true, false, false);
         }
 
-        Kkm.LessType1 = ReadTypedValue(5, 2, 1, typeof(string), 0);
-        Kkm.LessType2 = ReadTypedValue(5, 3, 1, typeof(string), 0);
-        Kkm.LessType3 = ReadTypedValue(5, 4, 1, typeof(string), 0);
+        Kkm.LessType1 = ReadTableField(5, 2, 1, typeof(string), 0);
+        Kkm.LessType2 = ReadTableField(5, 3, 1, typeof(string), 0);
+        Kkm.LessType3 = ReadTableField(5, 4, 1, typeof(string), 0);
         Kkm.LessType1 = Kkm.LessType1.Trim();
         Kkm.LessType2 = Kkm.LessType2.Trim();
         Kkm.LessType3 = Kkm.LessType3.Trim();
         base.GetDataKKT(dataCommand, resultExecute);
         GetCheckAndSession(resultExecute);
         resultExecute.Info.SessionState = SessionOpen;
-        byte[] array = ExchangeFrame(26u, PrimaryAddress, new MemoryStream(new byte[] { 1 }), 40000);
+        byte[] array = ExchangeFrame(26u, OperatorPassword, new MemoryStream(new byte[] { 1 }), 40000);
         if (!CheckResponseError(null, array, false, false, string.Empty))
         {
             decimal num = ReadDecimal(array, 3, 6);
@@ -990,7 +990,7 @@ internal sealed class KktDriver : SerialSocketPort
     public static bool CheckConnection(string ipAddress, string port, string portName)
     {
         KktDriver driver = new KktDriver(null, 0);
-        driver.PrimaryAddress = "11111111";
+        driver.OperatorPassword = "11111111";
         if (ipAddress != string.Empty)
         {
             driver.state.kind = SerialSocketPort.PortState.PortKind.Socket;
@@ -1004,7 +1004,7 @@ internal sealed class KktDriver : SerialSocketPort
         }
 
         bool result = false;
-        byte[] array = driver.ExchangeFrame(17u, driver.SecondaryAddress, new MemoryStream(), 200);
+        byte[] array = driver.ExchangeFrame(17u, driver.AdminPassword, new MemoryStream(), 200);
         if (!driver.CheckResponseError(null, array, false, false, "Провал проверки на соотвествие пароля"))
         {
             result = true;
@@ -1022,12 +1022,12 @@ internal sealed class KktDriver : SerialSocketPort
         bool portOpen = false;
         try
         {
-            Kkm.Fn_Number = ReadTypedValue(100, 1, 16, typeof(string), 0);
-            Kkm.UrlOfd = ReadTypedValue(8, 2, 1, typeof(string), 0);
+            Kkm.Fn_Number = ReadTableField(100, 1, 16, typeof(string), 0);
+            Kkm.UrlOfd = ReadTableField(8, 2, 1, typeof(string), 0);
             if (FullInit)
             {
                 Kkm.TaxVariant = string.Empty;
-                byte b = ReadTypedValue(100, 1, 4, typeof(byte), 0);
+                byte b = ReadTableField(100, 1, 4, typeof(byte), 0);
                 int i;
                 for (i = 0; i <= 5; i++)
                 {
@@ -1042,7 +1042,7 @@ internal sealed class KktDriver : SerialSocketPort
                     }
                 }
 
-                string text = ReadTypedValue(8, 1, 1, typeof(string), 0).ToString();
+                string text = ReadTableField(8, 1, 1, typeof(string), 0).ToString();
                 string[] parts = text.Split(new char[] { ':' });
                 if (parts.Length >= 2)
                 {
@@ -1055,22 +1055,22 @@ internal sealed class KktDriver : SerialSocketPort
                     Kkm.PortServerOfd = string.Empty;
                 }
 
-                Kkm.RegNumber = ReadTypedValue(100, 1, 3, typeof(string), 0).ToString();
-                Kkm.InnOfd = ReadTypedValue(100, 1, 9, typeof(string), 0).ToString();
-                Kkm.AddressSettle = ReadTypedValue(100, 1, 7, typeof(string), 0).ToString();
-                Kkm.PlaceSettle = ReadTypedValue(100, 1, 12, typeof(string), 0).ToString();
-                byte num = ReadTypedValue(100, 1, 5, typeof(byte), 1);
+                Kkm.RegNumber = ReadTableField(100, 1, 3, typeof(string), 0).ToString();
+                Kkm.InnOfd = ReadTableField(100, 1, 9, typeof(string), 0).ToString();
+                Kkm.AddressSettle = ReadTableField(100, 1, 7, typeof(string), 0).ToString();
+                Kkm.PlaceSettle = ReadTableField(100, 1, 12, typeof(string), 0).ToString();
+                byte num = ReadTableField(100, 1, 5, typeof(byte), 1);
                 Kkm.EncryptionMode = (num & 1) == 1;
                 Kkm.OfflineMode = (num & 2) == 2;
                 Kkm.AutomaticMode = (num & 4) == 4;
                 Kkm.InternetMode = (num & 32) == 32;
                 Kkm.BSOMode = (num & 16) == 16;
                 Kkm.ServiceMode = (num & 8) == 8;
-                Kkm.NameOFD = ReadTypedValue(100, 1, 13, typeof(string), 0).ToString();
+                Kkm.NameOFD = ReadTableField(100, 1, 13, typeof(string), 0).ToString();
                 IsInitOfd = true;
             }
 
-            array = ExchangeFrame(17u, PrimaryAddress, new MemoryStream(), 40000);
+            array = ExchangeFrame(17u, OperatorPassword, new MemoryStream(), 40000);
             if (CheckResponseError(null, array, portOpen, false, "Getting Kkm status error:\r\n\r\n"))
             {
                 return;
@@ -1088,7 +1088,7 @@ internal sealed class KktDriver : SerialSocketPort
             Kkm.OFD_NumErrorDoc = 0;
             if (Kkm.FN_IsFiscal)
             {
-                array = ExchangeFrame(43540u, PrimaryAddress, new MemoryStream(), 40000);
+                array = ExchangeFrame(43540u, OperatorPassword, new MemoryStream(), 40000);
                 if (CheckResponseError(null, array, portOpen,
                              false, "Check again FN Status:\r\n\r\n"))
                 {
@@ -1115,7 +1115,7 @@ internal sealed class KktDriver : SerialSocketPort
         try
         {
             Error = string.Empty;
-            array = ExchangeFrame(43523u, SecondaryAddress, new MemoryStream(), 40000);
+            array = ExchangeFrame(43523u, AdminPassword, new MemoryStream(), 40000);
             if (!CheckResponseError(null, array, false, false, string.Empty))
             {
                 uint num2 = 1u;
@@ -1145,14 +1145,14 @@ internal sealed class KktDriver : SerialSocketPort
             memoryStream = new MemoryStream();
             bw = new BinaryWriter(memoryStream);
             WriteDecimal(bw, decimal.One, 4);
-            array = ExchangeFrame(43541u, PrimaryAddress, memoryStream, 40000);
+            array = ExchangeFrame(43541u, OperatorPassword, memoryStream, 40000);
             if (!CheckResponseError(null, array, false, false, string.Empty))
             {
                 Kkm.OFD_DateErrorDoc = default(DateTime);
                 memoryStream = new MemoryStream();
                 bw = new BinaryWriter(memoryStream);
                 WriteDecimal(bw, 1189m, 4);
-                array = ExchangeFrame(43542u, PrimaryAddress, memoryStream, 40000);
+                array = ExchangeFrame(43542u, OperatorPassword, memoryStream, 40000);
                 if (!CheckResponseError(null, array, false, false, string.Empty))
                 {
                     Kkm.FfdVersion = array[3];
@@ -1183,10 +1183,10 @@ internal sealed class KktDriver : SerialSocketPort
         }
     }
 
-    public override void GetCheckAndSession(NordeTo.Unit.CommandResult tag)
+    public override void GetCheckAndSession(NordeTo.Unit.CommandResult resultExecute)
     {
-        tag.CheckNumber = int.Parse("65535");
-        tag.SessionNumber = 0;
+        resultExecute.CheckNumber = 65535;
+        resultExecute.SessionNumber = 0;
     }
 
     public bool SendBarcode(NordeTo.Unit.DataCommand.PrintBarcode dataCommand)
@@ -1201,7 +1201,7 @@ internal sealed class KktDriver : SerialSocketPort
                 memoryStream = new MemoryStream();
                 binaryWriter = new BinaryWriter(memoryStream);
                 WriteDecimal(binaryWriter, long.Parse(dataCommand.Barcode), 5);
-                array = ExchangeFrame(194u, SecondaryAddress, memoryStream, 40000);
+                array = ExchangeFrame(194u, AdminPassword, memoryStream, 40000);
                 if (CheckResponseError(null, array, false, false, "Error printing barcode:\r\n\r\n"))
                 {
                     return false;
@@ -1215,15 +1215,15 @@ internal sealed class KktDriver : SerialSocketPort
         return true;
     }
 
-    public dynamic ReadTypedValue(int block, int index, int field, Type type, int typevar)
+    public dynamic ReadTableField(int table, int row, int field, Type type, int typevar)
     {
         MemoryStream memoryStream = new MemoryStream();
         BinaryWriter binaryWriter = new BinaryWriter(memoryStream);
-        binaryWriter.Write((byte)block);
-        binaryWriter.Write((short)index);
+        binaryWriter.Write((byte)table);
+        binaryWriter.Write((short)row);
         binaryWriter.Write((byte)field);
-        byte[] array = ExchangeFrame(43551u, PrimaryAddress, memoryStream, 40000);
-        if (!CheckResponseError(null, array, false, false, "Getting field (block.index.field) Kkm status error:\r\n\r\n"))
+        byte[] array = ExchangeFrame(43551u, OperatorPassword, memoryStream, 40000);
+        if (!CheckResponseError(null, array, false, false, "Getting field (table.row.field) Kkm status error:\r\n\r\n"))
         {
             if (type == typeof(byte))
             {
@@ -1279,9 +1279,9 @@ internal sealed class KktDriver : SerialSocketPort
         return null;
     }
 
-    public bool WriteCommandValue(int block, int index, int field, dynamic data, int typevar)
+    public bool WriteTableField(int table, int row, int field, dynamic data, int length)
     {
-        byte b = ReadTypedValue(1, ArgumentLengths[block], 4 + field, typeof(byte), 0);
+        byte b = ReadTableField(1, TableRows[table], 4 + field, typeof(byte), 0);
         int num = 0;
         switch (b)
         {
@@ -1298,8 +1298,8 @@ internal sealed class KktDriver : SerialSocketPort
 
         MemoryStream memoryStream = new MemoryStream();
         BinaryWriter binaryWriter = new BinaryWriter(memoryStream);
-        binaryWriter.Write((byte)block);
-        binaryWriter.Write((short)index);
+        binaryWriter.Write((byte)table);
+        binaryWriter.Write((short)row);
         binaryWriter.Write((byte)field);
         binaryWriter.Write(b);
         if (b != 4 && b != 0)
@@ -1317,22 +1317,22 @@ internal sealed class KktDriver : SerialSocketPort
         {
             if (data.GetType() != typeof(string))
             {
-                WriteString(binaryWriter, data.ToString(), typevar, 0);
+                WriteString(binaryWriter, data.ToString(), length, 0);
             }
             else
             {
-                WriteString(binaryWriter, data, typevar, 0);
+                WriteString(binaryWriter, data, length, 0);
             }
         }
 
         byte[] cmdData;
-        if (block == 100)
+        if (table == 100)
         {
-            cmdData = ExchangeFrame(43550u, SecondaryAddress, memoryStream, 40000);
+            cmdData = ExchangeFrame(43550u, AdminPassword, memoryStream, 40000);
         }
         else
         {
-            cmdData = ExchangeFrame(43550u, PrimaryAddress, memoryStream, 40000);
+            cmdData = ExchangeFrame(43550u, OperatorPassword, memoryStream, 40000);
         }
 
         if (CheckResponseError(null, cmdData, false, false, "Write KKT field error:\r\n\r\n"))
@@ -1408,7 +1408,7 @@ internal sealed class KktDriver : SerialSocketPort
         }
     }
 
-    public byte[] ExchangeFrame(uint cmd, string password, MemoryStream data, int delayMe)
+    public byte[] ExchangeFrame(uint cmd, string password, MemoryStream data, int timeout)
     {
         byte[] array;
         int num = 0;
@@ -1439,14 +1439,14 @@ internal sealed class KktDriver : SerialSocketPort
             array = null;
             try
             {
-                SetReadTimeout(delayMe);
+                SetReadTimeout(timeout);
                 SendFrame(cmd, password, data);
                 if (Error != string.Empty)
                 {
                     return new byte[0];
                 }
 
-                array = ReadResponse(delayMe);
+                array = ReadResponse(timeout);
                 if (Error != string.Empty)
                 {
                     return new byte[0];
@@ -1612,13 +1612,13 @@ internal sealed class KktDriver : SerialSocketPort
         return true;
     }
 
-    public byte[] ReadResponse(int responseTimeAwait)
+    public byte[] ReadResponse(int timeout)
     {
         Error = string.Empty;
         byte b = 0;
         MemoryStream memoryStream = new MemoryStream();
         BinaryWriter binaryWriter = new BinaryWriter(memoryStream);
-        SetReadTimeout(responseTimeAwait);
+        SetReadTimeout(timeout);
         SetWriteTimeout(500);
         if (state.kind == SerialSocketPort.PortState.PortKind.Serial)
         {
@@ -1751,15 +1751,15 @@ internal sealed class KktDriver : SerialSocketPort
         return base.PortClose();
     }
 
-    public bool CheckResponseError(NordeTo.Unit.CommandResult tag, byte[] result, bool portOpen, bool start, string errorMessage)
+    public bool CheckResponseError(NordeTo.Unit.CommandResult resultExecute, byte[] result, bool portOpen, bool cancelCheck, string errorMessage)
     {
         if (Error != string.Empty)
         {
-            if (start)
+            if (cancelCheck)
             {
                 string error = Error;
                 Error = string.Empty;
-                ExchangeFrame(136u, PrimaryAddress, new MemoryStream(), 40000);
+                ExchangeFrame(136u, OperatorPassword, new MemoryStream(), 40000);
                 Error = error;
             }
 
@@ -1768,9 +1768,9 @@ internal sealed class KktDriver : SerialSocketPort
                 PortClose();
             }
 
-            if (tag != null)
+            if (resultExecute != null)
             {
-                tag.Status = NordeTo.Unit.ExecuteStatus.Error;
+                resultExecute.Status = NordeTo.Unit.ExecuteStatus.Error;
                 Error = errorMessage + "Response Error:\r\n\r\n" + Error + "\r\n\r\nSee Console-Log\r\n";
             }
 
@@ -1791,11 +1791,11 @@ internal sealed class KktDriver : SerialSocketPort
         if (result != null && result[num] != 0)
         {
             BuildErrorMessage(result[num], errorMessage, result);
-            if (start)
+            if (cancelCheck)
             {
                 string error2 = Error;
                 Error = string.Empty;
-                ExchangeFrame(136u, PrimaryAddress, new MemoryStream(), 40000);
+                ExchangeFrame(136u, OperatorPassword, new MemoryStream(), 40000);
                 Error = error2;
             }
 
@@ -1804,9 +1804,9 @@ internal sealed class KktDriver : SerialSocketPort
                 PortClose();
             }
 
-            if (tag != null)
+            if (resultExecute != null)
             {
-                tag.Status = NordeTo.Unit.ExecuteStatus.Error;
+                resultExecute.Status = NordeTo.Unit.ExecuteStatus.Error;
             }
 
             return true;
@@ -2032,7 +2032,7 @@ internal sealed class KktDriver : SerialSocketPort
 
         if (errorCode == 57)
         {
-            byte[] array = ExchangeFrame(17u, PrimaryAddress, new MemoryStream(), 40000);
+            byte[] array = ExchangeFrame(17u, OperatorPassword, new MemoryStream(), 40000);
             if (!CheckResponseError(null, array, false, false, "Ошибка получения статуса ФН:\r\n\r\n"))
             {
                 if ((array[16] & 1) > 0)
@@ -2083,6 +2083,6 @@ internal sealed class KktDriver : SerialSocketPort
         BinaryWriter binaryWriter = new BinaryWriter(memoryStream);
         binaryWriter.Write((byte)1);
         WriteString(binaryWriter, "3N231003", 17, 32);
-        ExchangeFrame(65568u, SecondaryAddress, memoryStream, 40000);
+        ExchangeFrame(65568u, AdminPassword, memoryStream, 40000);
     }
 }
