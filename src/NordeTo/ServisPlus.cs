@@ -242,7 +242,7 @@ namespace NordeTo
         {
             Thread t = new Thread(() => _RegisterCheck(DataCommand, RezultCommand));
             t.Start();
-            if (!t.Join((Int32)DataCommand.Timeout))
+            if (!t.Join(DataCommand.Timeout))
             {
                 t.Abort();                                                  //чек не уложился в Timeout: прерываем поток чека (он отменяет чек) и ждем, пока он освободит порт
                 t.Join();
@@ -519,8 +519,8 @@ namespace NordeTo
         }
         public static bool TestCommunication(object Socket)
         {
-            Byte[] PING = new Byte[] { (byte)(0x02), (byte)(0x50), (byte)(0x4f), (byte)(0x4e), (byte)(0x45), (byte)(0x20), (byte)(0x41),(byte)(0x30), (byte)0x03,(byte)0x34,(byte)0x36 };
-            Byte[] SendPING = new Byte[] { (byte)(0x02), (byte)(0x20), (byte)(0x41), (byte)(0x30), (byte)(0x30) };
+            Byte[] PING = new Byte[] { 0x02, 0x50, 0x4f, 0x4e, 0x45, 0x20, 0x41, 0x30, 0x03, 0x34, 0x36 };
+            Byte[] SendPING = new Byte[] { 0x02, 0x20, 0x41, 0x30, 0x30 };
             if (Socket is Socket)
             {
                 try
@@ -720,8 +720,7 @@ namespace NordeTo
                 Int32 Bcc = 0;
                 for (int i = 1; i < buffer.Length; i++)
                 {
-                    Int32 ss = buffer[i];
-                    Bcc = Bcc ^ ss;
+                    Bcc = Bcc ^ buffer[i];
                 }
                 bwr.Write(enc.GetBytes(String.Format("{0:X2}", Bcc)));
                 //--------------------------
@@ -796,8 +795,7 @@ namespace NordeTo
             Int32 Bcc = 0;
             for (Int32 i = 0; i < frame1.Length; i++)
             {
-                int ss = frame1[i];
-                Bcc ^= ss;
+                Bcc ^= frame1[i];
             }
             if (Bcc != control) Error = ("Ошибка.Фрейм некорректен");
 
