@@ -28,8 +28,8 @@ namespace NordeTo
         }
 
        static string Status = string.Empty;
-       static int PoortCount = 0;
-       static System.Text.StringBuilder Oughtput = new System.Text.StringBuilder();
+       static int PortCount = 0;
+       static System.Text.StringBuilder Output = new System.Text.StringBuilder();
        static List<string> Ports = new List<string>();
        static device[] devices = null;
 
@@ -110,8 +110,8 @@ namespace NordeTo
         }
         public static void CalcCom()
         {
-            PoortCount = 0;
-            Oughtput.Clear();
+            PortCount = 0;
+            Output.Clear();
             Ports.Clear();
             foreach (KeyValuePair<int, Unit> unit in Global.UnitManager.Units)
             {
@@ -124,8 +124,8 @@ namespace NordeTo
                 }
 
             }
-            PoortCount = Ports.Count;
-            devices = new device[PoortCount];
+            PortCount = Ports.Count;
+            devices = new device[PortCount];
             int index = 0;
             foreach(string el  in Ports)
             {
