@@ -13,23 +13,23 @@ namespace NordeTo
 			if (HasFn == false)
 				return;
 			Error = string.Empty;
-			bool id = PortOpen();
-			if (IsCommandBad(null, null, id) == true)
+			bool OpenPort = PortOpen();
+			if (IsCommandBad(null, null, OpenPort) == true)
 				return;
-			byte[] i;
+			byte[] answer;
 			Kkm.Fn_Number = GetValueInRegistr(47, 0, 0, typeof(string), 16, 0);
 			if (Error != string.Empty)
 			{
-				i = RunCommand((byte)0xA4, new MemoryStream(new byte[] { 0x31 }));
-				if (IsCommandBad(null, i, false, false, StringTable.Get(-955239647)) == false)
+				answer = RunCommand(0xA4, new MemoryStream(new byte[] { 0x31 }));
+				if (IsCommandBad(null, answer, false, false, StringTable.Get(-955239647)) == false)
 				{
-					Kkm.Fn_Number = StringFromStream(i, 2, 16);
+					Kkm.Fn_Number = StringFromStream(answer, 2, 16);
 				}
 				Error = string.Empty;
 			}
 			if (EnterMode(4) == false)
 			{
-				if (id == true)
+				if (OpenPort == true)
 				{
 					PortClose();
 				}
@@ -37,25 +37,25 @@ namespace NordeTo
 			}
 			Kkm.UrlOfd = InvokeByName(GetValueInTable(19, 1, 6, typeof(string)), StringTable.Get(-955239700));
 			Kkm.UrlServerOfd = InvokeByName(GetValueInTable(19, 1, 1, typeof(string)), StringTable.Get(-955239700));
-			byte[] @if = GetValueInTable(19, 1, 2, typeof(byte[]), 2); Kkm.PortServerOfd = (((@if[2] << 8) + @if[3])).ToString();
+			byte[] portField = GetValueInTable(19, 1, 2, typeof(byte[]), 2); Kkm.PortServerOfd = (((portField[2] << 8) + portField[3])).ToString();
 			EnterMode(0);
 			if (Full == true & IsFullOfdStatusRead == false)
 			{
-				i = RunCommand((byte)0xA4, new MemoryStream(new byte[] { 0x43 }));
+				answer = RunCommand(0xA4, new MemoryStream(new byte[] { 0x43 }));
 				for (int ic = 1; ic < 20; ic++)
 				{
-					byte[] @is = RunCommand((byte)0xA4, new MemoryStream(new byte[] { 0x43, (byte)ic }));
-					if (@is.Length <= 40) { break; }
-					i = @is;
+					byte[] registration = RunCommand(0xA4, new MemoryStream(new byte[] { 0x43, (byte)ic }));
+					if (registration.Length <= 40) { break; }
+					answer = registration;
 				}
 				Error = string.Empty;
-				if (i.Length > 40)
+				if (answer.Length > 40)
 				{
 					Kkm.TaxVariant = string.Empty;
-					byte on = i[39];
+					byte taxBits = answer[39];
 					for (int ic = 0; ic <= 5; ic++)
 					{
-						if (((on >> ic) & 1) == 1)
+						if (((taxBits >> ic) & 1) == 1)
 						{
 							if (Kkm.TaxVariant != string.Empty)
 							{
@@ -64,20 +64,20 @@ namespace NordeTo
 							Kkm.TaxVariant += ic.ToString();
 						}
 					}
-					Kkm.RegNumber = StringFromStream(i, 18, 20, true).Trim();
-					Kkm.EncryptionMode = (i[40] & 1) > 0;
-					Kkm.OfflineMode = (i[40] & 2) > 0;
-					Kkm.AutomaticMode = (i[40] & 4) > 0;
-					Kkm.ServiceMode = (i[40] & 8) > 0;
-					Kkm.BSOMode = (i[40] & 16) > 0;
-					Kkm.InternetMode = (i[40] & 32) > 0;
+					Kkm.RegNumber = StringFromStream(answer, 18, 20, true).Trim();
+					Kkm.EncryptionMode = (answer[40] & 1) > 0;
+					Kkm.OfflineMode = (answer[40] & 2) > 0;
+					Kkm.AutomaticMode = (answer[40] & 4) > 0;
+					Kkm.ServiceMode = (answer[40] & 8) > 0;
+					Kkm.BSOMode = (answer[40] & 16) > 0;
+					Kkm.InternetMode = (answer[40] & 32) > 0;
 				}
 				Kkm.InnOfd = InvokeByName(ReadProp(1017, typeof(string)), StringTable.Get(-955239700));
 				Kkm.AddressSettle = InvokeByName(ReadProp(1009, typeof(string)), StringTable.Get(-955239700));
-				byte[] @in = RunCommand((byte)0xA4, new MemoryStream(new byte[] { 0x32 }));
-				if (IsCommandBad(null, @in) == false)
+				byte[] fnAnswer = RunCommand(0xA4, new MemoryStream(new byte[] { 0x32 }));
+				if (IsCommandBad(null, fnAnswer) == false)
 				{
-					Kkm.FN_Status = (byte)(@in[2] & 0b00001111);
+					Kkm.FN_Status = (byte)(fnAnswer[2] & 0b00001111);
 				}
 				else
 				{
@@ -88,12 +88,12 @@ namespace NordeTo
 			}
 			Kkm.FN_IsFiscal = false;
 			Kkm.FN_MemOverflowl = false;
-			i = RunCommand((byte)0xA4, new MemoryStream(new byte[] { 0x30 }));
-			if (IsCommandBad(null, i) == false)
+			answer = RunCommand(0xA4, new MemoryStream(new byte[] { 0x30 }));
+			if (IsCommandBad(null, answer) == false)
 			{
-				Kkm.FN_Status = (byte)(i[2] & 0b00001111);
-				if (i[2] == 3) { Kkm.FN_IsFiscal = true; }
-				if ((i[6] & 0b00000100) == 0b00000100) { Kkm.FN_MemOverflowl = true; }
+				Kkm.FN_Status = (byte)(answer[2] & 0b00001111);
+				if (answer[2] == 3) { Kkm.FN_IsFiscal = true; }
+				if ((answer[6] & 0b00000100) == 0b00000100) { Kkm.FN_MemOverflowl = true; }
 			}
 			else
 			{
@@ -101,12 +101,12 @@ namespace NordeTo
 				Error = string.Empty;
 			}
 			Kkm.FN_DateEnd = new DateTime();
-			i = RunCommand((byte)0xA4, new MemoryStream(new byte[] { 0x32 }));
-			if (IsCommandBad(null, i) == false)
+			answer = RunCommand(0xA4, new MemoryStream(new byte[] { 0x32 }));
+			if (IsCommandBad(null, answer) == false)
 			{
 				try
 				{
-					Kkm.FN_DateEnd = new DateTime(2000 + i[2], i[3], i[4]);
+					Kkm.FN_DateEnd = new DateTime(2000 + answer[2], answer[3], answer[4]);
 				}
 				catch
 				{
@@ -118,13 +118,13 @@ namespace NordeTo
 			}
 			Kkm.OFD_NumErrorDoc = 0;
 			Kkm.OFD_DateErrorDoc = new DateTime();
-			i = RunCommand((byte)0xA4, new MemoryStream(new byte[] { 0x20 }));
-			if (IsCommandBad(null, i) == false)
+			answer = RunCommand(0xA4, new MemoryStream(new byte[] { 0x20 }));
+			if (IsCommandBad(null, answer) == false)
 			{
-				Kkm.OFD_NumErrorDoc = (i[5] << 8) + i[4];
+				Kkm.OFD_NumErrorDoc = (answer[5] << 8) + answer[4];
 				try
 				{
-					Kkm.OFD_DateErrorDoc = new DateTime(2000 + i[10], i[11], i[12], i[13], i[14], 0);
+					Kkm.OFD_DateErrorDoc = new DateTime(2000 + answer[10], answer[11], answer[12], answer[13], answer[14], 0);
 				}
 				catch
 				{
@@ -134,139 +134,138 @@ namespace NordeTo
 			{
 				Error = string.Empty;
 			}
-			i = RunCommand((byte)0xA4, new MemoryStream(new byte[] { 0x21, 0x1 }));
-			if (IsCommandBad(null, i) == true)
+			answer = RunCommand(0xA4, new MemoryStream(new byte[] { 0x21, 0x1 }));
+			if (IsCommandBad(null, answer) == true)
 			{
 				Error = string.Empty;
 			}
-			int caf = GetValueInRegistr(43, 0, 0, typeof(Int32), 3, 0); string st = caf.ToString(StringTable.Get(-955239781)); StringBuilder cag = new StringBuilder(); string sss = st.Substring(0, 2);
-			if (sss == StringTable.Get(-955239792)) // 00
+			int ofdStatus = GetValueInRegistr(43, 0, 0, typeof(Int32), 3, 0); string ofdStatusDigits = ofdStatus.ToString(StringTable.Get(-955239781)); StringBuilder ofdErrors = new StringBuilder(); string code = ofdStatusDigits.Substring(0, 2);
+			if (code == StringTable.Get(-955239792)) // 00
 			{
-				cag.Append(StringTable.Get(-955239763)); // Ошибка формирования ФПД 
-				cag.Append(StringTable.Get(-955239926));
+				ofdErrors.Append(StringTable.Get(-955239763)); // Ошибка формирования ФПД 
+				ofdErrors.Append(StringTable.Get(-955239926));
 			}
-			else if (sss == StringTable.Get(-955239799)) // 01
+			else if (code == StringTable.Get(-955239799)) // 01
 			{
-				cag.Append(StringTable.Get(-955239933)); // Ошибка в параметрах ФПД 
-				cag.Append(StringTable.Get(-955239926));
+				ofdErrors.Append(StringTable.Get(-955239933)); // Ошибка в параметрах ФПД 
+				ofdErrors.Append(StringTable.Get(-955239926));
 			}
-			else if (sss == StringTable.Get(-955239802)) // 02
+			else if (code == StringTable.Get(-955239802)) // 02
 			{
-				cag.Append(StringTable.Get(-955239038)); // Не хватает памяти для хранения ФПД 
-				cag.Append(StringTable.Get(-955239926));
+				ofdErrors.Append(StringTable.Get(-955239038)); // Не хватает памяти для хранения ФПД 
+				ofdErrors.Append(StringTable.Get(-955239926));
 			}
-			else if (sss == StringTable.Get(-955239745)) // 03
+			else if (code == StringTable.Get(-955239745)) // 03
 			{
-				cag.Append(StringTable.Get(-955239071)); // Ошибка преобразования 
-				cag.Append(StringTable.Get(-955239926));
+				ofdErrors.Append(StringTable.Get(-955239071)); // Ошибка преобразования 
+				ofdErrors.Append(StringTable.Get(-955239926));
 			}
-			else if (sss == StringTable.Get(-955239756)) // 04
+			else if (code == StringTable.Get(-955239756)) // 04
 			{
-				cag.Append(StringTable.Get(-955239176)); // Не введены регистрационные данные ККТ 
-				cag.Append(StringTable.Get(-955239926));
+				ofdErrors.Append(StringTable.Get(-955239176)); // Не введены регистрационные данные ККТ 
+				ofdErrors.Append(StringTable.Get(-955239926));
 			}
-			cag.Append(StringTable.Get(-955239926));
-			sss = st.Substring(2, 2);
-			if (sss == StringTable.Get(-955239792)) // 00
+			ofdErrors.Append(StringTable.Get(-955239926));
+			code = ofdStatusDigits.Substring(2, 2);
+			if (code == StringTable.Get(-955239792)) // 00
 			{
-				cag.Append(StringTable.Get(-955239342)); // Ошибок нет 
-				cag.Append(StringTable.Get(-955239926));
+				ofdErrors.Append(StringTable.Get(-955239342)); // Ошибок нет 
+				ofdErrors.Append(StringTable.Get(-955239926));
 			}
-			else if (sss == StringTable.Get(-955239799)) // 01
+			else if (code == StringTable.Get(-955239799)) // 01
 			{
-				cag.Append(StringTable.Get(-955239415)); // Не совпадает ИНН в регистрационных данных и в параметрах ККТ 
-				cag.Append(StringTable.Get(-955239926));
+				ofdErrors.Append(StringTable.Get(-955239415)); // Не совпадает ИНН в регистрационных данных и в параметрах ККТ 
+				ofdErrors.Append(StringTable.Get(-955239926));
 			}
-			else if (sss == StringTable.Get(-955239802)) // 02
+			else if (code == StringTable.Get(-955239802)) // 02
 			{
-				cag.Append(StringTable.Get(-955238412)); // ИНН в Таблице_15/1017 имеет неверный формат 
-				cag.Append(StringTable.Get(-955239926));
+				ofdErrors.Append(StringTable.Get(-955238412)); // ИНН в Таблице_15/1017 имеет неверный формат 
+				ofdErrors.Append(StringTable.Get(-955239926));
 			}
-			else if (sss == StringTable.Get(-955239745)) // 03
+			else if (code == StringTable.Get(-955239745)) // 03
 			{
-				cag.Append(StringTable.Get(-955238465)); // Не заполнен ИНН в Таблице_15/1017 
-				cag.Append(StringTable.Get(-955239926));
+				ofdErrors.Append(StringTable.Get(-955238465)); // Не заполнен ИНН в Таблице_15/1017 
+				ofdErrors.Append(StringTable.Get(-955239926));
 			}
-			else if (sss == StringTable.Get(-955239756)) // 04
+			else if (code == StringTable.Get(-955239756)) // 04
 			{
-				cag.Append(StringTable.Get(-955238586)); // Нет подключения к ОФД 
-				cag.Append(StringTable.Get(-955239926));
+				ofdErrors.Append(StringTable.Get(-955238586)); // Нет подключения к ОФД 
+				ofdErrors.Append(StringTable.Get(-955239926));
 			}
-			else if (sss == StringTable.Get(-955239259)) // 05
+			else if (code == StringTable.Get(-955239259)) // 05
 			{
-				cag.Append(StringTable.Get(-955238643)); // В таблице_15/1009 нет адреса для проверки чеков в интернете 
-				cag.Append(StringTable.Get(-955239926));
+				ofdErrors.Append(StringTable.Get(-955238643)); // В таблице_15/1009 нет адреса для проверки чеков в интернете 
+				ofdErrors.Append(StringTable.Get(-955239926));
 			}
-			sss = st.Substring(4, 2);
-			if (sss == StringTable.Get(-955239792)) // 00
+			code = ofdStatusDigits.Substring(4, 2);
+			if (code == StringTable.Get(-955239792)) // 00
 			{
-				cag.Append(StringTable.Get(-955238761)); // Ошибок нет 
-				cag.Append(StringTable.Get(-955239926));
+				ofdErrors.Append(StringTable.Get(-955238761)); // Ошибок нет 
+				ofdErrors.Append(StringTable.Get(-955239926));
 			}
-			else if (sss == StringTable.Get(-955239799)) // 01
+			else if (code == StringTable.Get(-955239799)) // 01
 			{
-				cag.Append(StringTable.Get(-955238820));
-				cag.Append(StringTable.Get(-955239926));
+				ofdErrors.Append(StringTable.Get(-955238820));
+				ofdErrors.Append(StringTable.Get(-955239926));
 			}
-			else if (sss == StringTable.Get(-955239802)) // 02
+			else if (code == StringTable.Get(-955239802)) // 02
 			{
-				cag.Append(StringTable.Get(-955238887)); // ИНН в Таблице_15/1017 имеет неверный формат 
-				cag.Append(StringTable.Get(-955239926));
+				ofdErrors.Append(StringTable.Get(-955238887)); // ИНН в Таблице_15/1017 имеет неверный формат 
+				ofdErrors.Append(StringTable.Get(-955239926));
 			}
-			else if (sss == StringTable.Get(-955239745)) // 03
+			else if (code == StringTable.Get(-955239745)) // 03
 			{
-				cag.Append(StringTable.Get(-955238856)); // Не заполнен ИНН в Таблице_15/1017 
-				cag.Append(StringTable.Get(-955239926));
+				ofdErrors.Append(StringTable.Get(-955238856)); // Не заполнен ИНН в Таблице_15/1017 
+				ofdErrors.Append(StringTable.Get(-955239926));
 			}
-			else if (sss == StringTable.Get(-955239756)) // 04
+			else if (code == StringTable.Get(-955239756)) // 04
 			{
-				cag.Append(StringTable.Get(-955237923));
-				cag.Append(StringTable.Get(-955239926));
+				ofdErrors.Append(StringTable.Get(-955237923));
+				ofdErrors.Append(StringTable.Get(-955239926));
 			}
-			else if (sss == StringTable.Get(-955239259)) // 05
+			else if (code == StringTable.Get(-955239259)) // 05
 			{
-				cag.Append(StringTable.Get(-955238002));
-				cag.Append(StringTable.Get(-955239926));
+				ofdErrors.Append(StringTable.Get(-955238002));
+				ofdErrors.Append(StringTable.Get(-955239926));
 			}
-			else if (sss == StringTable.Get(-955238662))
+			else if (code == StringTable.Get(-955238662))
 			{
-				cag.Append(StringTable.Get(-955238057));
-				cag.Append(StringTable.Get(-955239926));
+				ofdErrors.Append(StringTable.Get(-955238057));
+				ofdErrors.Append(StringTable.Get(-955239926));
 			}
-			else if (sss == StringTable.Get(-955238669)) // 07
+			else if (code == StringTable.Get(-955238669)) // 07
 			{
-				cag.Append(StringTable.Get(-955238122)); // Ошибка связи с ФН 
-				cag.Append(StringTable.Get(-955239926));
+				ofdErrors.Append(StringTable.Get(-955238122)); // Ошибка связи с ФН 
+				ofdErrors.Append(StringTable.Get(-955239926));
 			}
-			else if (sss == StringTable.Get(-955238680)) // 08
+			else if (code == StringTable.Get(-955238680)) // 08
 			{
-				cag.Append(StringTable.Get(-955238179)); // Таймаут в ответ на запрос в ФН 
-				cag.Append(StringTable.Get(-955239926));
+				ofdErrors.Append(StringTable.Get(-955238179)); // Таймаут в ответ на запрос в ФН 
+				ofdErrors.Append(StringTable.Get(-955239926));
 			}
-			else if (sss == StringTable.Get(-955238687)) // 06
+			else if (code == StringTable.Get(-955238687)) // 06
 			{
-				cag.Append(StringTable.Get(-955238258)); // Ошибка связи с ОФД 
-				cag.Append(StringTable.Get(-955239926));
+				ofdErrors.Append(StringTable.Get(-955238258)); // Ошибка связи с ОФД 
+				ofdErrors.Append(StringTable.Get(-955239926));
 			}
-			else if (sss == StringTable.Get(-955238754))
+			else if (code == StringTable.Get(-955238754))
 			{
-				cag.Append(StringTable.Get(-955238313)); // Нет связи с БСО 
-				cag.Append(StringTable.Get(-955239926));
+				ofdErrors.Append(StringTable.Get(-955238313)); // Нет связи с БСО 
+				ofdErrors.Append(StringTable.Get(-955239926));
 			}
-			Kkm.OFD_Error = cag.ToString();
+			Kkm.OFD_Error = ofdErrors.ToString();
 			if (Kkm.OFD_Error == StringTable.Get(-955239926)) { Kkm.OFD_Error = string.Empty; }
 			if (ReadInfoReg == true)
 			{
 				try
 				{
-					i = null;
-					i = RunCommand((byte)0xA4, new MemoryStream(new byte[] { 0x43, 0x01 }));
-					DateTime cai = new DateTime(2000 + i[2], i[3], i[4], i[5], i[6], 0);
-					uint folowfr, folowfd;
-					folowfr = i[42] + (((uint)i[43]) << 8) + (((uint)i[44]) << 16) + (((uint)i[45]) << 24);
-					folowfd = i[46] + (((uint)i[47]) << 8) + (((uint)i[48]) << 16) + (((uint)i[49]) << 24);
+					answer = RunCommand(0xA4, new MemoryStream(new byte[] { 0x43, 0x01 }));
+					DateTime registrationTime = new DateTime(2000 + answer[2], answer[3], answer[4], answer[5], answer[6], 0);
+					uint fiscalDocNumber, fiscalSign;
+					fiscalDocNumber = answer[42] + (((uint)answer[43]) << 8) + (((uint)answer[44]) << 16) + (((uint)answer[45]) << 24);
+					fiscalSign = answer[46] + (((uint)answer[47]) << 8) + (((uint)answer[48]) << 16) + (((uint)answer[49]) << 24);
 					Error = string.Empty;
-					Kkm.InfoRegKkt = StringTable.Get(-955241224) + cai.ToString(StringTable.Get(-955241233)) + StringTable.Get(-955241322) + folowfr.ToString(StringTable.Get(-955242532)) + StringTable.Get(-955241339) + folowfd.ToString(StringTable.Get(-955242532));
+					Kkm.InfoRegKkt = StringTable.Get(-955241224) + registrationTime.ToString(StringTable.Get(-955241233)) + StringTable.Get(-955241322) + fiscalDocNumber.ToString(StringTable.Get(-955242532)) + StringTable.Get(-955241339) + fiscalSign.ToString(StringTable.Get(-955242532));
 				}
 				catch (Exception)
 				{
@@ -275,7 +274,7 @@ namespace NordeTo
 			}
 			LastCommandTime = DateTime.Now;
 			IsFullOfdStatusRead = Full;
-			if (id == true)
+			if (OpenPort == true)
 			{
 				PortClose();
 			}
@@ -289,35 +288,35 @@ namespace NordeTo
 		}
 		public override void GetCheckAndSession(Unit.CommandResult RezultCommand)
 		{
-			int cont = 0; bool sm = false;
+			int checkNumber = 0; bool checkNumberFromFn = false;
 			if (HasFn == true)
 			{
 				Error = string.Empty;
-				cont = GetValueInRegistr(53, 0, 0, typeof(Int32), 3, 0);
+				checkNumber = GetValueInRegistr(53, 0, 0, typeof(Int32), 3, 0);
 				if (Error != string.Empty)
 				{
 					Error = string.Empty;
 				}
 				else
 				{
-					sm = true;
+					checkNumberFromFn = true;
 				}
 			}
-			if ((HasFn == false) || (sm == false))
+			if ((HasFn == false) || (checkNumberFromFn == false))
 			{
-				cont = GetValueInRegistr(19, 0, 0, typeof(Int32), 2, 2);
+				checkNumber = GetValueInRegistr(19, 0, 0, typeof(Int32), 2, 2);
 			}
 			if (IsCommandBad(RezultCommand, null, false, false, StringTable.Get(-955237401)) == true) // Пересмена не требуется 
 			{
 				return;
 			}
-			int sess = GetValueInRegistr(21, 0, 0, typeof(Int32), 2, 0) + 1;
+			int sessionNumber = GetValueInRegistr(21, 0, 0, typeof(Int32), 2, 0) + 1;
 			if (IsCommandBad(RezultCommand, null, false, false, StringTable.Get(-955237542)) == true) // Пересмена не требуется 
 			{
 				return;
 			}
-			RezultCommand.CheckNumber = cont;
-			RezultCommand.SessionNumber = sess;
+			RezultCommand.CheckNumber = checkNumber;
+			RezultCommand.SessionNumber = sessionNumber;
 		}
 	}
 }
