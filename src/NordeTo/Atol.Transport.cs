@@ -185,7 +185,7 @@ namespace NordeTo
         {
             NeedResult = true;
             // если не определен ресурс передачи
-            if (state.kind == 0)
+            if (state.kind == PortState.PortKind.None)
             {
                 // ставим ошибку
                 Error = "не определен ресурс передачи";
@@ -223,11 +223,11 @@ namespace NordeTo
                     {
                         TaskId = 0;
                     }
-                    ms = v3SendFrame(Command, 0xC1, (byte)TrFlag, Msg);
+                    ms = v3SendFrame(Command, Cb_Add, TrFlag, Msg);
                 }
-                else if (TrCommand == 0xC4)
+                else if (TrCommand == Cb_Abort)
                 {
-                    ms = v3SendFrame((byte)0, 0xC4, 0, null);
+                    ms = v3SendFrame(0, Cb_Abort, 0, null);
                 }
             }
             // если вернулась ошибка
@@ -254,7 +254,7 @@ namespace NordeTo
                 if (TrCommand == 0)
                 {
                     // получить пакет
-                    arr = v3GetFrame(NeedResult, TransmitSequence, TaskId, ms, Timeout, 0xC1);
+                    arr = v3GetFrame(NeedResult, TransmitSequence, TaskId, ms, Timeout, Cb_Add);
                 }
                 else
                 {
@@ -670,10 +670,10 @@ namespace NordeTo
                 // контрольная сумма
                 int iKKL = 0xFF;
                 // записываем маркер
-                binf.Write((byte)0xFE);
+                binf.Write(Upr_STX);
                 // считаем размер пакета
                 int post = 0;
-                if (TrCommand == 0xC1)
+                if (TrCommand == Cb_Add)
                 {
                     // код транспортной команды (1)
                     // TrFlag (1)
@@ -682,15 +682,15 @@ namespace NordeTo
                     // код команды (1)
                     post = 1 + 1 + 1 + 2 + 1 + (int)Data.Length;
                 }
-                else if (TrCommand == 0xC2 || TrCommand == 0xC3)
+                else if (TrCommand == Cb_Ack || TrCommand == Cb_Req)
                 {
                     post = 1 + 1;
                 }
-                else if (TrCommand == 0xC4)
+                else if (TrCommand == Cb_Abort)
                 {
                     post = 1;
                 }
-                else if (TrCommand == 0xC5)
+                else if (TrCommand == Cb_AckAdd)
                 {
                     post = 1 + 2 + 1;
                 }
@@ -707,7 +707,7 @@ namespace NordeTo
                 // считаем контрольную сумму
                 iKKL = AtolCalcCRC(iKKL, (byte)TrCommand);
                 // если большая команда записываем данные пользователя
-                if (TrCommand == 0xC1)
+                if (TrCommand == Cb_Add)
                 {
                     // ридер для записи данных в выходной буфер
                     var bin = new System.IO.BinaryReader(Data);
@@ -739,17 +739,17 @@ namespace NordeTo
                         }
                         var nb = arr1[0];
                         // проверка маркера
-                        if (nb == 0xFE)
+                        if (nb == Upr_STX)
                         {
-                            binf.Write((byte)0xFD);
-                            binf.Write((byte)0xEE);
+                            binf.Write(Upr_ESC);
+                            binf.Write(Upr_TSTX);
                             // считаем контрольную сумму
                             iKKL = AtolCalcCRC(iKKL, (byte)nb);
                         }
-                        else if (nb == 0xFD)
+                        else if (nb == Upr_ESC)
                         {
-                            binf.Write((byte)0xFD);
-                            binf.Write((byte)0xED);
+                            binf.Write(Upr_ESC);
+                            binf.Write(Upr_TESC);
                             // считаем контрольную сумму
                             iKKL = AtolCalcCRC(iKKL, (byte)nb);
                         }
@@ -761,7 +761,7 @@ namespace NordeTo
                         }
                     }
                 }
-                else if (TrCommand == 0xC2 || TrCommand == 0xC3)
+                else if (TrCommand == Cb_Ack || TrCommand == Cb_Req)
                 {
                     // записываем дополнительный флаг
                     binf.Write((byte)TrFlag);
@@ -769,15 +769,15 @@ namespace NordeTo
                     iKKL = AtolCalcCRC(iKKL, (byte)TrFlag);
                 }
                 // записываем контрольную сумму
-                if ((byte)iKKL == 0xFE)
+                if ((byte)iKKL == Upr_STX)
                 {
-                    binf.Write((byte)0xFD);
-                    binf.Write((byte)0xEE);
+                    binf.Write(Upr_ESC);
+                    binf.Write(Upr_TSTX);
                 }
-                else if ((byte)iKKL == 0xFD)
+                else if ((byte)iKKL == Upr_ESC)
                 {
-                    binf.Write((byte)0xFD);
-                    binf.Write((byte)0xED);
+                    binf.Write(Upr_ESC);
+                    binf.Write(Upr_TESC);
                 }
                 else
                 {
@@ -862,7 +862,7 @@ namespace NordeTo
                         // пишем в лог
                         log.WriteError("пропадает ответное подтверждение");
                         // запрашиваем повторно
-                        v3SendFrame(0, 0xC3, (byte)TIdFrame, null);
+                        v3SendFrame(0, Cb_Req, TIdFrame, null);
                         Pass = 3;
                         ErrorCode++;
                     }
@@ -915,7 +915,7 @@ namespace NordeTo
                 // если пакет принят
                 else if (IsReceived)
                 {
-                    if (Reply == 161 || Reply == 162 || Reply == 168)
+                    if (Reply == St_Pending || Reply == St_InProgress || Reply == St_Waiting)
                     {
                         if (Pass != 3)
                         {
@@ -928,12 +928,12 @@ namespace NordeTo
                             return tBuff;
                         }
                     }
-                    else if (Reply == 163)
+                    else if (Reply == St_Result)
                     {
                         // выходим
                         return Receive.ToArray();
                     }
-                    else if (Reply == 166)
+                    else if (Reply == St_AsyncResult)
                     {
                         // проверка пакета
                         if (LastData == TIdFrame)
@@ -942,16 +942,16 @@ namespace NordeTo
                             return Receive.ToArray();
                         }
                     }
-                    else if (Reply == 164 || Reply == 167)
+                    else if (Reply == St_Error || Reply == St_AsyncError)
                     {
                         // очищаем очередь
-                        RunCommand(0, null, true, 0xC4, 5000);
+                        RunCommand(0, null, true, Cb_Abort, 5000);
                         // выходим
                         return Receive.ToArray();
                     }
-                    else if (Reply == 165)
+                    else if (Reply == St_Stopped)
                     {
-                        if (TrCommand == 0xC4)
+                        if (TrCommand == Cb_Abort)
                         {
                             // выходим
                             return Receive.ToArray();
@@ -959,10 +959,10 @@ namespace NordeTo
                         // пишем в лог
                         log.WriteError("ККМ не готова к передаче данных");
                         // запрашиваем повторно
-                        v3SendFrame((byte)0, 0xC3, LastData, null);
+                        v3SendFrame(0, Cb_Req, LastData, null);
                         Pass = 3;
                     }
-                    else if (Reply == 178 || Reply == 179 || Reply == 180)
+                    else if (Reply == E_AlreadyExists || Reply == E_NotFound || Reply == E_IllegalValue)
                     {
                         // ставим ошибку
                         Error = "ккм не выдал ответ";
@@ -973,7 +973,7 @@ namespace NordeTo
                         // выходим
                         return tBuff;
                     }
-                    else if (Reply == 177)
+                    else if (Reply == E_Overflow)
                     {
                         // есть ли данные в выходном буффере
                         if (OldMs != null)
@@ -985,7 +985,7 @@ namespace NordeTo
                             // очищаем буфер на атоле и выходим
                             if (n3SendCount > 10)
                             {
-                                RunCommand(0, null, true, 0xC4, 5000);
+                                RunCommand(0, null, true, Cb_Abort, 5000);
                                 // ставим ошибку
                                 Error = "Команда не исполнилась на ККТ";
                                 // меняем состояние на ошибка
@@ -1039,7 +1039,7 @@ namespace NordeTo
                     {
                         bVal = ReadByteWithTimeout(false);
                     }
-                    while (bVal != 0xFE);
+                    while (bVal != Upr_STX);
                     // длина пакета
                     bVal = ReadByteWithTimeout(false);
                     LenHigh = ReadByteWithTimeout(false);
@@ -1060,19 +1060,19 @@ namespace NordeTo
                         {
                             bVal = ReadByteWithTimeout(false);
                             // проверяем маркер экранирования
-                            if (bVal == 0xFD)
+                            if (bVal == Upr_ESC)
                             {
                                 tr = true;
                             }
                             // проверяем следующий байт
-                            else if (tr && bVal == 0xEE)
+                            else if (tr && bVal == Upr_TSTX)
                             {
-                                bVal = 0xFE;
+                                bVal = Upr_STX;
                                 break;
                             }
-                            else if (tr && bVal == 0xED)
+                            else if (tr && bVal == Upr_TESC)
                             {
-                                bVal = 0xFD;
+                                bVal = Upr_ESC;
                                 break;
                             }
                             else if (!tr)
@@ -1102,7 +1102,7 @@ namespace NordeTo
                         {
                             if (backMsg == false)
                             {
-                                if (Reply == 165 || Reply == 180 || Reply == 177 || Reply == 166 || Reply == 167)
+                                if (Reply == St_Stopped || Reply == E_IllegalValue || Reply == E_Overflow || Reply == St_AsyncResult || Reply == St_AsyncError)
                                 {
                                     LastData = bVal;
                                     backMsg = true;
@@ -1168,7 +1168,7 @@ namespace NordeTo
         public override bool PortOpen()
         {
             // проверяем что есть ресурс
-            if (state.kind == 0)
+            if (state.kind == PortState.PortKind.None)
             {
                 // выход
                 Error = "не определен ресурс передачи";
@@ -1182,7 +1182,7 @@ namespace NordeTo
             if (!IsResoutcePortNotEmpty && state.Connected && Protocol == enProtocol.Version3)
             {
                 // очищаем очередь
-                RunCommand(0, null, true, 0xC4, 5000);
+                RunCommand(0, null, true, Cb_Abort, 5000);
                 IsCheckOpen = false;
             }
             // возвращаем результат
@@ -1195,7 +1195,7 @@ namespace NordeTo
         public override bool PortClose()
         {
             // проверяем что есть ресурс
-            if (state.kind == 0)
+            if (state.kind == PortState.PortKind.None)
             {
                 // выход
                 Error = "не определен ресурс передачи";
@@ -1212,7 +1212,7 @@ namespace NordeTo
                     RunCommand(0x59, new System.IO.MemoryStream(), true, 0, 1000);
                     Error = ErrText;
                 }
-                RunCommand(0, null, true, 0xC4, 1000);
+                RunCommand(0, null, true, Cb_Abort, 1000);
             }
             // проверяем что порт открыт
             if (state.Connected)

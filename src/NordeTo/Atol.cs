@@ -336,7 +336,7 @@ namespace NordeTo
             if (Protocol == enProtocol.Null || Protocol == enProtocol.Auto)
             {
                 Protocol = enProtocol.Version3;
-                RunCommand(0x00, null, true, 0xC4, 300);
+                RunCommand(0x00, null, true, Cb_Abort, 300);
                 if (Error != string.Empty)
                 {
                     Protocol = enProtocol.Version2;
