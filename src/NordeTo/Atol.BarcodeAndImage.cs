@@ -77,7 +77,7 @@ namespace NordeTo
                 binaryWriter.Write((byte)0);
             }
             StringToStream(binaryWriter, value, 500, -1);
-            byte[] array = RunCommand(Convert.ToByte(193), memoryStream, true, 0, 5000);
+            byte[] array = RunCommand(193, memoryStream, true, 0, 5000);
             if (array.Length != 0 && IsCommandBad(null, array, false, false, StringTable.Get(-955239516), false))
             {
                 base.Error = string.Empty;
@@ -104,7 +104,7 @@ namespace NordeTo
                 }
                 binaryWriter.Write((byte)((text.Length == 0) ? 0 : 128));
                 StringToStream(binaryWriter, value, 500, -1);
-                array = RunCommand(Convert.ToByte(194), memoryStream, true, 0, 5000);
+                array = RunCommand(194, memoryStream, true, 0, 5000);
                 if (IsCommandBad(null, array, false, false, StringTable.Get(-955239516), false))
                 {
                     return false;
@@ -120,47 +120,47 @@ namespace NordeTo
                 return true;
             }
             byte b = 1;
-            short num = 0;
+            short lineBytes = 0;
             switch (IdModel)
             {
-                case 30:
-                    num = 34;
+                case Dvc_FPrint_02K:
+                    lineBytes = 34;
                     b = 32;
                     break;
-                case 31:
-                    num = 42;
+                case Dvc_FPrint_03K:
+                    lineBytes = 42;
                     b = 32;
                     break;
-                case 32:
-                    num = 57;
+                case Dvc_FPrint_88K:
+                    lineBytes = 57;
                     b = 32;
                     break;
-                case 33:
-                    num = 40;
+                case Dvc_BIXOLON_01:
+                    lineBytes = 40;
                     b = 32;
                     break;
-                case 35:
-                    num = 48;
+                case Dvc_FPrint_5200K:
+                    lineBytes = 48;
                     b = 32;
                     break;
-                case 47:
-                    num = 48;
+                case Dvc_FPrint_55K:
+                    lineBytes = 48;
                     break;
-                case 52:
-                    num = 66;
+                case Dvc_FPrint_22K:
+                    lineBytes = 66;
                     break;
-                case 51:
-                    num = 42;
+                case Dvc_FPrint_11ПТК:
+                    lineBytes = 42;
                     break;
-                case 53:
-                    num = 66;
+                case Dvc_FPrint_77ПТК:
+                    lineBytes = 66;
                     break;
                 default:
                     {
                         byte[] value = GetValueInRegistr(24, 0, 0, typeof(byte[]), 0, 0);
                         if (value.Length >= 6)
                         {
-                            num = (short)(IntFromStream(value, 3, 2) / 8L);
+                            lineBytes = (short)(IntFromStream(value, 3, 2) / 8L);
                         }
                         else
                         {
@@ -172,56 +172,56 @@ namespace NordeTo
 
             PrintJobImage barcodeImage = null;
             string s = PrintBarCode.BarcodeType.ToUpper();
-            int num2;
-            int num3;
-            int num4;
-            int num5;
-            int num6;
-            int num7;
-            int num8;
-            int num9;
-            int num10;
-            int num11;
-            int num12;
-            int num13;
-            if (num * 8 >= 320)
+            int row;
+            int column;
+            int ean13Width;
+            int ean13Height;
+            int code39Width;
+            int code39Height;
+            int code128Width;
+            int code128Height;
+            int pdf417Width;
+            int pdf417Height;
+            int qrWidth;
+            int qrHeight;
+            if (lineBytes * 8 >= 320)
             {
-                num4 = 240;
-                num5 = 80;
-                num6 = 320;
-                num7 = 80;
-                num8 = 320;
-                num9 = 80;
-                num10 = 320;
-                num11 = 136;
-                num12 = 200;
-                num13 = 200;
+                ean13Width = 240;
+                ean13Height = 80;
+                code39Width = 320;
+                code39Height = 80;
+                code128Width = 320;
+                code128Height = 80;
+                pdf417Width = 320;
+                pdf417Height = 136;
+                qrWidth = 200;
+                qrHeight = 200;
             }
-            else if (num * 8 >= 272)
+            else if (lineBytes * 8 >= 272)
             {
-                num4 = 240;
-                num5 = 80;
-                num6 = 272;
-                num7 = 64;
-                num8 = 272;
-                num9 = 64;
-                num10 = 272;
-                num11 = 120;
-                num12 = 200;
-                num13 = 200;
+                ean13Width = 240;
+                ean13Height = 80;
+                code39Width = 272;
+                code39Height = 64;
+                code128Width = 272;
+                code128Height = 64;
+                pdf417Width = 272;
+                pdf417Height = 120;
+                qrWidth = 200;
+                qrHeight = 200;
             }
             else
             {
-                num4 = 200;
-                num5 = 72;
-                num6 = 240;
-                num7 = 56;
-                num8 = 240;
-                num9 = 56;
-                num10 = 240;
-                num11 = 104;
-                num12 = 160;
-                num13 = 160;
+                ean13Width = 200;
+                ean13Height = 72;
+                code39Width = 240;
+                code39Height = 56;
+                code128Width = 240;
+                code128Height = 56;
+                pdf417Width = 240;
+                pdf417Height = 104;
+                qrWidth = 160;
+                qrHeight = 160;
             }
             if (b != 1 && (s == StringTable.Get(-955239509) || s == StringTable.Get(-955239502)))
             {
@@ -229,35 +229,35 @@ namespace NordeTo
             }
             if (s == StringTable.Get(-955239546))
             {
-                barcodeImage = BarcodeFactory.BuildBarcode(PrintBarCode.BarcodeType, PrintBarCode.Barcode, num4, num5);
+                barcodeImage = BarcodeFactory.BuildBarcode(PrintBarCode.BarcodeType, PrintBarCode.Barcode, ean13Width, ean13Height);
             }
             else if (s == StringTable.Get(-955239615))
             {
-                barcodeImage = BarcodeFactory.BuildBarcode(PrintBarCode.BarcodeType, PrintBarCode.Barcode, num6, num7);
+                barcodeImage = BarcodeFactory.BuildBarcode(PrintBarCode.BarcodeType, PrintBarCode.Barcode, code39Width, code39Height);
             }
             else if (s == StringTable.Get(-955239566))
             {
-                barcodeImage = BarcodeFactory.BuildBarcode(PrintBarCode.BarcodeType, PrintBarCode.Barcode, num8, num9);
+                barcodeImage = BarcodeFactory.BuildBarcode(PrintBarCode.BarcodeType, PrintBarCode.Barcode, code128Width, code128Height);
             }
             else if (s == StringTable.Get(-955239509))
             {
-                barcodeImage = BarcodeFactory.BuildBarcode(PrintBarCode.BarcodeType, PrintBarCode.Barcode, num10, num11);
+                barcodeImage = BarcodeFactory.BuildBarcode(PrintBarCode.BarcodeType, PrintBarCode.Barcode, pdf417Width, pdf417Height);
             }
             else if (s == StringTable.Get(-955239502))
             {
-                barcodeImage = BarcodeFactory.BuildBarcode(PrintBarCode.BarcodeType, PrintBarCode.Barcode, num12, num13);
+                barcodeImage = BarcodeFactory.BuildBarcode(PrintBarCode.BarcodeType, PrintBarCode.Barcode, qrWidth, qrHeight);
             }
             if (barcodeImage != null)
             {
-                int num14 = barcodeImage.Width / 8;
-                int num15 = 0;
-                int num16 = barcodeImage.Height;
+                int bytesPerRow = barcodeImage.Width / 8;
+                int firstRow = 0;
+                int endRow = barcodeImage.Height;
                 if (b != 1)
                 {
-                    num15 = num16 / 2;
-                    num16 = num15 + 2;
+                    firstRow = endRow / 2;
+                    endRow = firstRow + 2;
                 }
-                for (num2 = num15; num2 < num16; num2++)
+                for (row = firstRow; row < endRow; row++)
                 {
                     System.IO.MemoryStream memoryStream = new System.IO.MemoryStream();
                     System.IO.BinaryWriter binaryWriter = new System.IO.BinaryWriter(memoryStream);
@@ -265,22 +265,22 @@ namespace NordeTo
                     binaryWriter.Write((byte)0);
                     binaryWriter.Write(b);
                     binaryWriter.Write((byte)0);
-                    binaryWriter.Write((byte)((num * 8 - barcodeImage.Width) / 2));
-                    for (num3 = 0; num3 < num14; num3++)
+                    binaryWriter.Write((byte)((lineBytes * 8 - barcodeImage.Width) / 2));
+                    for (column = 0; column < bytesPerRow; column++)
                     {
-                        byte b2 = barcodeImage.Data[num2 * num14 + num3];
-                        int num17 = 0;
-                        num17 += (((b2 & 1) != 0) ? 128 : 0);
-                        num17 += (((b2 & 2) != 0) ? 64 : 0);
-                        num17 += (((b2 & 4) != 0) ? 32 : 0);
-                        num17 += (((b2 & 8) != 0) ? 16 : 0);
-                        num17 += (((b2 & 16) != 0) ? 8 : 0);
-                        num17 += (((b2 & 32) != 0) ? 4 : 0);
-                        num17 += (((b2 & 64) != 0) ? 2 : 0);
-                        num17 += (((b2 & 128) != 0) ? 1 : 0);
-                        binaryWriter.Write((byte)num17);
+                        byte pixels = barcodeImage.Data[row * bytesPerRow + column];
+                        int mirrored = 0;
+                        mirrored += (((pixels & 1) != 0) ? 128 : 0);
+                        mirrored += (((pixels & 2) != 0) ? 64 : 0);
+                        mirrored += (((pixels & 4) != 0) ? 32 : 0);
+                        mirrored += (((pixels & 8) != 0) ? 16 : 0);
+                        mirrored += (((pixels & 16) != 0) ? 8 : 0);
+                        mirrored += (((pixels & 32) != 0) ? 4 : 0);
+                        mirrored += (((pixels & 64) != 0) ? 2 : 0);
+                        mirrored += (((pixels & 128) != 0) ? 1 : 0);
+                        binaryWriter.Write((byte)mirrored);
                     }
-                    byte[] array = RunCommand(Convert.ToByte(142), memoryStream, true, 0, 5000);
+                    byte[] array = RunCommand(142, memoryStream, true, 0, 5000);
                     if (array.Length != 0 && IsCommandBad(null, array, false, true, StringTable.Get(-955239572), false))
                     {
                         return false;
@@ -293,47 +293,47 @@ namespace NordeTo
         public bool PrintImage(Unit.DataCommand.PrintImage PrintImage)
         {
             byte b = 1;
-            short num = 0;
+            short lineBytes = 0;
             switch (IdModel)
             {
-                case 30:
-                    num = 34;
+                case Dvc_FPrint_02K:
+                    lineBytes = 34;
                     b = 32;
                     break;
-                case 31:
-                    num = 42;
+                case Dvc_FPrint_03K:
+                    lineBytes = 42;
                     b = 32;
                     break;
-                case 32:
-                    num = 57;
+                case Dvc_FPrint_88K:
+                    lineBytes = 57;
                     b = 32;
                     break;
-                case 33:
-                    num = 40;
+                case Dvc_BIXOLON_01:
+                    lineBytes = 40;
                     b = 32;
                     break;
-                case 35:
-                    num = 48;
+                case Dvc_FPrint_5200K:
+                    lineBytes = 48;
                     b = 32;
                     break;
-                case 47:
-                    num = 48;
+                case Dvc_FPrint_55K:
+                    lineBytes = 48;
                     break;
-                case 52:
-                    num = 66;
+                case Dvc_FPrint_22K:
+                    lineBytes = 66;
                     break;
-                case 51:
-                    num = 42;
+                case Dvc_FPrint_11ПТК:
+                    lineBytes = 42;
                     break;
-                case 53:
-                    num = 66;
+                case Dvc_FPrint_77ПТК:
+                    lineBytes = 66;
                     break;
                 default:
                     {
                         byte[] value = GetValueInRegistr(24, 0, 0, typeof(byte[]), 0, 0);
                         if (value.Length >= 6)
                         {
-                            num = (short)(IntFromStream(value, 3, 2) / 8L);
+                            lineBytes = (short)(IntFromStream(value, 3, 2) / 8L);
                         }
                         else
                         {
@@ -348,14 +348,14 @@ namespace NordeTo
             memoryStream.Position = 0;
             using System.Drawing.Image image = System.Drawing.Image.FromStream(memoryStream, true);
             using System.Drawing.Bitmap bitmap = new System.Drawing.Bitmap(image);
-            int num2 = image.Width / 8;
-            int num3 = 0;
+            int bytesPerRow = image.Width / 8;
+            int firstRow = 0;
             int height = image.Height;
             if (b != 1)
             {
                 return false;
             }
-            for (int i = num3; i < height; i++)
+            for (int i = firstRow; i < height; i++)
             {
                 System.IO.MemoryStream memoryStream2 = new System.IO.MemoryStream();
                 System.IO.BinaryWriter binaryWriter = new System.IO.BinaryWriter(memoryStream2);
@@ -363,26 +363,26 @@ namespace NordeTo
                 binaryWriter.Write((byte)0);
                 binaryWriter.Write(b);
                 binaryWriter.Write((byte)0);
-                binaryWriter.Write((byte)Math.Max(0, (num * 8 - image.Width) / 2));
-                for (int j = 0; j < num2; j++)
+                binaryWriter.Write((byte)Math.Max(0, (lineBytes * 8 - image.Width) / 2));
+                for (int j = 0; j < bytesPerRow; j++)
                 {
-                    int num4 = 0;
+                    int pixels = 0;
                     for (int k = 0; k < 8; k++)
                     {
-                        num4 += (byte)(((bitmap.GetPixel(j * 8 + k, i).GetBrightness() > 0.5) ? 0 : 1) << k);
+                        pixels += (byte)(((bitmap.GetPixel(j * 8 + k, i).GetBrightness() > 0.5) ? 0 : 1) << k);
                     }
-                    int num5 = 0;
-                    num5 += (((num4 & 1) != 0) ? 128 : 0);
-                    num5 += (((num4 & 2) != 0) ? 64 : 0);
-                    num5 += (((num4 & 4) != 0) ? 32 : 0);
-                    num5 += (((num4 & 8) != 0) ? 16 : 0);
-                    num5 += (((num4 & 16) != 0) ? 8 : 0);
-                    num5 += (((num4 & 32) != 0) ? 4 : 0);
-                    num5 += (((num4 & 64) != 0) ? 2 : 0);
-                    num5 += (((num4 & 128) != 0) ? 1 : 0);
-                    binaryWriter.Write((byte)num5);
+                    int mirrored = 0;
+                    mirrored += (((pixels & 1) != 0) ? 128 : 0);
+                    mirrored += (((pixels & 2) != 0) ? 64 : 0);
+                    mirrored += (((pixels & 4) != 0) ? 32 : 0);
+                    mirrored += (((pixels & 8) != 0) ? 16 : 0);
+                    mirrored += (((pixels & 16) != 0) ? 8 : 0);
+                    mirrored += (((pixels & 32) != 0) ? 4 : 0);
+                    mirrored += (((pixels & 64) != 0) ? 2 : 0);
+                    mirrored += (((pixels & 128) != 0) ? 1 : 0);
+                    binaryWriter.Write((byte)mirrored);
                 }
-                array = RunCommand(Convert.ToByte(142), memoryStream2, false, 0, 5000);
+                array = RunCommand(142, memoryStream2, false, 0, 5000);
                 if (array.Length != 0 && IsCommandBad(null, array, false, true, StringTable.Get(-955239572), false))
                 {
                     return false;
