@@ -448,15 +448,15 @@ namespace NordeTo
                 case 0xEE:
                     try
                     {
-                        byte[] ByteValue;
-                        ByteValue = GetValueInRegistr(55, 0, 0, typeof(byte[]), 0, 0);
+                        byte[] ErrorRegister;
+                        ErrorRegister = GetValueInRegistr(55, 0, 0, typeof(byte[]), 0, 0);
 
-                        if (ByteValue.Length >= 8)
+                        if (ErrorRegister.Length >= 8)
                         {
                             int ErrorDevice, ErrorToBlocks;
 
-                            ErrorDevice = (ByteValue[4] << 8) | ByteValue[5];
-                            ErrorToBlocks = (ByteValue[6] << 8) | ByteValue[7];
+                            ErrorDevice = (ErrorRegister[4] << 8) | ErrorRegister[5];
+                            ErrorToBlocks = (ErrorRegister[6] << 8) | ErrorRegister[7];
 
                             switch (ErrorDevice)
                             {

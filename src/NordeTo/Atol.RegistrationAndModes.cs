@@ -332,18 +332,18 @@ namespace NordeTo
                 ReadStatusOFD();
             }
             //чтение в блоке тлв
-            byte[] vTLVSet = GetValueInRegistr(18, 0, 0, typeof(byte[]));
-            SessionOpen = vTLVSet[2] == 0 ? 1 : 2;
+            byte[] vAnswer = GetValueInRegistr(18, 0, 0, typeof(byte[]));
+            SessionOpen = vAnswer[2] == 0 ? 1 : 2;
             //дата и время смены
-            DateTime vDateMaker = new DateTime(
-                2000 + (int)IntFromStream(vTLVSet, 5, 1),
-                (int)IntFromStream(vTLVSet, 4, 1),
-                (int)IntFromStream(vTLVSet, 3, 1),
-                (int)IntFromStream(vTLVSet, 6, 1),
-                (int)IntFromStream(vTLVSet, 7, 1),
-                (int)IntFromStream(vTLVSet, 8, 1)
+            DateTime vShiftEnd = new DateTime(
+                2000 + (int)IntFromStream(vAnswer, 5, 1),
+                (int)IntFromStream(vAnswer, 4, 1),
+                (int)IntFromStream(vAnswer, 3, 1),
+                (int)IntFromStream(vAnswer, 6, 1),
+                (int)IntFromStream(vAnswer, 7, 1),
+                (int)IntFromStream(vAnswer, 8, 1)
                 );
-            if (SessionOpen != 1 && vDateMaker < DateTime.Now)
+            if (SessionOpen != 1 && vShiftEnd < DateTime.Now)
             {
                 SessionOpen = 3;
             }
@@ -352,13 +352,13 @@ namespace NordeTo
             {
                 Kkm.OFD_NumErrorDoc = 0;
                 Kkm.OFD_DateErrorDoc = new DateTime();
-                vTLVSet = this.RunCommand(0xA4, new MemoryStream(new byte[] { 0x20 }), true);
-                if (!this.IsCommandBad(null, vTLVSet, false, false))
+                vAnswer = this.RunCommand(0xA4, new MemoryStream(new byte[] { 0x20 }), true);
+                if (!this.IsCommandBad(null, vAnswer, false, false))
                 {
-                    Kkm.OFD_NumErrorDoc = (vTLVSet[5] << 8) + vTLVSet[4];
+                    Kkm.OFD_NumErrorDoc = (vAnswer[5] << 8) + vAnswer[4];
                     try
                     {
-                        Kkm.OFD_DateErrorDoc = new DateTime(2000 + vTLVSet[10], vTLVSet[11], vTLVSet[12], vTLVSet[13], vTLVSet[14], 0);
+                        Kkm.OFD_DateErrorDoc = new DateTime(2000 + vAnswer[10], vAnswer[11], vAnswer[12], vAnswer[13], vAnswer[14], 0);
                     }
                     catch
                     {
@@ -370,10 +370,10 @@ namespace NordeTo
                 }
             }
             Kkm.PaperOver = false;
-            vTLVSet = this.RunCommand(0x3F, new MemoryStream(), true);
-            if (vTLVSet.Length > 14)
+            vAnswer = this.RunCommand(0x3F, new MemoryStream(), true);
+            if (vAnswer.Length > 14)
             {
-                Kkm.PaperOver = (vTLVSet[9] & 0x08) == 0;
+                Kkm.PaperOver = (vAnswer[9] & 0x08) == 0;
             }
             if (!EnterMode(4))
             {
@@ -396,10 +396,10 @@ namespace NordeTo
             GetCheckAndSession(RezultCommand);
             RezultCommand.Info.SessionState = SessionOpen;           
             //сумма в кассе
-            vTLVSet = this.RunCommand(0x4D, new MemoryStream(), true);
-            if (!this.IsCommandBad(null, vTLVSet, false, false))
+            vAnswer = this.RunCommand(0x4D, new MemoryStream(), true);
+            if (!this.IsCommandBad(null, vAnswer, false, false))
             {
-                long vVal = IntFromStream(vTLVSet, 1, 7);
+                long vVal = IntFromStream(vAnswer, 1, 7);
                 RezultCommand.Info.BalanceCash = (decimal)vVal / 100;
             }
             //если порт был закрыт закрываем
@@ -437,7 +437,7 @@ namespace NordeTo
             {
                 return false;
             }
-            vKkm.RunCommand(0x00, null, true, 0xC4, 300);
+            vKkm.RunCommand(0x00, null, true, Cb_Abort, 300);
             if (!vKkm.IsCommandBad(null, null, false, false, null, false))
             {
                 vRez = true; //прошла команда новой версии
