@@ -279,7 +279,7 @@ internal static class StringTable
         { -955223736, "ФН: некорректный реквизит, переданный ККТ в ФН" }, // 0208h
         { -955223917, "ФН: сообщение от ОФД не может быть принято" }, // 0209h
 
-        // ---- KktDriver (Kkm_Atol_20_4.cs) ----
+        // ---- KktDriver ----
         { -955244851, "T" }, // connection kind: TCP
         { -955244859, "C" }, // connection kind: COM
         { -955244789, "Port" }, // parameter key: COM port name

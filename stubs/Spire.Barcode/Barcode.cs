@@ -1,5 +1,5 @@
 // Stand-in replacement for Spire.Barcode, written for this project: Spire.Barcode is a commercial
-// library that NuGet does not serve. It has only the members BarcodeFactory (ConvertToBMP.cs) uses
+// library that NuGet does not serve. It has only the members BarcodeFactory uses
 // and draws the codes through ZXing.Net.
 //
 // Lengths in the settings (margins, bar height) are millimetres, drawn at 96 dpi. Layout of the
