@@ -688,7 +688,7 @@ internal sealed class KktDriver : SerialSocketPort
             return;
         }
 
-        if (SessionOpen == 2u || SessionOpen == 3u)
+        if (SessionOpen == 2 || SessionOpen == 3)
         {
             resultExecute.Status = NordeTo.Unit.ExecuteStatus.Error;
             Error = "Фискальный режим.\r\n\r\nОперация невозможна";
@@ -757,13 +757,13 @@ internal sealed class KktDriver : SerialSocketPort
                 }
             }
 
-            int num = 0;
-            num += (dataCommand.RegKkmOfd.EncryptionMode ? 1 : 0);
-            num += (dataCommand.RegKkmOfd.OfflineMode ? 2 : 0);
-            num += (dataCommand.RegKkmOfd.AutomaticMode ? 4 : 0);
-            num += (dataCommand.RegKkmOfd.ServiceMode ? 8 : 0);
-            num += (dataCommand.RegKkmOfd.BSOMode ? 16 : 0);
-            num += (dataCommand.RegKkmOfd.InternetMode ? 32 : 0);
+            int workModes = 0;
+            workModes += (dataCommand.RegKkmOfd.EncryptionMode ? 1 : 0);
+            workModes += (dataCommand.RegKkmOfd.OfflineMode ? 2 : 0);
+            workModes += (dataCommand.RegKkmOfd.AutomaticMode ? 4 : 0);
+            workModes += (dataCommand.RegKkmOfd.ServiceMode ? 8 : 0);
+            workModes += (dataCommand.RegKkmOfd.BSOMode ? 16 : 0);
+            workModes += (dataCommand.RegKkmOfd.InternetMode ? 32 : 0);
             if (dataCommand.RegKkmOfd.Command == "RegOfdFn")
             {
                 if (dataCommand.RegKkmOfd.RegNumber != string.Empty)
@@ -833,14 +833,14 @@ internal sealed class KktDriver : SerialSocketPort
                     }
                 }
 
-                string[] array2 = dataCommand.RegKkmOfd.TaxVariant.Split(new char[] { ',' });
-                byte length = 0;
-                foreach (string text in array2)
+                string[] taxCodes = dataCommand.RegKkmOfd.TaxVariant.Split(new char[] { ',' });
+                byte taxSystems = 0;
+                foreach (string taxCode in taxCodes)
                 {
-                    length += (byte)(1 << int.Parse(text));
+                    taxSystems += (byte)(1 << int.Parse(taxCode));
                 }
 
-                WriteTableField(100, 1, 4, length, 0);
+                WriteTableField(100, 1, 4, taxSystems, 0);
                 if (CheckResponseError(resultExecute, null, portOpen, false, "Ошибка записи системы налогообложения:\r\n\r\n"))
                 {
                     return;
@@ -849,7 +849,7 @@ internal sealed class KktDriver : SerialSocketPort
 
             if (dataCommand.RegKkmOfd.Command == "RegOfdGeneralData" || dataCommand.RegKkmOfd.Command == "RegOfdFn")
             {
-                WriteTableField(100, 1, 5, (byte)num, 0);
+                WriteTableField(100, 1, 5, (byte)workModes, 0);
                 if (CheckResponseError(resultExecute, null, portOpen, false, StringTable.Get(-955147699)))
                 {
                     return;
@@ -881,28 +881,28 @@ internal sealed class KktDriver : SerialSocketPort
             {
                 try
                 {
-                    uint num2 = 0u;
+                    uint documentNumber = 0u;
                     array = ExchangeFrame(43537u, OperatorPassword, new MemoryStream(), 40000);
                     if (!CheckResponseError(null, array, false, false, string.Empty) && array.Length >= 7)
                     {
-                        num2 = (uint)ReadDecimal(array, 3, 4);
+                        documentNumber = (uint)ReadDecimal(array, 3, 4);
                     }
 
                     MemoryStream memoryStream = new MemoryStream();
                     BinaryWriter bw = new BinaryWriter(memoryStream);
-                    WriteDecimal(bw, num2, 4);
+                    WriteDecimal(bw, documentNumber, 4);
                     array = ExchangeFrame(43541u, OperatorPassword, memoryStream, 40000);
                     if (!CheckResponseError(null, array, false, false, string.Empty))
                     {
-                        uint num3 = 0u;
-                        DateTime minValue = DateTime.MinValue;
+                        uint fiscalSign = 0u;
+                        DateTime documentDate = DateTime.MinValue;
                         memoryStream = new MemoryStream();
                         bw = new BinaryWriter(memoryStream);
                         WriteDecimal(bw, 1077m, 4);
                         array = ExchangeFrame(43542u, OperatorPassword, memoryStream, 40000);
                         if (!CheckResponseError(null, array, false, false, string.Empty))
                         {
-                            num3 = (uint)ReadDecimal(array, 3, 4);
+                            fiscalSign = (uint)ReadDecimal(array, 3, 4);
                         }
 
                         Error = string.Empty;
@@ -913,13 +913,13 @@ internal sealed class KktDriver : SerialSocketPort
                         array = ExchangeFrame(43542u, OperatorPassword, memoryStream, 40000);
                         if (!CheckResponseError(null, array, false, false, string.Empty))
                         {
-                            minValue = new DateTime(2000 + array[5], array[4], array[3], array[8], array[7], 0);
+                            documentDate = new DateTime(2000 + array[5], array[4], array[3], array[8], array[7], 0);
                         }
 
                         Error = string.Empty;
-                        resultExecute.URL = "http://service.ofd1.ru/?TOKEN=" + minValue.ToString("yyyy-MM-dd") +
-                                            StringTable.Get(-955241322) + num2.ToString("000000") +
-                                            StringTable.Get(-955241339) + num3.ToString("000000");
+                        resultExecute.URL = "http://service.ofd1.ru/?TOKEN=" + documentDate.ToString("yyyy-MM-dd") +
+                                            StringTable.Get(-955241322) + documentNumber.ToString("000000") +
+                                            StringTable.Get(-955241339) + fiscalSign.ToString("000000");
                     }
                     else
                     {
@@ -1027,11 +1027,11 @@ internal sealed class KktDriver : SerialSocketPort
             if (FullInit)
             {
                 Kkm.TaxVariant = string.Empty;
-                byte b = ReadTableField(100, 1, 4, typeof(byte), 0);
+                byte taxSystems = ReadTableField(100, 1, 4, typeof(byte), 0);
                 int i;
                 for (i = 0; i <= 5; i++)
                 {
-                    if ((b >> i & 1) == 1)
+                    if ((taxSystems >> i & 1) == 1)
                     {
                         if (Kkm.TaxVariant != string.Empty)
                         {
@@ -1042,8 +1042,8 @@ internal sealed class KktDriver : SerialSocketPort
                     }
                 }
 
-                string text = ReadTableField(8, 1, 1, typeof(string), 0).ToString();
-                string[] parts = text.Split(new char[] { ':' });
+                string ofdServer = ReadTableField(8, 1, 1, typeof(string), 0).ToString();
+                string[] parts = ofdServer.Split(new char[] { ':' });
                 if (parts.Length >= 2)
                 {
                     Kkm.UrlServerOfd = parts[0];
@@ -1051,7 +1051,7 @@ internal sealed class KktDriver : SerialSocketPort
                 }
                 else
                 {
-                    Kkm.UrlServerOfd = text;
+                    Kkm.UrlServerOfd = ofdServer;
                     Kkm.PortServerOfd = string.Empty;
                 }
 
@@ -1059,13 +1059,13 @@ internal sealed class KktDriver : SerialSocketPort
                 Kkm.InnOfd = ReadTableField(100, 1, 9, typeof(string), 0).ToString();
                 Kkm.AddressSettle = ReadTableField(100, 1, 7, typeof(string), 0).ToString();
                 Kkm.PlaceSettle = ReadTableField(100, 1, 12, typeof(string), 0).ToString();
-                byte num = ReadTableField(100, 1, 5, typeof(byte), 1);
-                Kkm.EncryptionMode = (num & 1) == 1;
-                Kkm.OfflineMode = (num & 2) == 2;
-                Kkm.AutomaticMode = (num & 4) == 4;
-                Kkm.InternetMode = (num & 32) == 32;
-                Kkm.BSOMode = (num & 16) == 16;
-                Kkm.ServiceMode = (num & 8) == 8;
+                byte workModes = ReadTableField(100, 1, 5, typeof(byte), 1);
+                Kkm.EncryptionMode = (workModes & 1) == 1;
+                Kkm.OfflineMode = (workModes & 2) == 2;
+                Kkm.AutomaticMode = (workModes & 4) == 4;
+                Kkm.InternetMode = (workModes & 32) == 32;
+                Kkm.BSOMode = (workModes & 16) == 16;
+                Kkm.ServiceMode = (workModes & 8) == 8;
                 Kkm.NameOFD = ReadTableField(100, 1, 13, typeof(string), 0).ToString();
                 IsInitOfd = true;
             }
@@ -1118,17 +1118,17 @@ internal sealed class KktDriver : SerialSocketPort
             array = ExchangeFrame(43523u, AdminPassword, new MemoryStream(), 40000);
             if (!CheckResponseError(null, array, false, false, string.Empty))
             {
-                uint num2 = 1u;
-                uint num3 = 0u;
-                DateTime minValue = DateTime.MinValue;
+                uint documentNumber = 1u;
+                uint fiscalSign = 0u;
+                DateTime registrationDate = DateTime.MinValue;
                 Error = string.Empty;
-                minValue = new DateTime(2000 + array[5], array[4], array[3], array[6], array[7], 0);
-                num3 = (uint)ReadDecimal(array, 47, 4);
-                num2 = (uint)ReadDecimal(array, 43, 4);
-                Kkm.InfoRegKkt = "http://service.ofd1.ru/?TOKEN=" + minValue.ToString("yyyy-MM-dd") +
-                                 StringTable.Get(-955241322) + num2.ToString("000000") +
-                                 StringTable.Get(-955241339) + num3.ToString("000000");
-                Kkm.FN_DateEnd = minValue.AddMonths(13);
+                registrationDate = new DateTime(2000 + array[5], array[4], array[3], array[6], array[7], 0);
+                fiscalSign = (uint)ReadDecimal(array, 47, 4);
+                documentNumber = (uint)ReadDecimal(array, 43, 4);
+                Kkm.InfoRegKkt = "http://service.ofd1.ru/?TOKEN=" + registrationDate.ToString("yyyy-MM-dd") +
+                                 StringTable.Get(-955241322) + documentNumber.ToString("000000") +
+                                 StringTable.Get(-955241339) + fiscalSign.ToString("000000");
+                Kkm.FN_DateEnd = registrationDate.AddMonths(13);
             }
             else
             {
