@@ -5,7 +5,7 @@ namespace NordeTo
 {
     public partial class Atol : SerialSocketPort
     {
-        public void WriteAdditionaProp(bool Print, string NameProp, string Prop)
+        public void WriteAdditionalProp(bool Print, string NameProp, string Prop)
         {
             if (Prop == null)
             {
@@ -39,7 +39,6 @@ namespace NordeTo
                 writer.Write((byte)(propLength & 255));
                 writer.Write((byte)(propLength >> 8));
                 StringToStream(writer, Prop, propLength, -1);
-                stream.ToArray();
                 byte[] answer = RunCommand(232, stream, true, 0, 1000);
                 IsCommandBad(null, answer, false, false, StringTable.Get(-955237665), false);
                 return;
@@ -55,7 +54,6 @@ namespace NordeTo
                 writer.Write((byte)(Teg & 255));
                 writer.Write((byte)(Teg >> 8));
                 writer.Write((byte)0);
-                stream.ToArray();
                 byte[] answer = RunCommand(233, stream, true, 0, 5000);
                 if (IsCommandBad(null, answer, false, false, StringTable.Get(-955237730), false))
                 {
